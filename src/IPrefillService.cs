@@ -18,10 +18,4 @@ namespace SBRLodge_Service
         [DispId(1000)]
         PrefillResponse Prefill(string ELSFormType, string TAN, string agentABN, int year, string startDate, string endDate, string TFN, bool raiseExceptionIfValidationError, bool dontUseXWand);
     }
-
-    [Guid("E0421289-6D4F-33D6-A98F-5F976626E47A")]
-    [ComVisible(true)]
-    public interface IPrefillResponse
-    {
-    }
 }

@@ -104,7 +104,7 @@ namespace SBRLodge_Service
                                     + "^ZZZ";
 
             List<string> lstInput = mappingHelper.ReadElsData(strInput); //read ELS data
-            requestFile.PopulateData(mappingHelper, lstInput, client);
+            requestFile.PopulateData(mappingHelper, lstInput, client, 0, "", "");
 
             // SendRequest is called on SbrLodgement, which only Init or the four-argument
             // constructor creates; after the default constructor Init must be called first.

@@ -12,7 +12,7 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using System.Xml.XPath;
 using Common;
-using Common.Logger;
+using static Common.Logger;
 using LINQtoCSV;
 using SBRMapping;
 

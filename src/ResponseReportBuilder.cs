@@ -5,7 +5,7 @@ using System.Xml.Linq;
 using SBRLibrary;
 using SBRMapping;
 using SBRComparator;
-using SBRLibrary.ResponseModel;
+using static SBRLibrary.ResponseModel;
 
 namespace SBRLodge_Service
 {

@@ -1212,7 +1212,7 @@ namespace SBRLodge_Service
             requestType = SchematronValidator.LodgeTypeStr[(int)lodgeType];
             var requestFileHelpers = Maps.CreateMappingFile(elsData, year, 0, ref requestType, _assemblyPath,
                 dontCreateNewReportInstance, dontUseXWand, _util.GetValueFromAppSettings("TaxonomyDir", ""),
-                convertContextToUnitElementsAndSegment:false, extendedSbrDocuments: extendedSbrDocumentList, agentABN:agentABN);
+                saveToFile:false, sbrDocs: extendedSbrDocumentList, agentABN:agentABN);
             var data = new XElement(PayloadsElementName);
             foreach (var requestFileHelper in requestFileHelpers)
             {

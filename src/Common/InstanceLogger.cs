@@ -1,0 +1,35 @@
+using System.IO;
+
+namespace Common
+{
+    /// <summary>
+    /// Keeps copies of the instance documents a lodgement sends and receives in one folder
+    /// (SBRLodgement sets DataDir\_SBR\Logs\Instance\yyyyMMddHHmmss). InstanceLog is null until
+    /// SetInstanceLoggerPath is called.
+    /// </summary>
+    public class InstanceLogger
+    {
+        public static InstanceLogger InstanceLog { get; private set; }
+
+        public string LogPath { get; private set; }
+
+        private InstanceLogger(string logPath)
+        {
+            LogPath = logPath;
+        }
+
+        public static void SetInstanceLoggerPath(string logPath)
+        {
+            InstanceLog = new InstanceLogger(logPath);
+        }
+
+        /// <summary>
+        /// Writes content to fileName in the log folder, creating the folder when needed.
+        /// </summary>
+        public void Write(string fileName, string content)
+        {
+            Directory.CreateDirectory(LogPath);
+            File.WriteAllText(Path.Combine(LogPath, fileName), content);
+        }
+    }
+}

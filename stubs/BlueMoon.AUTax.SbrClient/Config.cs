@@ -1,0 +1,63 @@
+// Stand-in for the other SBR client (BlueMoon.AUTax.SbrClient): only what Sbr2LodgementHelper
+// compiles against. It is reached only by the branch that `useIbmClient = true` switches off, so it
+// is never run: constructors keep their arguments, and sending throws NotSupportedException.
+using System.Security;
+using BlueMoon.AUTax.SbrClient.Interfaces;
+
+namespace BlueMoon.AUTax.SbrClient.Config
+{
+    // the tax office's test gateway
+    public class EndpointsEvte3 : ISbrEnvironment
+    {
+    }
+
+    // the tax office's production gateway
+    public class EndpointsProd1 : ISbrEnvironment
+    {
+    }
+
+    public class SbrProduct
+    {
+        public SbrProduct(string name, string productId, string vendor, string version)
+        {
+            Name = name;
+            ProductId = productId;
+            Vendor = vendor;
+            Version = version;
+        }
+
+        public string Name { get; }
+        public string ProductId { get; }
+        public string Vendor { get; }
+        public string Version { get; }
+    }
+
+    public class SbrApplication
+    {
+        public SbrApplication(ISbrEnvironment environment, SbrProduct product)
+        {
+            Environment = environment;
+            Product = product;
+        }
+
+        public ISbrEnvironment Environment { get; }
+        public SbrProduct Product { get; }
+    }
+
+    // the AUSkey credential a request is signed with
+    public class SbrIdentity
+    {
+        public SbrIdentity(SbrApplication application, string alias, SecureString password, string keystoreLocation)
+        {
+            Application = application;
+            Alias = alias;
+            Password = password;
+            KeystoreLocation = keystoreLocation;
+        }
+
+        public SbrApplication Application { get; }
+        public string Alias { get; }
+        public SecureString Password { get; }
+        public string KeystoreLocation { get; }
+    }
+}
