@@ -9,7 +9,7 @@ namespace SBRLodge_Service.Tests
         [Fact]
         public void EachFormHasItsIcon()
         {
-            foreach (Form form in new Form[] { new SBRLodgmentForm(), new MessageForm("", ""), new SBRClient.ResponseView() })
+            foreach (Form form in new Form[] { new SBRLodgmentForm(), new MessageForm("", TestHost.Folder), new SBRClient.ResponseView() })
             {
                 using (form)
                 {

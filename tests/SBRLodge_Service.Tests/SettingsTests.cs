@@ -1,0 +1,67 @@
+using System.Collections.Generic;
+using Common;
+using Xunit;
+
+namespace SBRLodge_Service.Tests
+{
+    public class SettingsTests
+    {
+        [Fact]
+        public void StringPartsCountFromEitherEnd()
+        {
+            Assert.Equal("a", "a/b/c".GetStringPart("/", 0));
+            Assert.Equal("b", "a/b/c".GetStringPart("/", 1));
+            Assert.Equal("c", "a/b/c".GetStringPart("/", -1));
+            Assert.Equal("b", "a/b/c".GetStringPart("/", -2));
+            Assert.Equal("abc", "abc".GetStringPart("/", -1));
+            Assert.Null(((string)null).GetStringPart("/", 0));
+            Assert.Equal(new List<string> { "[A] ", " x = y" }, CommonUtils.GetStringPartList("[A] = x = y", "=", 0));
+            Assert.Null(CommonUtils.GetStringPartList("", "\n"));
+        }
+
+        [Fact]
+        public void CredentialCodesNameWhatIsMissing()
+        {
+            var helper = new BASPrefillHelper("", TestHost.Folder, false, null);
+            TestHost.SetOptions();
+            Assert.Equal(0, helper.CheckCredentials());
+
+            TestHost.SetOptions(new Dictionary<string, string> { { "AusKeyFile", "" } });
+            Assert.Equal(-1, helper.CheckCredentials());
+            Assert.Equal("Cannot find Auskey path in registry", helper.GetErrorFromCredentialsCode(-1));
+
+            TestHost.SetOptions(new Dictionary<string, string> { { "AusKeyFile", "/nowhere/keystore.xml" } });
+            Assert.Equal(-2, helper.CheckCredentials());
+            Assert.Equal("Cannot find /nowhere/keystore.xml", helper.GetErrorFromCredentialsCode(-2));
+
+            TestHost.SetOptions(new Dictionary<string, string> { { "ABN", "" } });
+            Assert.Equal(-3, helper.CheckCredentials());
+            TestHost.SetOptions();
+        }
+
+        [Fact]
+        public void AbnMustBeTheAusKeyCredentials()
+        {
+            TestHost.SetOptions();
+            Assert.True(SBRClient.ABNValidator.CheckAusKeyABN(""));
+            Assert.True(SBRClient.ABNValidator.CheckAusKeyABN("51 824 753 556"));
+            Assert.False(SBRClient.ABNValidator.CheckAusKeyABN("11111111111"));
+
+            TestHost.SetOptions(new Dictionary<string, string> { { "CertificateAlias", "OTHER" } });
+            Assert.False(SBRClient.ABNValidator.CheckAusKeyABN(""));
+            TestHost.SetOptions();
+        }
+
+        [Fact]
+        public void SettingsComeFromTheDllConfigThenTheRegistry()
+        {
+            TestHost.SetOptions();
+            var utils = new LodgeServiceUtils("", TestHost.Folder);
+            Assert.True(utils.IsTestGateway);
+            Assert.Equal("SingleSync", utils.GetLodgementProfileName(Sbr2LodgementHelper.PackageMessageType.SingleSync, false));
+            Assert.Equal("BatchBulkAsyncPull", utils.GetLodgementProfileName(Sbr2LodgementHelper.PackageMessageType.Batch, true));
+            Assert.EndsWith("SBRLodgeTestData", utils.GetValueFromAppSettingsOrReg("DataDir", false, ""));
+            Assert.Equal("none", utils.GetValueFromAppSettingsOrReg("NoSuchKey", false, "none"));
+        }
+    }
+}
