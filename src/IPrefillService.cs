@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
 
 namespace SBRLodge_Service
 {
@@ -17,5 +18,8 @@ namespace SBRLodge_Service
 
         [DispId(1000)]
         PrefillResponse Prefill(string ELSFormType, string TAN, string agentABN, int year, string startDate, string endDate, string TFN, bool raiseExceptionIfValidationError, bool dontUseXWand);
+
+        [DispId(2)]
+        void Init(string assistantHandle, string assemblyPath, bool askForAuskeyPasswordIfNotCorrect, IWin32Window ownerWindow);
     }
 }

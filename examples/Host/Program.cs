@@ -58,10 +58,33 @@ namespace Host
             {
                 case "lodge":
                     return Lodge(assemblyPath);
+                case "els2xbrl":
+                    return ElsToXbrl(assemblyPath, rest[1], rest.Contains("--validate"));
+                case "structure":
+                    return Structure(assemblyPath, rest[1], rest[2], int.Parse(rest[3]));
+                case "addchange":
+                    return AddChange(assemblyPath, rest[1]);
+                case "trackchanges":
+                    return TrackChanges(assemblyPath, rest.Count > 1 ? int.Parse(rest[1]) : ChangeTracking.MessageQueueCheckInterval);
                 default:
                     Console.Error.WriteLine("unknown command " + rest[0]);
                     return 2;
             }
+        }
+
+        // J1: the ELS in FILE as XBRL, with the errors found.
+        private static int ElsToXbrl(string assemblyPath, string elsFile, bool validate)
+        {
+            Console.WriteLine(new SBRLodgeService(false, assemblyPath).ELSToXBRL(File.ReadAllText(elsFile), false, validate));
+            return 0;
+        }
+
+        // J4: the report structure of a form for a request type and year.
+        private static int Structure(string assemblyPath, string formType, string requestType, int year)
+        {
+            var structure = new SBRLodgeService(false, assemblyPath).GetSbrStructure(formType, requestType, year, false);
+            Console.WriteLine(structure == null ? "no report " + formType + " " + requestType + " " + year : structure.ToString());
+            return structure == null ? 1 : 0;
         }
 
         private static int Lodge(string assemblyPath)
@@ -81,6 +104,58 @@ namespace Host
                 }
             }
             return 0;
+        }
+
+        private static int AddChange(string assemblyPath, string elsFile)
+        {
+            bool queued = new SBRLodgeService(false, assemblyPath).AddELSChanges(File.ReadAllText(elsFile));
+            Console.WriteLine((queued ? "queued " : "not queued ") + elsFile);
+            return queued ? 0 : 1;
+        }
+
+        // Takes the queued changes one by one (each compared with the one before) until none
+        // comes within waitMs, then prints the history.
+        private static int TrackChanges(string assemblyPath, int waitMs)
+        {
+            var service = new SBRLodgeService(false, assemblyPath);
+            while (service.TrackChanges(GetElsDetails, waitMs, false))
+            {
+            }
+            Console.WriteLine(service.ChangeTracking.ChangeHistory.Count + " history entries");
+            foreach (var change in service.ChangeTracking.ChangeHistory)
+            {
+                Console.WriteLine("{0:s}: {1} new, {2} deleted, {3} changed", change.LogTime, change.NewCount, change.DeletedCount, change.ChangesCount);
+                foreach (var item in change.NewList)
+                    Console.WriteLine("  new      {0} {1} ({2} {3} {4})", item.ELSTagB, item.FormLabelB, item.FormTypeB, item.ContextReferenceB, item.LocalName);
+                foreach (var item in change.DeletedList)
+                    Console.WriteLine("  deleted  {0} {1} ({2} {3} {4})", item.ELSTagA, item.FormLabelA, item.FormTypeA, item.ContextReferenceA, item.LocalName);
+                foreach (var item in change.ChangesList)
+                    Console.WriteLine("  changed  {0} {1} ({2} {3} {4})", item.ELSTagB, item.FormLabelB, item.FormTypeB, item.ContextReferenceB, item.LocalName);
+            }
+            return 0;
+        }
+
+        // The host's lookup of a fact's ELS tag and label: the form's context structure table
+        // names the fact's context (e.g. "RP"), and the message structure table's row for that
+        // element in that context gives them.
+        private static void GetElsDetails(SBRLibrary.ContextStructureList contexts, string formType, string contextRef, string elementName,
+            bool standaloneSchedule, out string elsTag, out string formLabel)
+        {
+            var templates = new SBRMapping.MappingHelper().MappingHelperService;
+            var context = contexts.FirstOrDefault(c => c.Label == contextRef);
+            var contextTable = new SBRLibrary.ContextStructureList();
+            var contextXml = templates.GetMappingTemplateFromResourceFile(formType.ToUpper() + "_Context_Structure_Table");
+            if (!string.IsNullOrEmpty(contextXml))
+                contextTable.PopulateContextFromString(contextXml, formType);
+            var label = contextTable.FirstOrDefault(c => context != null && c.IsContextMatched(context, c.IgnoreMatchingValue))?.Label ?? "";
+            label = string.Concat(label.Split('(', ')', '.'));
+            var rowsXml = templates.GetMappingTemplateFromResourceFile(formType.ToUpper() + "_Message_Structure_Table");
+            var rows = string.IsNullOrEmpty(rowsXml) ? new MessageStructureList()
+                : (MessageStructureList)CommonUtils.GetObjectFromXml(typeof(MessageStructureList), rowsXml);
+            var row = rows.Where(r => r.ElementName == elementName)
+                .OrderBy(r => r.Context == label || r.ContextWithoutPeriodType == label ? 0 : 1).FirstOrDefault();
+            elsTag = row?.ELSTag ?? "";
+            formLabel = row?.Label ?? "";
         }
     }
 }

@@ -1,29 +1,118 @@
 using System;
 using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Common;
 
 namespace MessageQueueFileBased
 {
     /// <summary>
-    /// A message queue kept as files in a folder.
+    /// A message queue kept as files in a folder, one file a message. A message is written under
+    /// a temporary name and then renamed to "{ticks}_{guid}.msg", so the names sort in the order
+    /// sent and a reader never sees half a message. A reader takes the oldest by creating its
+    /// lock file (create-new succeeds for one reader only, also across processes; a rename would
+    /// not do, since Mono moves a file by link and unlink, which two readers can both do), then
+    /// reads and deletes it.
     /// </summary>
     public class MessageQueueFileBased : MessageQueueBase.MessageQueueBase
     {
+        private const string MessageExtension = ".msg";
+        private const int PollIntervalMs = 50;
+        private static readonly object TicksLock = new object();
+        private static long lastTicks;
+
         private string queueFolder;
 
+        /// <summary>
+        /// Without a folder the queue is the folder QueueName under the host's DataDir, or under
+        /// the temp folder when DataDir is not set.
+        /// </summary>
         public MessageQueueFileBased(string queueFolder, string queueName)
         {
             this.queueFolder = queueFolder;
             QueueName = queueName;
         }
 
+        public string QueueFolder
+        {
+            get
+            {
+                if (!string.IsNullOrEmpty(queueFolder))
+                    return queueFolder;
+                string dataDir = CommonUtils.GetRegistryKeyValue("DataDir");
+                return Path.Combine(string.IsNullOrEmpty(dataDir) ? Path.GetTempPath() : dataDir, QueueName);
+            }
+        }
+
         public override bool Send(string message, NameValueCollection properties, string label)
         {
-            throw new NotImplementedException("issue 6");
+            if (!Active)
+                return false;
+            string folder = QueueFolder;
+            Directory.CreateDirectory(folder);
+            string name = NextTicks().ToString("D19") + "_" + Guid.NewGuid().ToString("N");
+            string tempFile = Path.Combine(folder, name + ".tmp");
+            File.WriteAllText(tempFile, message, new UTF8Encoding(false));
+            File.Move(tempFile, Path.Combine(folder, name + MessageExtension));
+            return true;
         }
 
         public override string Receive(int waitTimeInMs)
         {
-            throw new NotImplementedException("issue 6");
+            if (!Active)
+                return string.Empty;
+            string folder = QueueFolder;
+            Directory.CreateDirectory(folder);
+            DateTime until = DateTime.UtcNow.AddMilliseconds(waitTimeInMs);
+            while (true)
+            {
+                foreach (string file in Directory.GetFiles(folder, "*" + MessageExtension).OrderBy(f => Path.GetFileName(f), StringComparer.Ordinal))
+                {
+                    string lockFile = file + ".lock";
+                    try
+                    {
+                        using (new FileStream(lockFile, FileMode.CreateNew))
+                        {
+                        }
+                    }
+                    catch (IOException)
+                    {
+                        // Another reader is taking it.
+                        continue;
+                    }
+                    try
+                    {
+                        // Another reader may have taken it before this lock was made.
+                        if (File.Exists(file))
+                        {
+                            string message = File.ReadAllText(file, Encoding.UTF8);
+                            File.Delete(file);
+                            return message;
+                        }
+                    }
+                    finally
+                    {
+                        File.Delete(lockFile);
+                    }
+                }
+                int left = (int)(until - DateTime.UtcNow).TotalMilliseconds;
+                if (left <= 0)
+                    return string.Empty;
+                Thread.Sleep(Math.Min(left, PollIntervalMs));
+            }
+        }
+
+        // Current UTC ticks, kept rising within the process so messages sent in one tick keep
+        // their order.
+        private static long NextTicks()
+        {
+            lock (TicksLock)
+            {
+                lastTicks = Math.Max(lastTicks + 1, DateTime.UtcNow.Ticks);
+                return lastTicks;
+            }
         }
     }
 }

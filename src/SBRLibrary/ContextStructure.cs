@@ -1,5 +1,5 @@
-using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace SBRLibrary
 {
@@ -12,9 +12,15 @@ namespace SBRLibrary
         public bool IgnoreMatchingValue { get; set; }
         public List<Member> Members { get; set; } = new List<Member>();
 
+        /// <summary>
+        /// True when both have the same dimensions, each with the same value unless
+        /// ignoreMatchingValue; labels are not compared.
+        /// </summary>
         public bool IsContextMatched(ContextStructure contextStructure, bool ignoreMatchingValue)
         {
-            throw new NotImplementedException("issue 5");
+            return Members.Count == contextStructure.Members.Count
+                && contextStructure.Members.All(other => Members.Any(member => member.Dimension == other.Dimension
+                    && (ignoreMatchingValue || member.Value == other.Value)));
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
@@ -17,9 +16,29 @@ namespace SBRLibrary
         /// </summary>
         public ContextStructureList(XElement instance)
         {
-            foreach (var context in instance.Elements().Where(e => e.Name.LocalName == "context"))
+            AddContexts(instance);
+        }
+
+        /// <summary>
+        /// Reads a form's context structure table: contexts written as in an instance, each id a
+        /// context label of the message structure table (e.g. "RP"); IgnoreMatchingValue="true" on
+        /// a context lets its members match whatever value they have. The table is per form, so
+        /// formType picks nothing.
+        /// </summary>
+        public void PopulateContextFromString(string xml, string formType)
+        {
+            AddContexts(XElement.Parse(xml));
+        }
+
+        private void AddContexts(XElement root)
+        {
+            foreach (var context in root.Elements().Where(e => e.Name.LocalName == "context"))
             {
-                var contextStructure = new ContextStructure { Label = context.Attribute("id")?.Value };
+                var contextStructure = new ContextStructure
+                {
+                    Label = context.Attribute("id")?.Value,
+                    IgnoreMatchingValue = (bool?)context.Attribute("IgnoreMatchingValue") ?? false
+                };
                 foreach (var member in context.Descendants())
                 {
                     if (member.Name.LocalName == "explicitMember")
@@ -33,11 +52,6 @@ namespace SBRLibrary
                 }
                 Add(contextStructure);
             }
-        }
-
-        public void PopulateContextFromString(string xml, string formType)
-        {
-            throw new NotImplementedException("issue 5");
         }
 
         public static ContextStructureList GetContextStructureFromFormObjectContextList(List<ContextStructure> contextList)

@@ -1,13 +1,21 @@
-using System;
+using System.Linq;
+using System.Xml.Linq;
 
 namespace SBRMapping
 {
     public class FormTypes
     {
-        // The SBR form type of an ELS form code; name gets the form's name.
+        // The year-less template that names the forms by ELS code (see MappingHelperService).
+        public const string TableName = "FormTypes";
+
+        // The SBR form type of an ELS form code; name gets the form's name. Both are empty for an
+        // unknown code.
         public string GetNameByType(string elsCode, out string name)
         {
-            throw new NotImplementedException("issue 4");
+            var table = new MappingHelperService().GetMappingTemplateFromResourceFile(TableName);
+            var row = XElement.Parse(table).Elements("FormType").FirstOrDefault(r => (string)r.Attribute("code") == elsCode);
+            name = (string)row?.Attribute("name") ?? string.Empty;
+            return (string)row?.Attribute("type") ?? string.Empty;
         }
     }
 }

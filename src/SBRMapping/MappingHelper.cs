@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -50,9 +51,27 @@ namespace SBRMapping
             return GetTAN(ReadElsFile(filePath));
         }
 
+        /// <summary>
+        /// Each AWR record after the first opens a schedule: its index in ReadElsData's list and
+        /// its code, e.g. "^AWREI^ABB2024^AWRB^B01x^ZZZ" gives (2, "B").
+        /// </summary>
         public IEnumerable<Tuple<int, string>> GetScheduleList(string els)
         {
-            throw new NotImplementedException("issue 4");
+            var elsList = ReadElsData(els);
+            var schedules = new List<Tuple<int, string>>();
+            bool mainForm = true;
+            for (var i = 0; i < elsList.Count; i++)
+            {
+                if (elsList[i].StartsWith("AWR", StringComparison.Ordinal))
+                {
+                    if (!mainForm)
+                    {
+                        schedules.Add(Tuple.Create(i, elsList[i].Substring(3)));
+                    }
+                    mainForm = false;
+                }
+            }
+            return schedules;
         }
 
         public string GenerateElsFile(XElement xbrl, string template, string formType)
@@ -65,9 +84,33 @@ namespace SBRMapping
             throw new NotImplementedException("issue 8");
         }
 
+        /// <summary>
+        /// Binds the prefixes declared in the document (the first declaration of each), "root" to
+        /// the root element's namespace and, when asked and not declared, prefix to the namespace
+        /// of the first fact (the first child outside the XBRL instance and linkbase namespaces),
+        /// or else to the root's.
+        /// </summary>
         public static XmlNamespaceManager GetXbrlNamespaceManager(XElement xbrl, string prefix)
         {
-            throw new NotImplementedException("issue 4");
+            var nsmgr = new XmlNamespaceManager(new NameTable());
+            foreach (var declaration in xbrl.DescendantsAndSelf().Attributes().Where(a => a.IsNamespaceDeclaration && a.Name.Namespace == XNamespace.Xmlns))
+            {
+                if (nsmgr.LookupNamespace(declaration.Name.LocalName) == null)
+                {
+                    nsmgr.AddNamespace(declaration.Name.LocalName, declaration.Value);
+                }
+            }
+            if (nsmgr.LookupNamespace("root") == null)
+            {
+                nsmgr.AddNamespace("root", xbrl.Name.NamespaceName);
+            }
+            if (!string.IsNullOrEmpty(prefix) && nsmgr.LookupNamespace(prefix) == null)
+            {
+                var fact = xbrl.Elements().FirstOrDefault(e => e.Name.NamespaceName != "http://www.xbrl.org/2003/instance"
+                    && e.Name.NamespaceName != "http://www.xbrl.org/2003/linkbase");
+                nsmgr.AddNamespace(prefix, fact != null ? fact.Name.NamespaceName : xbrl.Name.NamespaceName);
+            }
+            return nsmgr;
         }
     }
 }

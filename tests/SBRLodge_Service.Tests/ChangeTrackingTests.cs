@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using SBRComparator;
+using SBRLibrary;
+using Xunit;
+
+namespace SBRLodge_Service.Tests
+{
+    public class ChangeTrackingTests
+    {
+        private static string Instance(string facts, string contexts = null)
+        {
+            return "<xbrli:xbrl xmlns:xbrli='http://www.xbrl.org/2003/instance' xmlns:link='http://www.xbrl.org/2003/linkbase'"
+                + " xmlns:xlink='http://www.w3.org/1999/xlink' xmlns:xbrldi='http://xbrl.org/2006/xbrldi' xmlns:t='urn:test'>"
+                + "<link:schemaRef xlink:type='simple' xlink:href='http://sbr.gov.au/iitr/iitr.0005.lodge.request.xsd'/>"
+                + (contexts ?? Context("RP", "") + Context("INC", "<xbrldi:explicitMember dimension='t:Kind'>t:Salary</xbrldi:explicitMember>"))
+                + facts + "</xbrli:xbrl>";
+        }
+
+        private static string Context(string id, string members)
+        {
+            return "<xbrli:context id='" + id + "'><xbrli:entity><xbrli:identifier scheme='http://www.ato.gov.au/tfn'>123456782</xbrli:identifier>"
+                + (members == "" ? "" : "<xbrli:segment>" + members + "</xbrli:segment>")
+                + "</xbrli:entity><xbrli:period><xbrli:startDate>2023-07-01</xbrli:startDate><xbrli:endDate>2024-06-30</xbrli:endDate></xbrli:period></xbrli:context>";
+        }
+
+        private static string Payloads(string instance)
+        {
+            return "<Payloads><Payload>" + instance + "</Payload></Payloads>";
+        }
+
+        private static string QueueFolder(string name)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "SBRLodgeQueueTest", name);
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            return folder;
+        }
+
+        [Fact]
+        public void QueueGivesMessagesOldestFirstToEitherReader()
+        {
+            string folder = QueueFolder("order");
+            var sender = new MessageQueueFileBased.MessageQueueFileBased(folder, "Q") { Active = true };
+            var reader1 = new MessageQueueFileBased.MessageQueueFileBased(folder, "Q") { Active = true };
+            var reader2 = new MessageQueueFileBased.MessageQueueFileBased(folder, "Q") { Active = true };
+            for (int i = 0; i < 5; i++)
+                Assert.True(sender.Send("message " + i, null, ""));
+
+            var received = new List<string> { reader1.Receive(0), reader2.Receive(0), reader1.Receive(0), reader2.Receive(0), reader1.Receive(0) };
+
+            Assert.Equal(Enumerable.Range(0, 5).Select(i => "message " + i), received);
+            Assert.Empty(Directory.GetFiles(folder));
+        }
+
+        [Fact]
+        public void ReadersAtOnceNeverGetTheSameMessage()
+        {
+            string folder = QueueFolder("race");
+            var sender = new MessageQueueFileBased.MessageQueueFileBased(folder, "Q") { Active = true };
+            for (int i = 0; i < 100; i++)
+                sender.Send("message " + i, null, "");
+            var received = new System.Collections.Concurrent.ConcurrentBag<string>();
+
+            System.Threading.Tasks.Parallel.For(0, 4, reader =>
+            {
+                var queue = new MessageQueueFileBased.MessageQueueFileBased(folder, "Q") { Active = true };
+                for (string message = queue.Receive(0); message != ""; message = queue.Receive(0))
+                    received.Add(message);
+            });
+
+            Assert.Equal(Enumerable.Range(0, 100).Select(i => "message " + i).OrderBy(m => m), received.OrderBy(m => m));
+        }
+
+        [Fact]
+        public void ReceiveWaitsForAMessageThenGivesEmpty()
+        {
+            var queue = new MessageQueueFileBased.MessageQueueFileBased(QueueFolder("wait"), "Q") { Active = true };
+            var watch = Stopwatch.StartNew();
+            Assert.Equal("", queue.Receive(300));
+            Assert.True(watch.ElapsedMilliseconds >= 280);
+
+            var later = new System.Threading.Thread(() => { System.Threading.Thread.Sleep(100); queue.Send("late", null, ""); });
+            later.Start();
+            Assert.Equal("late", queue.Receive(5000));
+        }
+
+        [Fact]
+        public void ComparatorListsChangedNewAndDeletedFacts()
+        {
+            string before = Instance("<t:Name contextRef='RP'>Smith</t:Name><t:Salary contextRef='INC' unitRef='AUD' decimals='0'>100</t:Salary>"
+                + "<t:Tax contextRef='RP' unitRef='AUD' decimals='0'>20</t:Tax><t:Gift contextRef='RP' unitRef='AUD' decimals='0'>5</t:Gift>");
+            // Contexts renumbered and reordered, Name unchanged, Salary the same number, Tax
+            // changed, Gift removed, Interest added.
+            string after = Instance("<t:Name contextRef='C2'>Smith</t:Name><t:Salary contextRef='C1' unitRef='AUD' decimals='0'>100.00</t:Salary>"
+                + "<t:Tax contextRef='C2' unitRef='AUD' decimals='0'>25</t:Tax><t:Interest contextRef='C1' unitRef='AUD' decimals='0'>7</t:Interest>",
+                Context("C1", "<xbrldi:explicitMember dimension='t:Kind'>t:Salary</xbrldi:explicitMember>") + Context("C2", ""));
+            var comparator = new SbrComparator();
+
+            comparator.LoadStringData(Payloads(before), after);
+            comparator.CompareDocuments();
+
+            Assert.Equal(3, comparator.ErrorList.Count);
+            var changed = comparator.ErrorList.Single(e => e.ComparisonErrorType == ComparisonErrorType.SbrValue);
+            Assert.Equal(new[] { "Tax", "iitr", "iitr", "RP", "C2" },
+                new[] { changed.SbrValues.LocalName, changed.SbrValues.FormTypeA, changed.SbrValues.FormTypeB, changed.SbrValues.ContextReferenceA, changed.SbrValues.ContextReferenceB });
+            var added = comparator.ErrorList.Single(e => e.ComparisonErrorType == ComparisonErrorType.SbrElement && e.MissingInA);
+            Assert.Equal(new[] { "Interest", null, "iitr", null, "C1" },
+                new[] { added.SbrValues.LocalName, added.SbrValues.FormTypeA, added.SbrValues.FormTypeB, added.SbrValues.ContextReferenceA, added.SbrValues.ContextReferenceB });
+            var deleted = comparator.ErrorList.Single(e => e.ComparisonErrorType == ComparisonErrorType.SbrElement && !e.MissingInA);
+            Assert.Equal(new[] { "Gift", "iitr", null, "RP", null },
+                new[] { deleted.SbrValues.LocalName, deleted.SbrValues.FormTypeA, deleted.SbrValues.FormTypeB, deleted.SbrValues.ContextReferenceA, deleted.SbrValues.ContextReferenceB });
+
+            comparator.LoadStringData(after, after);
+            comparator.CompareDocuments();
+            Assert.Empty(comparator.ErrorList);
+        }
+
+        [Fact]
+        public void ComparatorMatchesFactsByContextMembersAndTupleOccurrence()
+        {
+            string contexts = Context("RP", "") + Context("INC", "<xbrldi:explicitMember dimension='t:Kind'>t:Salary</xbrldi:explicitMember>")
+                + Context("BUS", "<xbrldi:explicitMember dimension='t:Kind'>t:Business</xbrldi:explicitMember>");
+            string before = Instance("<t:Amount contextRef='INC'>1</t:Amount><t:Amount contextRef='BUS'>2</t:Amount>"
+                + "<t:Payer><t:Abn contextRef='RP'>111</t:Abn></t:Payer><t:Payer><t:Abn contextRef='RP'>222</t:Abn></t:Payer>", contexts);
+            string after = Instance("<t:Amount contextRef='INC'>1</t:Amount><t:Amount contextRef='BUS'>3</t:Amount>"
+                + "<t:Payer><t:Abn contextRef='RP'>111</t:Abn></t:Payer>", contexts);
+            var comparator = new SbrComparator();
+
+            comparator.LoadStringData(before, after);
+            comparator.CompareDocuments();
+
+            Assert.Equal(2, comparator.ErrorList.Count);
+            Assert.Equal("BUS", comparator.ErrorList.Single(e => e.ComparisonErrorType == ComparisonErrorType.SbrValue).SbrValues.ContextReferenceB);
+            var deleted = comparator.ErrorList.Single(e => e.ComparisonErrorType == ComparisonErrorType.SbrElement);
+            Assert.Equal("Abn", deleted.SbrValues.LocalName);
+            Assert.False(deleted.MissingInA);
+        }
+
+        // The converter stand-in: the "ELS" text here is already the payloads.
+        private static XElement Convert(string elsData, bool preLodge, out List<ValidationError> errors, bool saveToFile, bool validateSchema,
+            bool dontUseXWand, out int? year, out string requestType, string agentABN)
+        {
+            errors = new List<ValidationError>();
+            year = 2024;
+            requestType = "Lodge";
+            return XElement.Parse(elsData);
+        }
+
+        private static void ElsDetails(ContextStructureList contexts, string formType, string contextRef, string elementName, bool standaloneSchedule,
+            out string elsTag, out string formLabel)
+        {
+            elsTag = elementName.ToUpper().Substring(0, 3);
+            formLabel = formType + "/" + contexts.Single(c => c.Label == contextRef).Label;
+        }
+
+        [Fact]
+        public void TrackChangesSortsDifferencesFromThePreviousVersion()
+        {
+            // The queue is the folder ElsChangesQueue under DataDir.
+            TestHost.SetOptions(new Dictionary<string, string> { { "DataDir", Path.GetDirectoryName(QueueFolder("ElsChangesQueue")) } });
+            var tracking = new ChangeTracking();
+
+            Assert.False(tracking.TrackChanges(Convert, ElsDetails, 200, false));
+            Assert.Empty(tracking.ChangeHistory);
+
+            Assert.True(tracking.AddELSChanges(Payloads(Instance("<t:Tax contextRef='RP'>20</t:Tax><t:Gift contextRef='RP'>5</t:Gift>"))));
+            Assert.True(tracking.AddELSChanges(Payloads(Instance("<t:Tax contextRef='RP'>25</t:Tax><t:Interest contextRef='INC'>7</t:Interest>"))));
+            Assert.True(tracking.TrackChanges(Convert, ElsDetails, 200, false));
+            Assert.True(tracking.TrackChanges(Convert, ElsDetails, 200, false));
+            TestHost.SetOptions();
+
+            Assert.Equal(2, tracking.ChangeHistory.Count);
+            Assert.Equal(new[] { 2, 0, 0 }, new[] { tracking.ChangeHistory[0].NewCount, tracking.ChangeHistory[0].DeletedCount, tracking.ChangeHistory[0].ChangesCount });
+            var last = tracking.ChangeHistory[1];
+            Assert.Equal("INT iitr/INC", last.NewList.Single().ELSTagB + " " + last.NewList.Single().FormLabelB);
+            Assert.Equal("GIF iitr/RP", last.DeletedList.Single().ELSTagA + " " + last.DeletedList.Single().FormLabelA);
+            Assert.Equal("TAX TAX", last.ChangesList.Single().ELSTagA + " " + last.ChangesList.Single().ELSTagB);
+        }
+    }
+}
