@@ -454,8 +454,8 @@ namespace SBRLodge_Service
             sb.Append("^AWR" + rf.FormType);
             sb.Append("^EAA" + item.Identifier + "\r\n");
             sb.Append("^OBC1\r\n");
-            sb.Append("^ARA" + item.StartDate + "\r\n");
-            sb.Append("^ARB" + item.EndDate + "\r\n");
+            sb.Append("^ARA" + DateTime.Parse(item.StartDate).ToString("ddMMyyyy") + "\r\n");
+            sb.Append("^ARB" + DateTime.Parse(item.EndDate).ToString("ddMMyyyy") + "\r\n");
             sb.Append("^EBN" + item.ABN + "\r\n");
 
             // The AAE segment, which carries the TAN, is written only when a TAN is known.

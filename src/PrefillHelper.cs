@@ -2,6 +2,7 @@ using SBRLibrary;
 using SBRMapping;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -78,7 +79,11 @@ namespace SBRLodge_Service
                 prefillResponse.AssistantXMLResponses = "";
 
                 string xml = TAN;
-                prefillResponse.AssistantXMLResponses += PrefillTransform.TransformUsingEmbededSettings(xml, year);
+                // Several records, saved as ATOResponses gives them (wrapped in <Response>), are
+                // transformed one by one and wrapped in <Data>, as Prefill does below.
+                XElement records = XElement.Parse(xml);
+                prefillResponse.AssistantXMLResponses += records.Name.LocalName != "Response" ? PrefillTransform.TransformUsingEmbededSettings(records, year)
+                    : "<Data>" + string.Join("\n", records.Elements().Select(r => PrefillTransform.TransformUsingEmbededSettings(r, year))) + "</Data>";
                 prefillResponse.ATOResponses += xml;                
 
                 return prefillResponse;
@@ -116,9 +121,9 @@ namespace SBRLodge_Service
             if (prefillResponse.RequestFile.Response != null)
             {
                 // Severity and message are copied even when IsError is set, so callers can report
-                // why the call failed.
+                // why the call failed; without a message of the response, its event items' give it.
                 prefillResponse.MaximumSeverityCode = prefillResponse.RequestFile.Response.MaximumSeverityCode;
-                prefillResponse.Message = prefillResponse.RequestFile.Response.Message;
+                prefillResponse.Message = prefillResponse.RequestFile.Response.Message ?? ResponseHelper.GetErrorMessageFromMessageList(prefillResponse.RequestFile.Response.MessageList);
             }
 
             if (!prefillResponse.RequestFile.IsError)

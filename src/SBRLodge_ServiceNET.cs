@@ -788,7 +788,7 @@ namespace SBRLodge_Service
             // Optional fields are written only when non-empty, and the amount only when it is not
             // exactly 0. The amount uses default double formatting, so 125.5 is written as
             // ^018125.5.
-            string requestString = "^AWRDD" +
+            string requestString = "^AWRDA" +
                                  "^ABB" + year.ToString() +
                                  "^ARA" + periodStartDate +
                                  "^ARB" + periodEndDate +

@@ -225,6 +225,10 @@ namespace SBRLodge_Service
             // Cleared in the finally, so every exit path, including the early closes, resets it.
             IsBusy = true;
 
+            // Needed by the init worker (InitSbr2LodgementHelper), before the credential dialog
+            // and ReadEls; later sends and every SendMessageToAssistant call use it.
+            _utility = new LodgeServiceUtils(AssistantHandle, AssemblyPath);
+
             // Started before the ABN check and the credential dialog, so helper setup runs while
             // the user is in the dialog.
             _initWorker.RunWorkerAsync();
@@ -244,9 +248,6 @@ namespace SBRLodge_Service
                     return;
                 }
 
-                // Needed before the credential dialog and ReadEls; later sends and every
-                // SendMessageToAssistant call use it.
-                _utility = new LodgeServiceUtils(AssistantHandle, AssemblyPath);
                 if (_utility.IsTestGateway)
                 {
                     Text += " (TEST GATEWAY)";
@@ -405,7 +406,7 @@ namespace SBRLodge_Service
             // CreateMappingFile runs before the try, so its exceptions skip the catches below and
             // reach EndSendRequest as e.Error. It takes documentType by ref, and a non-empty value
             // it leaves there overrides RequestType further down.
-            var requestList = elsMapping.CreateMappingFile(eData, ReqFile, ref documentType, fileName, dontUseXWand, TaxonomyDir);
+            var requestList = elsMapping.CreateMappingFile(eData, ReqFile, ref documentType, fileName, dontUseXWand, TaxonomyDir, true);
             var formRequest = requestList.FirstOrDefault();
             var formType = formRequest != null ? formRequest.formType : string.Empty;
             try

@@ -52,6 +52,9 @@ namespace Host
             }
             if (createTempDir)
                 Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "AssistantTempDir"));
+            // The host's ELS folder, where the library leaves its VALID_ response reports.
+            if (!string.IsNullOrEmpty(options["DataDir"]))
+                Directory.CreateDirectory(Path.Combine(options["DataDir"], "_ELS"));
 
             var assemblyPath = Path.GetDirectoryName(typeof(SBRLodgeService).Assembly.Location);
             switch (rest[0])
@@ -66,6 +69,18 @@ namespace Host
                     return AddChange(assemblyPath, rest[1]);
                 case "trackchanges":
                     return TrackChanges(assemblyPath, rest.Count > 1 ? int.Parse(rest[1]) : ChangeTracking.MessageQueueCheckInterval);
+                case "odrpt":
+                    return Odrpt(assemblyPath, rest[1], int.Parse(rest[2]), rest[3], rest[4]);
+                case "mat":
+                    return Mat(assemblyPath, rest[1], int.Parse(rest[2]), rest[3], rest[4], rest[5], rest[6], rest[7]);
+                case "mrpts":
+                    return Mrpts(assemblyPath, rest[1], int.Parse(rest[2]), rest[3], rest[4], rest[5]);
+                case "dd":
+                    return DirectDebit(assemblyPath, rest[1], rest[2], int.Parse(rest[3]), rest[4], double.Parse(rest[5], System.Globalization.CultureInfo.InvariantCulture));
+                case "prefill":
+                    return Prefill(assemblyPath, rest.Skip(1).ToArray());
+                case "grpt":
+                    return Grpt(assemblyPath, rest.Skip(1).ToArray());
                 default:
                     Console.Error.WriteLine("unknown command " + rest[0]);
                     return 2;
@@ -87,6 +102,89 @@ namespace Host
             return structure == null ? 1 : 0;
         }
 
+        // J12: the on-demand report list of TAN's whole practice for YEAR at PERIODDATE (ddMMyyyy).
+        private static int Odrpt(string assemblyPath, string tan, int year, string periodDate, string reportType)
+        {
+            var response = new ODRPTHelper("", assemblyPath, false, null).List(tan, year, periodDate, reportType, true, "", "", "");
+            Console.WriteLine("MaximumSeverityCode: " + response.MaximumSeverityCode);
+            Console.WriteLine("Message: " + response.Message);
+            Console.WriteLine("ReportIdentifier: " + response.ReportIdentifier);
+            Console.WriteLine("MessageList: " + response.MessageList);
+            return response.MaximumSeverityCode == "Information" ? 0 : 1;
+        }
+
+        // J10: submits TAN's trust account for the period (ddMMyyyy).
+        private static int Mat(string assemblyPath, string tan, int year, string start, string end, string bsb, string accountNumber, string accountName)
+        {
+            var response = new MATHelper("", assemblyPath, false, null).Submit(tan, year, start, end, "", false, bsb, accountNumber, accountName);
+            Console.WriteLine("MaximumSeverityCode: " + response.MaximumSeverityCode);
+            Console.WriteLine("Message: " + response.Message);
+            Console.WriteLine("ReceiptNumber: " + response.ReceiptNumber);
+            Console.WriteLine("XmlResponse: " + response.XmlResponse);
+            Console.WriteLine("MessageList: " + response.MessageList);
+            return response.MaximumSeverityCode == "Information" ? 0 : 1;
+        }
+
+        // J11: adds TAN's report subscription of REPORTTYPE for the period (ddMMyyyy).
+        private static int Mrpts(string assemblyPath, string tan, int year, string start, string end, string reportType)
+        {
+            var response = new MRPTSHelper("", assemblyPath, false, null).Add(tan, year, start, end, "", reportType, false);
+            Console.WriteLine("MaximumSeverityCode: " + response.MaximumSeverityCode);
+            Console.WriteLine("Message: " + response.Message);
+            Console.WriteLine("XmlResponse: " + response.XmlResponse);
+            Console.WriteLine("MessageList: " + response.MessageList);
+            return response.MaximumSeverityCode == "Information" ? 0 : 1;
+        }
+
+        // J9: adds a direct debit of AMOUNT for client CODE (TFN) of TAN for YEAR, paid from a
+        // fixed test account on the day after the financial year ends.
+        private static int DirectDebit(string assemblyPath, string clientCode, string tan, int year, string tfn, double amount)
+        {
+            var response = new DDHelper("", assemblyPath, false, null).Add(clientCode, tan, year, "0107" + (year - 1), "3006" + year,
+                "IND", "", tfn, "", "Citizen", "Jane", "01011980", "0107" + year, "062000", "12345678", "J Citizen", amount,
+                "", "Agent Contact", "02", "99998888", DateTime.Today.ToString("ddMMyyyy"), "Y", false);
+            Console.WriteLine("MaximumSeverityCode: " + response.MaximumSeverityCode);
+            Console.WriteLine("Message: " + response.Message);
+            Console.WriteLine("PaymentReferenceNumber: " + response.PaymentReferenceNumber);
+            Console.WriteLine("MessageList: " + response.MessageList);
+            return response.MaximumSeverityCode == "Information" ? 0 : 1;
+        }
+
+        // J7: prefill FORMTYPE TAN AGENTABN YEAR START END [TFN] (dates ddMMyyyy), or
+        // prefill DirectXMLImport FILE YEAR (the records in FILE); prints both strings.
+        private static int Prefill(string assemblyPath, string[] a)
+        {
+            var helper = new PrefillHelper("", assemblyPath, false, null);
+            var response = a[0] == "DirectXMLImport"
+                ? helper.Prefill(a[0], File.ReadAllText(a[1]), "", int.Parse(a[2]), "", "", "")
+                : helper.Prefill(a[0], a[1], a[2], int.Parse(a[3]), a[4], a[5], a.Length > 6 ? a[6] : "");
+            Console.WriteLine("MaximumSeverityCode: " + response.MaximumSeverityCode);
+            Console.WriteLine("Message: " + response.Message);
+            Console.WriteLine("ATOResponses:");
+            Console.WriteLine(response.ATOResponses);
+            Console.WriteLine("AssistantXMLResponses:");
+            Console.WriteLine(response.AssistantXMLResponses);
+            return response.ATOResponses == null ? 1 : 0;
+        }
+
+        // J8: grpt TAN YEAR START END TYPE [IDENTIFIER] (dates ddMMyyyy; an identifier replaces the
+        // type), or grpt DirectXMLImport TAN FILE (FILE: a saved XmlResponse, its documents
+        // converted again); prints XmlResponse and ELSResponse.
+        private static int Grpt(string assemblyPath, string[] a)
+        {
+            var helper = new GRPTHelper("", assemblyPath, false, null);
+            var response = a[0] == "DirectXMLImport"
+                ? helper.Get(a[1], 0, "", "", a[0], "", string.Concat(System.Xml.Linq.XElement.Load(a[2]).Elements()), false)
+                : helper.Get(a[0], int.Parse(a[1]), a[2], a[3], a[4], a.Length > 5 ? a[5] : "", "", false);
+            Console.WriteLine("MaximumSeverityCode: " + response.MaximumSeverityCode);
+            Console.WriteLine("Message: " + response.Message);
+            Console.WriteLine("XmlResponse:");
+            Console.WriteLine(response.XmlResponse);
+            Console.WriteLine("ELSResponse:");
+            Console.WriteLine(response.ELSResponse);
+            return response.ELSResponse == null ? 1 : 0;
+        }
+
         private static int Lodge(string assemblyPath)
         {
             Application.EnableVisualStyles();
@@ -106,6 +204,7 @@ namespace Host
             return 0;
         }
 
+        // J2: the ELS in FILE onto the change queue.
         private static int AddChange(string assemblyPath, string elsFile)
         {
             bool queued = new SBRLodgeService(false, assemblyPath).AddELSChanges(File.ReadAllText(elsFile));
@@ -113,7 +212,7 @@ namespace Host
             return queued ? 0 : 1;
         }
 
-        // Takes the queued changes one by one (each compared with the one before) until none
+        // J3: takes the queued changes one by one (each compared with the one before) until none
         // comes within waitMs, then prints the history.
         private static int TrackChanges(string assemblyPath, int waitMs)
         {
@@ -135,27 +234,28 @@ namespace Host
             return 0;
         }
 
-        // The host's lookup of a fact's ELS tag and label: the form's context structure table
-        // names the fact's context (e.g. "RP"), and the message structure table's row for that
-        // element in that context gives them.
+        // The host's lookup of a fact's ELS tag and form label, from the library's mapping
+        // template of the form (of the latest year that has one): the item of that element in that
+        // context (its id less the sequence number) gives the tag; the form's name in FormTypes,
+        // with the sequence number from the second schedule on, the label.
         private static void GetElsDetails(SBRLibrary.ContextStructureList contexts, string formType, string contextRef, string elementName,
             bool standaloneSchedule, out string elsTag, out string formLabel)
         {
             var templates = new SBRMapping.MappingHelper().MappingHelperService;
-            var context = contexts.FirstOrDefault(c => c.Label == contextRef);
-            var contextTable = new SBRLibrary.ContextStructureList();
-            var contextXml = templates.GetMappingTemplateFromResourceFile(formType.ToUpper() + "_Context_Structure_Table");
-            if (!string.IsNullOrEmpty(contextXml))
-                contextTable.PopulateContextFromString(contextXml, formType);
-            var label = contextTable.FirstOrDefault(c => context != null && c.IsContextMatched(context, c.IgnoreMatchingValue))?.Label ?? "";
-            label = string.Concat(label.Split('(', ')', '.'));
-            var rowsXml = templates.GetMappingTemplateFromResourceFile(formType.ToUpper() + "_Message_Structure_Table");
-            var rows = string.IsNullOrEmpty(rowsXml) ? new MessageStructureList()
-                : (MessageStructureList)CommonUtils.GetObjectFromXml(typeof(MessageStructureList), rowsXml);
-            var row = rows.Where(r => r.ElementName == elementName)
-                .OrderBy(r => r.Context == label || r.ContextWithoutPeriodType == label ? 0 : 1).FirstOrDefault();
-            elsTag = row?.ELSTag ?? "";
-            formLabel = row?.Label ?? "";
+            string mapping = null;
+            for (int year = CommonUtils.CurrentFinancialYear(); mapping == null && year > 2000; year--)
+            {
+                templates.sTemplateYear = year.ToString();
+                mapping = templates.GetMappingTemplateFromResourceFile(formType.ToUpper());
+            }
+            string context = contextRef.TrimEnd("0123456789".ToCharArray());
+            var item = mapping == null ? null : System.Xml.Linq.XElement.Parse(mapping).Descendants("Item")
+                .FirstOrDefault(i => ((string)i.Attribute("name")).Split(':').Last() == elementName && (string)i.Attribute("context") == context);
+            elsTag = (string)item?.Attribute("els") ?? "";
+            var form = System.Xml.Linq.XElement.Parse(templates.GetMappingTemplateFromResourceFile(SBRMapping.FormTypes.TableName)).Elements("FormType")
+                .FirstOrDefault(f => string.Equals((string)f.Attribute("type"), formType, StringComparison.OrdinalIgnoreCase));
+            int seq = CommonUtils.GetContextSeq(contextRef);
+            formLabel = ((string)form?.Attribute("name") ?? formType) + (seq > 1 ? " " + seq : "");
         }
     }
 }

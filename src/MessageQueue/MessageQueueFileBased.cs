@@ -35,7 +35,7 @@ namespace MessageQueueFileBased
             QueueName = queueName;
         }
 
-        public string QueueFolder
+        private string QueueFolder
         {
             get
             {

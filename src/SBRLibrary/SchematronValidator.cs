@@ -67,7 +67,7 @@ namespace SBRLibrary
 
                 // A copy in a document of its own, so that paths from the root start at xml.
                 var document = new XDocument(new XElement(xml));
-                var instanceMapping = GetInstanceMapping(formType, document.Root, mappingHelper, templateName);
+                var instanceMapping = GetInstanceMapping(mappingHelper, templateName);
                 foreach (var pattern in GetActivePatterns(schema, LodgeTypeStr[(int)lodgeType]))
                 {
                     // A node is checked by the first rule of the pattern whose context matches it.
@@ -160,9 +160,12 @@ namespace SBRLibrary
             return path.ToString();
         }
 
-        private static FormObject GetInstanceMapping(string formType, XElement instance, MappingHelper mappingHelper, string templateName)
+        // The form's mapping (its items with their ELS tags), from the mapping template named.
+        private static FormObject GetInstanceMapping(MappingHelper mappingHelper, string templateName)
         {
-            throw new NotImplementedException("issue 5");
+            FormObject formObject;
+            mappingHelper.MappingHelperService.PopulateStructure(templateName, out formObject);
+            return formObject;
         }
     }
 }

@@ -74,14 +74,71 @@ namespace SBRMapping
             return schedules;
         }
 
+        /// <summary>
+        /// The ELS of an activity statement prefill instance, one record a line: "^AWR" + formType,
+        /// a record per Els element of the template (BA.xml, IA.xml: tag, and a literal value or
+        /// the value of xpath in the instance, with the prefixes declared on the template's root;
+        /// type="date" turns yyyy-MM-dd into ddMMyyyy; records without a value are left out),
+        /// then "^ZZZ".
+        /// </summary>
         public string GenerateElsFile(XElement xbrl, string template, string formType)
         {
-            throw new NotImplementedException("issue 11");
+            var mapping = XElement.Parse(template);
+            var nsmgr = new XmlNamespaceManager(new NameTable());
+            foreach (var declaration in mapping.Attributes().Where(a => a.IsNamespaceDeclaration && a.Name.Namespace == XNamespace.Xmlns))
+            {
+                nsmgr.AddNamespace(declaration.Name.LocalName, declaration.Value);
+            }
+
+            var records = new List<string> { "^AWR" + formType };
+            foreach (var els in mapping.Elements("Els"))
+            {
+                var value = (string)els.Attribute("value")
+                    ?? System.Xml.XPath.Extensions.XPathSelectElement(xbrl, (string)els.Attribute("xpath"), nsmgr)?.Value;
+                if (string.IsNullOrEmpty(value))
+                {
+                    continue;
+                }
+                if ((string)els.Attribute("type") == "date")
+                {
+                    value = DateTime.ParseExact(value, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture).ToString("ddMMyyyy");
+                }
+                records.Add("^" + (string)els.Attribute("tag") + value);
+            }
+            records.Add("^ZZZ");
+            return string.Join("\r\n", records);
         }
 
+        /// <summary>
+        /// ELS records from an XBRL document through a template (e.g. GRPT_Response_Header.xml)
+        /// whose Items name, for each ELS tag (els), the fact it takes its value from (name, with a
+        /// prefix the template declares) and, optionally, that fact's context id (context):
+        ///   <Mapping xmlns:pyde="..."><Item els="ARA" name="pyde:Period.Start.Date" type="date" context="INT"/></Mapping>
+        /// One record "^" + tag + value per Item, in the template's order, from the first such fact;
+        /// none when there is no such fact or it is empty. type="date" writes yyyy-MM-dd as
+        /// ddMMyyyy. formType and subFormType are not used.
+        /// </summary>
         public string GenerateElsFileUsingMappingType4(XElement xbrl, XElement template, string formType, string subFormType)
         {
-            throw new NotImplementedException("issue 8");
+            var records = new List<string>();
+            foreach (var item in template.Elements("Item"))
+            {
+                var name = ((string)item.Attribute("name")).Split(':');
+                var context = (string)item.Attribute("context");
+                var fact = xbrl.Elements(item.GetNamespaceOfPrefix(name[0]) + name[1])
+                    .FirstOrDefault(f => context == null || (string)f.Attribute("contextRef") == context);
+                if (fact == null || fact.Value.Length == 0)
+                {
+                    continue;
+                }
+                var value = fact.Value;
+                if ((string)item.Attribute("type") == "date")
+                {
+                    value = value.Substring(8, 2) + value.Substring(5, 2) + value.Substring(0, 4);
+                }
+                records.Add("^" + (string)item.Attribute("els") + value);
+            }
+            return string.Concat(records);
         }
 
         /// <summary>

@@ -65,7 +65,9 @@ namespace SBRLibrary
             switch (requestType)
             {
                 case "List":
-                    return Answer("Information", ListStatements(clientAbn, formType, start, end));
+                    // BA and IA are both the form AS: the request's report type code (the ELS form
+                    // code) tells business from instalment activity statements.
+                    return Answer("Information", ListStatements(clientAbn, (string)instance.Element(Pyde + "Report.Type.Code"), start, end));
                 case "Prefill":
                     return Answer("Information", PrefillStatement(instance, context, clientAbn, start, end));
                 default:
@@ -75,9 +77,9 @@ namespace SBRLibrary
 
         /// <summary>
         /// One statement a quarter that the period overlaps and that has ended; the latest is
-        /// the draft (DSP) to prefill, earlier ones are lodged (RCVD).
+        /// the draft (DSP) to prefill, earlier ones are lodged (RCVD). reportType is BA or IA.
         /// </summary>
-        private static XElement ListStatements(string clientAbn, string formType, DateTime start, DateTime end)
+        private static XElement ListStatements(string clientAbn, string reportType, DateTime start, DateTime end)
         {
             var list = new XElement("StatementList", new XAttribute(XNamespace.Xmlns + "xbrli", Xbrli),
                 new XAttribute(XNamespace.Xmlns + "pyin", Pyin), new XAttribute(XNamespace.Xmlns + "aslist", ListResponse));
@@ -93,8 +95,8 @@ namespace SBRLibrary
                 list.Add(Context(contextId, clientAbn, quarters[i], quarterEnd));
                 list.Add(new XElement(ListResponse + "Statement",
                     new XElement(Pyin + "BusinessDocument.GovernmentGeneratedIdentifier.Text", new XAttribute("contextRef", contextId), StatementIdentifier(clientAbn, quarterEnd)),
-                    new XElement(Pyin + "Report.Name.Text", formType == "IA" ? "Instalment Activity Statement" : "Business Activity Statement"),
-                    new XElement(Pyin + "Report.TypeVariation.Code", formType == "IA" ? "R" : "A"),
+                    new XElement(Pyin + "Report.Name.Text", reportType == "IA" ? "Instalment Activity Statement" : "Business Activity Statement"),
+                    new XElement(Pyin + "Report.TypeVariation.Code", reportType == "IA" ? "R" : "A"),
                     new XElement(Pyin + "PaymentRecord.Due.Date", DueDate(quarterEnd)),
                     new XElement(Pyin + "Report.Statement.Revision.Indicator", "false"),
                     new XElement(Pyin + "Report.ProcessStatus.Code", i == quarters.Count - 1 ? "DSP" : "RCVD"),

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -141,45 +140,45 @@ namespace SBRLodge_Service.Tests
             Assert.False(deleted.MissingInA);
         }
 
-        // The converter stand-in: the "ELS" text here is already the payloads.
-        private static XElement Convert(string elsData, bool preLodge, out List<ValidationError> errors, bool saveToFile, bool validateSchema,
-            bool dontUseXWand, out int? year, out string requestType, string agentABN)
-        {
-            errors = new List<ValidationError>();
-            year = 2024;
-            requestType = "Lodge";
-            return XElement.Parse(elsData);
-        }
-
+        // The host's part: the ELS tag from the form's mapping template, the label from the
+        // context, which must be one of the side's own.
         private static void ElsDetails(ContextStructureList contexts, string formType, string contextRef, string elementName, bool standaloneSchedule,
             out string elsTag, out string formLabel)
         {
-            elsTag = elementName.ToUpper().Substring(0, 3);
-            formLabel = formType + "/" + contexts.Single(c => c.Label == contextRef).Label;
+            var templates = new SBRMapping.MappingHelper().MappingHelperService;
+            templates.sTemplateYear = "2024";
+            elsTag = (string)XElement.Parse(templates.GetMappingTemplateFromResourceFile(formType.ToUpper())).Descendants("Item")
+                .First(i => ((string)i.Attribute("name")).EndsWith(":" + elementName)).Attribute("els");
+            formLabel = formType + " " + contexts.Single(c => c.Label == contextRef).Label;
         }
 
         [Fact]
-        public void TrackChangesSortsDifferencesFromThePreviousVersion()
+        public void TrackChangesRecordsTheChangedNewAndDeletedItemsOfAnEls()
         {
             // The queue is the folder ElsChangesQueue under DataDir.
             TestHost.SetOptions(new Dictionary<string, string> { { "DataDir", Path.GetDirectoryName(QueueFolder("ElsChangesQueue")) } });
-            var tracking = new ChangeTracking();
+            var service = new SBRLodgeService(false, TestHost.Folder);
+            const string header = "^AWREI\r\n^ABB2024\r\n^ARA01072023\r\n^ARB30062024\r\n^015123456782\r\n";
 
-            Assert.False(tracking.TrackChanges(Convert, ElsDetails, 200, false));
-            Assert.Empty(tracking.ChangeHistory);
+            var watch = Stopwatch.StartNew();
+            Assert.False(service.TrackChanges(ElsDetails, 300, false));
+            Assert.True(watch.ElapsedMilliseconds >= 280);
+            Assert.Empty(service.ChangeTracking.ChangeHistory);
 
-            Assert.True(tracking.AddELSChanges(Payloads(Instance("<t:Tax contextRef='RP'>20</t:Tax><t:Gift contextRef='RP'>5</t:Gift>"))));
-            Assert.True(tracking.AddELSChanges(Payloads(Instance("<t:Tax contextRef='RP'>25</t:Tax><t:Interest contextRef='INC'>7</t:Interest>"))));
-            Assert.True(tracking.TrackChanges(Convert, ElsDetails, 200, false));
-            Assert.True(tracking.TrackChanges(Convert, ElsDetails, 200, false));
+            Assert.True(service.AddELSChanges(header + "^ABQ15031980\r\n^00185000\r\n^ZZZ\r\n"));
+            Assert.True(service.AddELSChanges(header + "^00186000\r\n^003120\r\n^ZZZ\r\n"));
+            Assert.True(service.TrackChanges(ElsDetails, 300, false));
+            Assert.True(service.TrackChanges(ElsDetails, 300, false));
+            Assert.False(service.TrackChanges(ElsDetails, 0, false));
             TestHost.SetOptions();
 
-            Assert.Equal(2, tracking.ChangeHistory.Count);
-            Assert.Equal(new[] { 2, 0, 0 }, new[] { tracking.ChangeHistory[0].NewCount, tracking.ChangeHistory[0].DeletedCount, tracking.ChangeHistory[0].ChangesCount });
-            var last = tracking.ChangeHistory[1];
-            Assert.Equal("INT iitr/INC", last.NewList.Single().ELSTagB + " " + last.NewList.Single().FormLabelB);
-            Assert.Equal("GIF iitr/RP", last.DeletedList.Single().ELSTagA + " " + last.DeletedList.Single().FormLabelA);
-            Assert.Equal("TAX TAX", last.ChangesList.Single().ELSTagA + " " + last.ChangesList.Single().ELSTagB);
+            Assert.Equal(2, service.ChangeTracking.ChangeHistory.Count);
+            // The first change is compared with nothing: all of its items are new.
+            Assert.Equal(new[] { "015", "ABQ", "001" }, service.ChangeTracking.ChangeHistory[0].NewList.Select(i => i.ELSTagB));
+            var last = service.ChangeTracking.ChangeHistory[1];
+            Assert.Equal("003 iitr RP1", last.NewList.Single().ELSTagB + " " + last.NewList.Single().FormLabelB);
+            Assert.Equal("ABQ iitr RP1", last.DeletedList.Single().ELSTagA + " " + last.DeletedList.Single().FormLabelA);
+            Assert.Equal("001 001", last.ChangesList.Single().ELSTagA + " " + last.ChangesList.Single().ELSTagB);
         }
     }
 }

@@ -35,6 +35,8 @@ namespace SBRLodge_Service.Tests
             using (var key = Registry.CurrentUser.CreateSubKey(CommonUtils.RegistryKeyPath))
                 foreach (var option in options)
                     key.SetValue(option.Key, option.Value);
+            // The host keeps its ELS replies (VALID_ reports) in DataDir\_ELS.
+            Directory.CreateDirectory(Path.Combine(options["DataDir"], "_ELS"));
         }
     }
 }
