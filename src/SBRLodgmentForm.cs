@@ -877,6 +877,12 @@ namespace SBRLodge_Service
                     dataDir = dataDir + "_ELS";
                     Common.Logger.Log.Debug("path " + dataDir);
 
+                    // Single sends answered within the same second would share the id and
+                    // overwrite each other's report, so the next free id is taken.
+                    while (File.Exists(dataDir + "\\" + "VALID_" + fileName))
+                    {
+                        fileName++;
+                    }
                     var f = dataDir + "\\" + "VALID_" + fileName;
                     Common.Logger.Log.Debug("file " + f);
 

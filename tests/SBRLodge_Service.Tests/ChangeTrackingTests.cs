@@ -156,7 +156,10 @@ namespace SBRLodge_Service.Tests
         public void TrackChangesRecordsTheChangedNewAndDeletedItemsOfAnEls()
         {
             // The queue is the folder ElsChangesQueue under DataDir.
-            TestHost.SetOptions(new Dictionary<string, string> { { "DataDir", Path.GetDirectoryName(QueueFolder("ElsChangesQueue")) } });
+            TestHost.SetOptions();
+            string queueFolder = Path.Combine(Common.CommonUtils.GetRegistryKeyValue("DataDir"), "ElsChangesQueue");
+            if (Directory.Exists(queueFolder))
+                Directory.Delete(queueFolder, true);
             var service = new SBRLodgeService(false, TestHost.Folder);
             const string header = "^AWREI\r\n^ABB2024\r\n^ARA01072023\r\n^ARB30062024\r\n^015123456782\r\n";
 
@@ -170,7 +173,6 @@ namespace SBRLodge_Service.Tests
             Assert.True(service.TrackChanges(ElsDetails, 300, false));
             Assert.True(service.TrackChanges(ElsDetails, 300, false));
             Assert.False(service.TrackChanges(ElsDetails, 0, false));
-            TestHost.SetOptions();
 
             Assert.Equal(2, service.ChangeTracking.ChangeHistory.Count);
             // The first change is compared with nothing: all of its items are new.
