@@ -1137,8 +1137,9 @@ namespace SBRLodge_Service
             base.OnFormClosing(e);
 
             // btnCancel is disabled for the whole send, so its state marks a lodgment in progress,
-            // and closing is refused until it is enabled again. UnitTesting skips the check.
-            if (!btnCancel.Enabled & !UnitTesting)
+            // and closing is refused until it is enabled again. UnitTesting skips the check. Mono
+            // disables the whole form under a modal dialog, which tells nothing of a send.
+            if (Enabled & !btnCancel.Enabled & !UnitTesting)
             {
                 MessageBox.Show(@"Form will not close until Lodgment process has completed.", @"Information",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -194,7 +194,9 @@ namespace Host
                 var handle = hostWindow.Handle.ToInt32().ToString();
                 Console.WriteLine("host window handle " + handle);
                 new SBRLodgeService(false, assemblyPath).showLodgmentForm(handle, assemblyPath);
-                var form = Application.OpenForms.OfType<SBRLodgmentForm>().FirstOrDefault();
+                // The window may have closed while it opened (a prefill ends the application);
+                // Mono keeps it in OpenForms, disposed.
+                var form = Application.OpenForms.OfType<SBRLodgmentForm>().FirstOrDefault(f => !f.IsDisposed);
                 if (form != null)
                 {
                     form.FormClosed += (s, e) => Application.ExitThread();

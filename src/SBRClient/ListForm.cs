@@ -60,17 +60,17 @@ namespace SBRClient
         }
 
         /// <summary>
-        /// The MessageForm's handlers cast its owner to the lodgment window, so it is shown owned
-        /// by that window.
+        /// The list closes first and the MessageForm is not modal: the prefill's end closes every
+        /// window, and Mono leaves open a window disabled under a modal dialog. The MessageForm's
+        /// handlers cast its owner to the lodgment window, so it is shown owned by that window.
         /// </summary>
         private void SendPrefill(DocumentItem item)
         {
-            Hide();
+            Close();
             var owner = Application.OpenForms.OfType<SBRLodgmentForm>().FirstOrDefault();
             var messageForm = new MessageForm(AssistantHandle, AssemblyPath) { ReqFile = ReqFile };
-            messageForm.SendPrefillRequest(new BASPrefillHelper(AssistantHandle, AssemblyPath, true, this).GetPrefillRequest(ReqFile, item));
-            messageForm.ShowDialog(owner);
-            Close();
+            messageForm.SendPrefillRequest(new BASPrefillHelper(AssistantHandle, AssemblyPath, true, owner).GetPrefillRequest(ReqFile, item));
+            messageForm.Show(owner);
         }
 
         private void InitializeComponent()

@@ -70,13 +70,16 @@ namespace SBRClient
                 // This relies on the preview's ToolStrip being its second control and the print
                 // button being its first item. That button is swapped for one that opens a
                 // PrintDialog, so a page range can be chosen, and the new button reuses the
-                // original icon.
-                printButton.Image = ((ToolStrip)printPreviewDialog.Controls[1]).ImageList.Images[0];
-                printButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
-                printButton.Click += new EventHandler(print_Click);
+                // original icon. Mono's preview has no ToolStrip there and keeps its own button.
+                if (printPreviewDialog.Controls[1] is ToolStrip)
+                {
+                    printButton.Image = ((ToolStrip)printPreviewDialog.Controls[1]).ImageList.Images[0];
+                    printButton.DisplayStyle = ToolStripItemDisplayStyle.Image;
+                    printButton.Click += new EventHandler(print_Click);
 
-                ((ToolStrip)printPreviewDialog.Controls[1]).Items.RemoveAt(0);
-                ((ToolStrip)printPreviewDialog.Controls[1]).Items.Insert(0, printButton);
+                    ((ToolStrip)printPreviewDialog.Controls[1]).Items.RemoveAt(0);
+                    ((ToolStrip)printPreviewDialog.Controls[1]).Items.Insert(0, printButton);
+                }
                 printPreviewDialog.WindowState = FormWindowState.Maximized;
 
                 printPreviewDialog.PrintPreviewControl.Zoom = 1;
