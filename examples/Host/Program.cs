@@ -37,7 +37,7 @@ namespace Host
             }
             if (rest.Count == 0)
             {
-                Console.Error.WriteLine("usage: Host.exe [NAME=VALUE ...] [--tempdir] lodge");
+                Console.Error.WriteLine("usage: Host.exe [NAME=VALUE ...] [--tempdir] COMMAND ARGS... (commands: see README.md)");
                 return 2;
             }
 
