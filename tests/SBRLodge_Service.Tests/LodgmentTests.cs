@@ -216,6 +216,8 @@ namespace SBRLodge_Service.Tests
                 MessageType = Sbr2LodgementHelper.PackageMessageType.Batch
             };
 
+            // Request folders are named by the second: a new one keeps the fixture's batch out.
+            Thread.Sleep(1000);
             var response = helper.ClaimRequest();
 
             Assert.Equal("Information", response.MaximumSeverityCode);
