@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -12,10 +13,15 @@ namespace SBRMapping
         // unknown code.
         public string GetNameByType(string elsCode, out string name)
         {
-            var table = new MappingHelperService().GetMappingTemplateFromResourceFile(TableName);
-            var row = XElement.Parse(table).Elements("FormType").FirstOrDefault(r => (string)r.Attribute("code") == elsCode);
+            var row = Rows().FirstOrDefault(r => (string)r.Attribute("code") == elsCode);
             name = (string)row?.Attribute("name") ?? string.Empty;
             return (string)row?.Attribute("type") ?? string.Empty;
+        }
+
+        // The rows of the table, one a form.
+        internal static IEnumerable<XElement> Rows()
+        {
+            return XElement.Parse(new MappingHelperService().GetMappingTemplateFromResourceFile(TableName)).Elements("FormType");
         }
     }
 }

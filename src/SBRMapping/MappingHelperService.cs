@@ -292,8 +292,7 @@ namespace SBRMapping
         /// </summary>
         public static string GetScheduleType(string code, ref bool isException, string mainFormType)
         {
-            var table = new MappingHelperService().GetMappingTemplateFromResourceFile(FormTypes.TableName);
-            var row = XElement.Parse(table).Elements("FormType").FirstOrDefault(r => (string)r.Attribute("code") == code
+            var row = FormTypes.Rows().FirstOrDefault(r => (string)r.Attribute("code") == code
                 && string.Equals((string)r.Attribute("scheduleOf"), mainFormType, StringComparison.OrdinalIgnoreCase));
             return (string)row?.Attribute("type") ?? string.Empty;
         }
