@@ -2,7 +2,6 @@ using SBRLibrary;
 using SBRMapping;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -79,11 +78,7 @@ namespace SBRLodge_Service
                 prefillResponse.AssistantXMLResponses = "";
 
                 string xml = TAN;
-                // Several records, saved as ATOResponses gives them (wrapped in <Response>), are
-                // transformed one by one and wrapped in <Data>, as Prefill does below.
-                XElement records = XElement.Parse(xml);
-                prefillResponse.AssistantXMLResponses += records.Name.LocalName != "Response" ? PrefillTransform.TransformUsingEmbededSettings(records, year)
-                    : "<Data>" + string.Join("\n", records.Elements().Select(r => PrefillTransform.TransformUsingEmbededSettings(r, year))) + "</Data>";
+                prefillResponse.AssistantXMLResponses += PrefillTransform.TransformUsingEmbededSettings(xml, year);
                 prefillResponse.ATOResponses += xml;                
 
                 return prefillResponse;

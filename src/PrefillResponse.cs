@@ -4,8 +4,8 @@ using System.Runtime.InteropServices;
 namespace SBRLodge_Service
 {
     /// <summary>
-    /// Same GUID as the IPrefillResponse interface declared elsewhere; registration depends on
-    /// these values staying fixed.
+    /// The COM class that gives IPrefillResponse; registration depends on its GUID staying
+    /// fixed.
     /// </summary>
     [Guid("E0421289-6D4F-33D6-A98F-5F976626E47A")]
     [ComVisible(true)]

@@ -1,6 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.Runtime.Serialization;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -13,19 +11,9 @@ namespace SBRLodge_Service
     /// &lt;item&gt;&lt;key&gt;&lt;string&gt;k&lt;/string&gt;&lt;/key&gt;&lt;value&gt;&lt;string&gt;v&lt;/string&gt;&lt;/value&gt;&lt;/item&gt;,
     /// the inner elements being what XmlSerializer writes for TKey and TValue.
     /// </summary>
-    [Serializable]
     [XmlRoot("dictionary")]
     public class SerializableDictionary<TKey, TValue> : Dictionary<TKey, TValue>, IXmlSerializable
     {
-        public SerializableDictionary()
-        {
-        }
-
-        protected SerializableDictionary(SerializationInfo info, StreamingContext context)
-            : base(info, context)
-        {
-        }
-
         public XmlSchema GetSchema()
         {
             return null;

@@ -151,7 +151,7 @@ namespace Host
         }
 
         // J7: prefill FORMTYPE TAN AGENTABN YEAR START END [TFN] (dates ddMMyyyy), or
-        // prefill DirectXMLImport FILE YEAR (the records in FILE); prints both strings.
+        // prefill DirectXMLImport FILE YEAR (FILE: one saved record, an xbrli:xbrl); prints both strings.
         private static int Prefill(string assemblyPath, string[] a)
         {
             var helper = new PrefillHelper("", assemblyPath, false, null);

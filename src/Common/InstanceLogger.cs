@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace Common
 {
     /// <summary>
@@ -23,13 +21,5 @@ namespace Common
             InstanceLog = new InstanceLogger(logPath);
         }
 
-        /// <summary>
-        /// Writes content to fileName in the log folder, creating the folder when needed.
-        /// </summary>
-        public void Write(string fileName, string content)
-        {
-            Directory.CreateDirectory(LogPath);
-            File.WriteAllText(Path.Combine(LogPath, fileName), content);
-        }
     }
 }

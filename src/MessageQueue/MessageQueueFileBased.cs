@@ -9,12 +9,11 @@ using Common;
 namespace MessageQueueFileBased
 {
     /// <summary>
-    /// A message queue kept as files in a folder, one file a message. A message is written under
-    /// a temporary name and then renamed to "{ticks}_{guid}.msg", so the names sort in the order
-    /// sent and a reader never sees half a message. A reader takes the oldest by creating its
-    /// lock file (create-new succeeds for one reader only, also across processes; a rename would
-    /// not do, since Mono moves a file by link and unlink, which two readers can both do), then
-    /// reads and deletes it.
+    /// A message queue kept as files in the folder QueueName under the host's DataDir (the temp
+    /// folder when DataDir is not set), one file a message. A message is written under a
+    /// temporary name and then renamed to "{ticks}_{guid}.msg", so the names sort in the order
+    /// sent and the reader (ChangeTracking) never sees half a message. Receive reads and deletes
+    /// the oldest.
     /// </summary>
     public class MessageQueueFileBased : MessageQueueBase.MessageQueueBase
     {
@@ -23,15 +22,8 @@ namespace MessageQueueFileBased
         private static readonly object TicksLock = new object();
         private static long lastTicks;
 
-        private string queueFolder;
-
-        /// <summary>
-        /// Without a folder the queue is the folder QueueName under the host's DataDir, or under
-        /// the temp folder when DataDir is not set.
-        /// </summary>
         public MessageQueueFileBased(string queueFolder, string queueName)
         {
-            this.queueFolder = queueFolder;
             QueueName = queueName;
         }
 
@@ -39,8 +31,6 @@ namespace MessageQueueFileBased
         {
             get
             {
-                if (!string.IsNullOrEmpty(queueFolder))
-                    return queueFolder;
                 string dataDir = CommonUtils.GetRegistryKeyValue("DataDir");
                 return Path.Combine(string.IsNullOrEmpty(dataDir) ? Path.GetTempPath() : dataDir, QueueName);
             }
@@ -68,34 +58,12 @@ namespace MessageQueueFileBased
             DateTime until = DateTime.UtcNow.AddMilliseconds(waitTimeInMs);
             while (true)
             {
-                foreach (string file in Directory.GetFiles(folder, "*" + MessageExtension).OrderBy(f => Path.GetFileName(f), StringComparer.Ordinal))
+                string file = Directory.GetFiles(folder, "*" + MessageExtension).OrderBy(f => Path.GetFileName(f), StringComparer.Ordinal).FirstOrDefault();
+                if (file != null)
                 {
-                    string lockFile = file + ".lock";
-                    try
-                    {
-                        using (new FileStream(lockFile, FileMode.CreateNew))
-                        {
-                        }
-                    }
-                    catch (IOException)
-                    {
-                        // Another reader is taking it.
-                        continue;
-                    }
-                    try
-                    {
-                        // Another reader may have taken it before this lock was made.
-                        if (File.Exists(file))
-                        {
-                            string message = File.ReadAllText(file, Encoding.UTF8);
-                            File.Delete(file);
-                            return message;
-                        }
-                    }
-                    finally
-                    {
-                        File.Delete(lockFile);
-                    }
+                    string message = File.ReadAllText(file, Encoding.UTF8);
+                    File.Delete(file);
+                    return message;
                 }
                 int left = (int)(until - DateTime.UtcNow).TotalMilliseconds;
                 if (left <= 0)

@@ -68,11 +68,9 @@ namespace SBRComparator
             return error;
         }
 
-        // Equal text, or equal numbers ("100" and "100.00"); null is a nil fact.
+        // Equal text, or equal numbers ("100" and "100.00").
         private static bool SameValue(string a, string b)
         {
-            if (a == null || b == null)
-                return a == b;
             decimal numberA, numberB;
             if (decimal.TryParse(a, NumberStyles.Number, CultureInfo.InvariantCulture, out numberA)
                 && decimal.TryParse(b, NumberStyles.Number, CultureInfo.InvariantCulture, out numberB))
@@ -125,14 +123,13 @@ namespace SBRComparator
                 if (!contextKeys.TryGetValue(contextRef.Value, out contextKey))
                     contextKey = contextRef.Value;
                 string occurrence = "#" + Occurrence(counts, contextKey + "|" + name);
-                XAttribute nil = element.Attributes().FirstOrDefault(a => a.Name.LocalName == "nil");
                 facts.Add(new Fact
                 {
                     Key = keyPrefix + "|" + contextKey + "|" + name + occurrence,
                     FormType = formType,
                     ContextRef = contextRef.Value,
                     LocalName = element.Name.LocalName,
-                    Value = nil != null && nil.Value == "true" ? null : element.Value.Trim()
+                    Value = element.Value.Trim()
                 });
             }
         }

@@ -12,7 +12,7 @@ namespace SBRLibrary
 
         /// <summary>
         /// One entry per context of an XBRL instance, labelled with the context id, with the
-        /// explicit and typed members of its segment and scenario.
+        /// explicit members of its segment and scenario.
         /// </summary>
         public ContextStructureList(XElement instance)
         {
@@ -39,16 +39,9 @@ namespace SBRLibrary
                     Label = context.Attribute("id")?.Value,
                     IgnoreMatchingValue = (bool?)context.Attribute("IgnoreMatchingValue") ?? false
                 };
-                foreach (var member in context.Descendants())
+                foreach (var member in context.Descendants().Where(e => e.Name.LocalName == "explicitMember"))
                 {
-                    if (member.Name.LocalName == "explicitMember")
-                    {
-                        contextStructure.Members.Add(new ContextStructure.Member { Dimension = member.Attribute("dimension")?.Value, Value = member.Value.Trim() });
-                    }
-                    else if (member.Name.LocalName == "typedMember")
-                    {
-                        contextStructure.Members.Add(new ContextStructure.Member { Dimension = member.Attribute("dimension")?.Value, Value = member.Value });
-                    }
+                    contextStructure.Members.Add(new ContextStructure.Member { Dimension = member.Attribute("dimension")?.Value, Value = member.Value.Trim() });
                 }
                 Add(contextStructure);
             }

@@ -18,11 +18,6 @@ namespace SBRLibrary
     /// </summary>
     public class ConnectionException : Exception
     {
-        public ConnectionException(string message)
-            : base(message)
-        {
-        }
-
         public ConnectionException(string message, Exception innerException)
             : base(message, innerException)
         {

@@ -402,7 +402,7 @@ namespace SBRLibrary
         {
             // Each step reuses the first child of that name, except that with multiple the last
             // step is always a new element (one section per context). Empty steps (a leading "/")
-            // are skipped; a step "p:name" takes p's namespace from namespaceManager, others ns.
+            // are skipped; each step is in ns.
             // The context attribute is set on the last element when it has none yet.
             int lastStep = path.Length - 1;
             while (lastStep >= 0 && string.IsNullOrEmpty(path[lastStep]))
@@ -417,10 +417,7 @@ namespace SBRLibrary
                 {
                     continue;
                 }
-                int colon = step.IndexOf(':');
-                XName name = colon > 0 && namespaceManager != null
-                    ? XNamespace.Get(namespaceManager.LookupNamespace(step.Substring(0, colon))) + step.Substring(colon + 1)
-                    : (ns ?? XNamespace.None) + step;
+                XName name = (ns ?? XNamespace.None) + step;
                 XElement next = multiple && i == lastStep ? null : current.Element(name);
                 if (next == null)
                 {

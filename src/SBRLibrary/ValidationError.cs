@@ -10,10 +10,8 @@ namespace SBRLibrary
     /// </summary>
     public class ValidationError : SBRValidationError
     {
-        public string MessageCode { get; set; }
         public string FormType { get; set; }
         public List<string> LocationPaths { get; set; }
-        public List<string> ContextRefs { get; set; }
         public FormObject InstanceMapping { get; set; }
         // Keys are upper case.
         public IDictionary<string, string> ParametersMap { get; set; }
@@ -28,12 +26,10 @@ namespace SBRLibrary
             List<string> locationPaths, List<string> contextRefs, string formType, FormObject instanceMapping, XElement payload)
         {
             ErrorCode = errorCode;
-            MessageCode = messageCode;
             ShortDescription = shortDescription;
             DetailedDescription = detailedDescription;
             SeverityCode = severityCode;
             LocationPaths = locationPaths;
-            ContextRefs = contextRefs;
             FormType = formType;
             InstanceMapping = instanceMapping;
             Payload = payload;

@@ -76,8 +76,8 @@ namespace SBRMapping
 
         /// <summary>
         /// The ELS of an activity statement prefill instance, one record a line: "^AWR" + formType,
-        /// a record per Els element of the template (BA.xml, IA.xml: tag, and a literal value or
-        /// the value of xpath in the instance, with the prefixes declared on the template's root;
+        /// a record per Els element of the template (BA.xml, IA.xml: tag, and the value of xpath
+        /// in the instance, with the prefixes declared on the template's root;
         /// type="date" turns yyyy-MM-dd into ddMMyyyy; records without a value are left out),
         /// then "^ZZZ".
         /// </summary>
@@ -93,8 +93,7 @@ namespace SBRMapping
             var records = new List<string> { "^AWR" + formType };
             foreach (var els in mapping.Elements("Els"))
             {
-                var value = (string)els.Attribute("value")
-                    ?? System.Xml.XPath.Extensions.XPathSelectElement(xbrl, (string)els.Attribute("xpath"), nsmgr)?.Value;
+                var value = System.Xml.XPath.Extensions.XPathSelectElement(xbrl, (string)els.Attribute("xpath"), nsmgr)?.Value;
                 if (string.IsNullOrEmpty(value))
                 {
                     continue;

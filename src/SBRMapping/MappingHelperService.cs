@@ -35,7 +35,6 @@ namespace SBRMapping
      *       <Dimension name="dims:PartyTypeDimension" member="dims:ReportingParty"/>
      *     </Context>
      *     <Item name="iitr:Income.Salary.Amount" els="001" type="amount" context="RP"/>
-     *     <Item name="iitr:Lodgment.Type.Code" value="L" context="RP"/>
      *     <Tuple name="iitr:PaymentSummary">
      *       <Item name="iitr:Payer.ABN" els="010" context="RP"/>
      *     </Tuple>
@@ -53,7 +52,7 @@ namespace SBRMapping
      *   tfn or abn (http://www.ato.gov.au/tfn); period duration (ARA to ARB, the default) or
      *   instant (ARB). The entity tag, ARA and ARB come from the form's records, else from the main
      *   form's. Dimension: an explicit member of the segment. hypercube: optional.
-     * - Item: name; els (the ELS tag: its first record) or value (a literal); type string (the
+     * - Item: name; els (the ELS tag: its first record); type string (the
      *   default), amount (unit AUD), number (unit pure), date (ELS ddMMyyyy, written yyyy-MM-dd)
      *   or boolean (Y/N); context (a Context id). An item without a value is left out.
      * - Tuple: name and its Items; one tuple per record of its tags, the n-th tuple taking the
@@ -236,16 +235,12 @@ namespace SBRMapping
             return data;
         }
 
-        // The n-th value of the item's tag in the form's records (or its literal value); null when
-        // it has none, unless allItems.
+        // The n-th value of the item's tag in the form's records; null when it has none, unless
+        // allItems.
         private DataObject.Fact GetFact(XElement item, string suffix, int n, bool allItems)
         {
             var els = (string)item.Attribute("els");
-            var value = (string)item.Attribute("value");
-            if (value == null && els != null)
-            {
-                value = ScheduleData.Where(e => e.StartsWith(els, StringComparison.Ordinal)).Skip(n).Select(e => e.Substring(els.Length)).FirstOrDefault();
-            }
+            var value = els == null ? null : ScheduleData.Where(e => e.StartsWith(els, StringComparison.Ordinal)).Skip(n).Select(e => e.Substring(els.Length)).FirstOrDefault();
             if (string.IsNullOrEmpty(value) && !allItems)
             {
                 return null;

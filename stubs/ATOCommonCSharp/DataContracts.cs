@@ -47,10 +47,6 @@ namespace DataContracts
 
     public class ProcessMessageParameter : IParameters
     {
-        public ProcessMessageParameter()
-        {
-        }
-
         public ProcessMessageParameter(string identifier, string text)
         {
             Identifier = identifier;

@@ -1,6 +1,6 @@
 // Stand-in for the other SBR client (BlueMoon.AUTax.SbrClient): only what Sbr2LodgementHelper
 // compiles against. It is reached only by the branch that `useIbmClient = true` switches off, so it
-// is never run: constructors keep their arguments, and sending throws NotSupportedException.
+// is never run: constructors take their arguments, and sending throws NotSupportedException.
 using System.Security;
 using BlueMoon.AUTax.SbrClient.Interfaces;
 
@@ -20,28 +20,14 @@ namespace BlueMoon.AUTax.SbrClient.Config
     {
         public SbrProduct(string name, string productId, string vendor, string version)
         {
-            Name = name;
-            ProductId = productId;
-            Vendor = vendor;
-            Version = version;
         }
-
-        public string Name { get; }
-        public string ProductId { get; }
-        public string Vendor { get; }
-        public string Version { get; }
     }
 
     public class SbrApplication
     {
         public SbrApplication(ISbrEnvironment environment, SbrProduct product)
         {
-            Environment = environment;
-            Product = product;
         }
-
-        public ISbrEnvironment Environment { get; }
-        public SbrProduct Product { get; }
     }
 
     // the AUSkey credential a request is signed with
@@ -49,15 +35,6 @@ namespace BlueMoon.AUTax.SbrClient.Config
     {
         public SbrIdentity(SbrApplication application, string alias, SecureString password, string keystoreLocation)
         {
-            Application = application;
-            Alias = alias;
-            Password = password;
-            KeystoreLocation = keystoreLocation;
         }
-
-        public SbrApplication Application { get; }
-        public string Alias { get; }
-        public SecureString Password { get; }
-        public string KeystoreLocation { get; }
     }
 }

@@ -11,7 +11,5 @@ namespace BlueMoon.AUTax.SbrClient.Interfaces
     // the service and action a request is for
     public interface ISbrService
     {
-        string Name { get; }
-        string Action { get; }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for the other SBR client (BlueMoon.AUTax.SbrClient): only what Sbr2LodgementHelper
 // compiles against; never run (see Config.cs).
 using System;
-using System.Collections.Generic;
 using System.Xml.Linq;
 using BlueMoon.AUTax.SbrClient.Config;
 using BlueMoon.AUTax.SbrClient.Interfaces;
@@ -19,33 +18,21 @@ namespace BlueMoon.AUTax.SbrClient.Request
 
     public class SbrRequest
     {
-        private readonly List<Tuple<string, object>> parts = new List<Tuple<string, object>>();
-
         public SbrRequest(SbrApplication application, SbrIdentity identity, ISbrService service, string taxAgentNumber)
         {
-            Application = application;
-            Identity = identity;
-            Service = service;
-            TaxAgentNumber = taxAgentNumber;
             MessageId = Guid.NewGuid().ToString();
         }
 
-        public SbrApplication Application { get; }
-        public SbrIdentity Identity { get; }
-        public ISbrService Service { get; }
-        public string TaxAgentNumber { get; }
         public string MessageId { get; }
 
         // an ELS file sent as it is
         public void AddRequestElsPart(string formType, string filePath, string elsApprovalNumber)
         {
-            parts.Add(Tuple.Create<string, object>(formType, filePath));
         }
 
         // an XBRL instance
         public void AddRequestPart(string formType, XDocument document)
         {
-            parts.Add(Tuple.Create<string, object>(formType, document));
         }
 
         // Returns the message id the request went out under.

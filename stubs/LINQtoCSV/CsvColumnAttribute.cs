@@ -4,26 +4,11 @@ using System;
 namespace LINQtoCSV
 {
     /// <summary>
-    /// Names the CSV column of a property or field; without it the member's own name is the
-    /// column name.
+    /// Names the CSV column of a property; without it the property's own name is the column name.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field, AllowMultiple = false)]
+    [AttributeUsage(AttributeTargets.Property, AllowMultiple = false)]
     public class CsvColumnAttribute : Attribute
     {
-        public CsvColumnAttribute()
-        {
-            Name = "";
-            FieldIndex = Int32.MaxValue;
-            CanBeNull = true;
-        }
-
         public string Name { get; set; }
-
-        // Position of the column when UseFieldIndexForReadingData is set: members are taken in
-        // FieldIndex order.
-        public int FieldIndex { get; set; }
-
-        // When false, an empty value in this column is an error.
-        public bool CanBeNull { get; set; }
     }
 }

@@ -13,8 +13,8 @@ namespace LINQtoCSV
     /// <summary>
     /// Reads CSV text into objects of T. Rows are read lazily, while the result is enumerated, so
     /// errors in the data surface during enumeration. Fields may be quoted; a quoted field may hold
-    /// separators, line breaks and doubled quotes. Columns are matched to the public properties and
-    /// fields of T by the CsvColumn name (the member name when there is none). An empty value leaves
+    /// separators, line breaks and doubled quotes. The first line names the columns; they are matched
+    /// to the public properties of T by the CsvColumn name (the property name when there is none). An empty value leaves
     /// the member at its default; other values are converted to the member's type with the
     /// invariant culture.
     /// </summary>
@@ -38,30 +38,14 @@ namespace LINQtoCSV
 
         private class Column
         {
-            public MemberInfo Member;
+            public PropertyInfo Property;
             public string Name;
-            public int FieldIndex;
-            public bool CanBeNull;
-
-            public Type Type
-            {
-                get { return Member is PropertyInfo ? ((PropertyInfo)Member).PropertyType : ((FieldInfo)Member).FieldType; }
-            }
-
-            public void SetValue(object obj, object value)
-            {
-                if (Member is PropertyInfo)
-                    ((PropertyInfo)Member).SetValue(obj, value, null);
-                else
-                    ((FieldInfo)Member).SetValue(obj, value);
-            }
         }
 
         private static IEnumerable<T> ReadData<T>(TextReader reader, CsvFileDescription fileDescription) where T : class, new()
         {
             List<Column> members = GetColumns(typeof(T));
             List<List<Column>> columns = null;
-            bool byName = fileDescription.FirstLineHasColumnNames && !fileDescription.UseFieldIndexForReadingData;
             int lineNumber = 0;
             List<string> row;
             while ((row = ReadRow(reader, fileDescription, ref lineNumber)) != null)
@@ -72,23 +56,16 @@ namespace LINQtoCSV
 
                 if (columns == null)
                 {
-                    if (byName)
+                    columns = new List<List<Column>>();
+                    foreach (string header in row)
                     {
-                        columns = new List<List<Column>>();
-                        foreach (string header in row)
-                        {
-                            string name = header.Trim().TrimStart('\uFEFF');
-                            List<Column> matched = members.Where(m => m.Name == name).ToList();
-                            if (matched.Count == 0 && !fileDescription.IgnoreUnknownColumns)
-                                throw new FormatException("Line " + lineNumber + ": column \"" + name + "\" matches no property or field of " + typeof(T).Name + ".");
-                            columns.Add(matched);
-                        }
-                        continue;
+                        string name = header.Trim().TrimStart('\uFEFF');
+                        List<Column> matched = members.Where(m => m.Name == name).ToList();
+                        if (matched.Count == 0 && !fileDescription.IgnoreUnknownColumns)
+                            throw new FormatException("Line " + lineNumber + ": column \"" + name + "\" matches no property of " + typeof(T).Name + ".");
+                        columns.Add(matched);
                     }
-
-                    columns = members.OrderBy(m => m.FieldIndex).Select(m => new List<Column> { m }).ToList();
-                    if (fileDescription.FirstLineHasColumnNames)
-                        continue;
+                    continue;
                 }
 
                 T item = new T();
@@ -101,16 +78,10 @@ namespace LINQtoCSV
                             break;
                         throw new FormatException("Line " + lineNumber + ": field " + (i + 1) + " has no column for it in " + typeof(T).Name + ".");
                     }
+                    if (value.Length == 0)
+                        continue;
                     foreach (Column column in columns[i])
-                    {
-                        if (value.Length == 0)
-                        {
-                            if (!column.CanBeNull)
-                                throw new FormatException("Line " + lineNumber + ": column \"" + column.Name + "\" must have a value.");
-                            continue;
-                        }
-                        column.SetValue(item, ConvertValue(value, column, lineNumber));
-                    }
+                        column.Property.SetValue(item, ConvertValue(value, column, lineNumber), null);
                 }
                 yield return item;
             }
@@ -119,24 +90,16 @@ namespace LINQtoCSV
         private static List<Column> GetColumns(Type type)
         {
             List<Column> columns = new List<Column>();
-            foreach (MemberInfo member in type.GetMembers(BindingFlags.Public | BindingFlags.Instance))
+            foreach (PropertyInfo property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
             {
-                PropertyInfo property = member as PropertyInfo;
-                FieldInfo field = member as FieldInfo;
-                if (property != null && (property.GetSetMethod() == null || property.GetIndexParameters().Length > 0))
-                    continue;
-                if (field != null && field.IsInitOnly)
-                    continue;
-                if (property == null && field == null)
+                if (property.GetSetMethod() == null || property.GetIndexParameters().Length > 0)
                     continue;
 
-                CsvColumnAttribute attribute = (CsvColumnAttribute)Attribute.GetCustomAttribute(member, typeof(CsvColumnAttribute));
+                CsvColumnAttribute attribute = (CsvColumnAttribute)Attribute.GetCustomAttribute(property, typeof(CsvColumnAttribute));
                 columns.Add(new Column
                 {
-                    Member = member,
-                    Name = attribute != null && !string.IsNullOrEmpty(attribute.Name) ? attribute.Name : member.Name,
-                    FieldIndex = attribute != null ? attribute.FieldIndex : Int32.MaxValue,
-                    CanBeNull = attribute == null || attribute.CanBeNull
+                    Property = property,
+                    Name = attribute != null && !string.IsNullOrEmpty(attribute.Name) ? attribute.Name : property.Name
                 });
             }
             return columns;
@@ -144,7 +107,7 @@ namespace LINQtoCSV
 
         private static object ConvertValue(string value, Column column, int lineNumber)
         {
-            Type type = column.Type;
+            Type type = column.Property.PropertyType;
             if (type == typeof(string) || type == typeof(object))
                 return value;
             try

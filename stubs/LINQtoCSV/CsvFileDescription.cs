@@ -4,17 +4,12 @@ namespace LINQtoCSV
 {
     public class CsvFileDescription
     {
-        public CsvFileDescription()
-        {
-            SeparatorChar = ',';
-            FirstLineHasColumnNames = true;
-        }
-
         public char SeparatorChar { get; set; }
 
+        // The callers always set it: the first line names the columns.
         public bool FirstLineHasColumnNames { get; set; }
 
-        // Match columns by position (FieldIndex order) rather than by header name.
+        // The callers set it to false: columns are matched by header name.
         public bool UseFieldIndexForReadingData { get; set; }
 
         // Header columns that match no member are skipped instead of being an error.

@@ -38,10 +38,6 @@ namespace SBR2Lodge
         private static readonly XNamespace Pyin22 = "http://sbr.gov.au/icls/py/pyin/pyin.02.22.data";
         private static readonly XNamespace Iitr = "http://www.sbr.gov.au/ato/iitr";
 
-        private readonly string _assemblyPath;
-        private readonly bool _askForAuskeyPasswordIfNotCorrect;
-        private readonly IWin32Window _ownerWindow;
-
         public string AuskeyLocation { get; set; }
         public string CertificateAlias { get; set; }
         public string AusKeyPassPhrase { get; set; }
@@ -63,9 +59,6 @@ namespace SBR2Lodge
 
         public ReferenceClient(string assemblyPath, bool askForAuskeyPasswordIfNotCorrect, IWin32Window ownerWindow)
         {
-            _assemblyPath = assemblyPath;
-            _askForAuskeyPasswordIfNotCorrect = askForAuskeyPasswordIfNotCorrect;
-            _ownerWindow = ownerWindow;
         }
 
         /// <summary>

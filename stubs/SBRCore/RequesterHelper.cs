@@ -19,13 +19,8 @@ namespace SBRLibrary
         public static readonly XNamespace ListResponse = "http://sbr.gov.au/rprt/ato/as/as.0001.list.response.02.00.report";
         public const string NotAuthorisedCode = "CMN.ATO.GEN.200000";
 
-        private readonly bool _askForAuskeyPasswordIfNotCorrect;
-        private readonly IWin32Window _ownerWindow;
-
         public RequesterHelper(bool askForAuskeyPasswordIfNotCorrect, IWin32Window ownerWindow)
         {
-            _askForAuskeyPasswordIfNotCorrect = askForAuskeyPasswordIfNotCorrect;
-            _ownerWindow = ownerWindow;
         }
 
         /// <summary>

@@ -38,17 +38,15 @@ namespace SBRLodge_Service.Tests
         }
 
         [Fact]
-        public void OneDraftStatementIsStatus1()
+        public void APrefillRequestForOneStatementGoesStraightToItsPrefill()
         {
-            var status = List("BA", "01072024", "30092024");
+            // the window as the host opens it on the lone PREFILL-REQUEST; the prefill ends the application
+            var files = LodgedFolder.RunWindow(new Dictionary<string, string>
+            {
+                { "PREFILL-REQUEST", "^AWRBA\r\n^ARA01072024\r\n^ARB30092024\r\n^EBN" + ClientAbn + "\r\n^AAE12345678\r\n^ZZZ" }
+            }, form => { });
 
-            Assert.Equal(BASPrefillStatus.PS_SINGLE_BAS_PREFILL_AVAIL, status.StatusCode);
-            var statement = Assert.Single(status.MessageList);
-            Assert.Equal("DSP", statement.ProcessStatus);
-            Assert.Equal("BAS-A", statement.ReportNameStr);
-            Assert.Equal("2024-07-01", statement.StartDate);
-            Assert.Equal("2024-09-30", statement.EndDate);
-            Assert.Equal(ClientAbn, statement.ABN);
+            Assert.StartsWith("^AWRBA\r\n^EAA4085616202409\r\n^ARA01072024\r\n^ARB30092024\r\n^EBN" + ClientAbn, files["PREFILL-RESPONSE"]);
         }
 
         [Fact]

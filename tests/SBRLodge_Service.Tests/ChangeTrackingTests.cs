@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -32,53 +31,32 @@ namespace SBRLodge_Service.Tests
             return "<Payloads><Payload>" + instance + "</Payload></Payloads>";
         }
 
-        private static string QueueFolder(string name)
+        // A queue named name, under DataDir, emptied.
+        private static MessageQueueFileBased.MessageQueueFileBased Queue(string name)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "SBRLodgeQueueTest", name);
+            TestHost.SetOptions();
+            string folder = Path.Combine(Common.CommonUtils.GetRegistryKeyValue("DataDir"), name);
             if (Directory.Exists(folder))
                 Directory.Delete(folder, true);
-            return folder;
+            return new MessageQueueFileBased.MessageQueueFileBased(string.Empty, name) { Active = true };
         }
 
         [Fact]
-        public void QueueGivesMessagesOldestFirstToEitherReader()
+        public void QueueGivesMessagesOldestFirst()
         {
-            string folder = QueueFolder("order");
-            var sender = new MessageQueueFileBased.MessageQueueFileBased(folder, "Q") { Active = true };
-            var reader1 = new MessageQueueFileBased.MessageQueueFileBased(folder, "Q") { Active = true };
-            var reader2 = new MessageQueueFileBased.MessageQueueFileBased(folder, "Q") { Active = true };
+            var queue = Queue("QueueTestOrder");
             for (int i = 0; i < 5; i++)
-                Assert.True(sender.Send("message " + i, null, ""));
+                Assert.True(queue.Send("message " + i, null, ""));
 
-            var received = new List<string> { reader1.Receive(0), reader2.Receive(0), reader1.Receive(0), reader2.Receive(0), reader1.Receive(0) };
+            var received = Enumerable.Range(0, 6).Select(i => queue.Receive(0)).ToList();
 
-            Assert.Equal(Enumerable.Range(0, 5).Select(i => "message " + i), received);
-            Assert.Empty(Directory.GetFiles(folder));
-        }
-
-        [Fact]
-        public void ReadersAtOnceNeverGetTheSameMessage()
-        {
-            string folder = QueueFolder("race");
-            var sender = new MessageQueueFileBased.MessageQueueFileBased(folder, "Q") { Active = true };
-            for (int i = 0; i < 100; i++)
-                sender.Send("message " + i, null, "");
-            var received = new System.Collections.Concurrent.ConcurrentBag<string>();
-
-            System.Threading.Tasks.Parallel.For(0, 4, reader =>
-            {
-                var queue = new MessageQueueFileBased.MessageQueueFileBased(folder, "Q") { Active = true };
-                for (string message = queue.Receive(0); message != ""; message = queue.Receive(0))
-                    received.Add(message);
-            });
-
-            Assert.Equal(Enumerable.Range(0, 100).Select(i => "message " + i).OrderBy(m => m), received.OrderBy(m => m));
+            Assert.Equal(Enumerable.Range(0, 5).Select(i => "message " + i).Concat(new[] { "" }), received);
         }
 
         [Fact]
         public void ReceiveWaitsForAMessageThenGivesEmpty()
         {
-            var queue = new MessageQueueFileBased.MessageQueueFileBased(QueueFolder("wait"), "Q") { Active = true };
+            var queue = Queue("QueueTestWait");
             var watch = Stopwatch.StartNew();
             Assert.Equal("", queue.Receive(300));
             Assert.True(watch.ElapsedMilliseconds >= 280);

@@ -47,7 +47,17 @@ namespace SBRLodge_Service.Tests
             TestHost.SetOptions();
             Directory.CreateDirectory(ElsFolder);
             var before = Directory.GetFiles(ElsFolder);
-            // The host's folder; one found there is put aside while the test uses it.
+            RunWindow(Inputs, Lodge);
+            NewElsFiles = Directory.GetFiles(ElsFolder).Except(before).ToArray();
+        }
+
+        /// <summary>
+        /// The window, as the host opens it, on the files inputs in the host's AssistantTempDir
+        /// (one found there is put aside meanwhile), until its message loop ends; setUp gets the
+        /// window before it runs. Returns the files the folder then holds.
+        /// </summary>
+        public static Dictionary<string, string> RunWindow(IDictionary<string, string> inputs, Action<SBRLodgmentForm> setUp)
+        {
             var folder = Path.Combine(Path.GetTempPath(), "AssistantTempDir");
             var aside = folder + "." + Guid.NewGuid().ToString("N");
             if (Directory.Exists(folder))
@@ -57,14 +67,30 @@ namespace SBRLodge_Service.Tests
             try
             {
                 Directory.CreateDirectory(folder);
-                foreach (var input in Inputs)
+                foreach (var input in inputs)
                 {
                     File.WriteAllText(Path.Combine(folder, input.Key), input.Value);
                 }
-                var thread = new Thread(Lodge) { IsBackground = true };
+                var thread = new Thread(() =>
+                {
+                    // kept while the window runs: WinForms would put its own context in
+                    WindowsFormsSynchronizationContext.AutoInstall = false;
+                    SynchronizationContext.SetSynchronizationContext(new ThisThread());
+                    var form = new SBRLodgmentForm { AssistantHandle = "", AssemblyPath = TestHost.Folder };
+                    setUp(form);
+                    // shown as examples/Host shows it: it may close while it opens (a prefill
+                    // ends the application)
+                    form.Show();
+                    if (!form.IsDisposed)
+                    {
+                        Application.Run(form);
+                    }
+                    WindowsFormsSynchronizationContext.AutoInstall = true;
+                }) { IsBackground = true };
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
-                Assert.True(thread.Join(120000), "the lodgment did not end");
+                Assert.True(thread.Join(120000), "the window did not end");
+                return Directory.GetFiles(folder).ToDictionary(Path.GetFileName, File.ReadAllText);
             }
             finally
             {
@@ -74,17 +100,12 @@ namespace SBRLodge_Service.Tests
                     Directory.Move(aside, folder);
                 }
             }
-            NewElsFiles = Directory.GetFiles(ElsFolder).Except(before).ToArray();
         }
 
-        // The window and its message loop: Lodge is clicked once the list shows (a null sender, as
-        // code calls it, skips the confirmation); the loop ends when the response report opens.
-        private void Lodge()
+        // Lodge is clicked once the list shows (a null sender, as code calls it, skips the
+        // confirmation); the window closes when the response report opens.
+        private void Lodge(SBRLodgmentForm form)
         {
-            // kept while the window runs: WinForms would put its own context in
-            WindowsFormsSynchronizationContext.AutoInstall = false;
-            SynchronizationContext.SetSynchronizationContext(new ThisThread());
-            var form = new SBRLodgmentForm { AssistantHandle = "", AssemblyPath = TestHost.Folder };
             form.Shown += (s, e) => typeof(SBRLodgmentForm).GetMethod("btnSend_Click", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(form, new object[] { null, EventArgs.Empty });
             var timer = new System.Windows.Forms.Timer { Interval = 200 };
@@ -100,10 +121,7 @@ namespace SBRLodge_Service.Tests
                     form.Close();
                 }
             };
-            form.FormClosed += (s, e) => Application.ExitThread();
             timer.Start();
-            Application.Run(form);
-            WindowsFormsSynchronizationContext.AutoInstall = true;
         }
 
         // Mono's WinForms context posts to a control of the first thread that made one (perhaps

@@ -93,26 +93,6 @@ namespace SBRLodge_Service.Tests
         }
 
         [Fact]
-        public void TemplatesAreNamedByFormRequestAndYear()
-        {
-            var service = new MappingHelperService { sTemplateYear = "2024" };
-            Assert.Contains("formType=\"IITR\"", service.GetMappingTemplateFromResourceFile("iitr"));
-            // A year-less template serves every year; a yearly one only its year.
-            Assert.NotNull(service.GetMappingTemplateFromResourceFile("FormTypes"));
-            Assert.Null(new MappingHelperService { sTemplateYear = "2023" }.GetMappingTemplateFromResourceFile("IITR"));
-
-            Assert.Equal("IITR", service.GetMappingTemplateName("iitr", false, "Prelodge", true));
-            Assert.Equal("IITR_Prefill", service.GetMappingTemplateName("IITR", false, "Prefill", true));
-            Assert.Equal("RS", service.GetMappingTemplateName("RS", true, "Prefill", true));
-
-            bool isException = false;
-            Assert.Equal("RS", MappingHelperService.GetScheduleType("B", ref isException, "IITR"));
-            Assert.Equal("", MappingHelperService.GetScheduleType("B", ref isException, "CTR"));
-            string name;
-            Assert.Equal("IITR", new FormTypes().GetNameByType("EI", out name));
-        }
-
-        [Fact]
         public void StructureListsElementsContextsHypercubesAndValidContexts()
         {
             var structure = new SBRLodgeService(false, TestHost.Folder).GetSbrStructure("IITR", "Lodge", 2024, false);

@@ -41,8 +41,9 @@ namespace SBRLodge_Service.Tests
             // the first payer's reportable fringe benefits are 0: left out
             Assert.Equal(new[] { false, true }, summaries.Select(s => s.Element("ReportableFringeBenefits") != null));
 
-            var imported = new PrefillHelper().Prefill("DirectXMLImport", response.ATOResponses, "", 2024, "", "", "");
-            Assert.Equal(response.AssistantXMLResponses, imported.AssistantXMLResponses);
+            // a saved record, imported, gives its transform again
+            var imported = new PrefillHelper().Prefill("DirectXMLImport", records.Elements().First().ToString(), "", 2024, "", "", "");
+            Assert.Equal(prefills.Elements("Prefill").First().ToString(), XElement.Parse(imported.AssistantXMLResponses).ToString());
         }
 
         [Fact]

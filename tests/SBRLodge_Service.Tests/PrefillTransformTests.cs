@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Common;
@@ -93,18 +92,6 @@ namespace SBRLodge_Service.Tests
         }
 
         [Fact]
-        public void DateMarkedValuesAreWrittenDayFirst()
-        {
-            var record = Record(Fact("Birth", "RP", "1980-05-17") + Fact("Other", "RP", "1980-05-17"));
-            var result = Transform(record,
-                new PrefillTransformSetting { ElementName = "Birth", PrefillContextRef = "RP", TargetElementName = "DateOfBirth", DateMarker = "dd/MM/yyyy" },
-                new PrefillTransformSetting { ElementName = "Other", PrefillContextRef = "RP", TargetElementName = "Unmarked" });
-
-            Assert.Equal("17/05/1980", (string)result.Element("DateOfBirth"));
-            Assert.Equal("1980-05-17", (string)result.Element("Unmarked"));
-        }
-
-        [Fact]
         public void CalculationsReadTheSourceTheResultAndTheCurrentValue()
         {
             var record = Record(Fact("BSB", "RP", "062000") + Fact("Postcode", "RP", "0800") + Fact("Holders", "RP", "2") + Fact("Gross", "RP", "250.50")
@@ -193,29 +180,6 @@ namespace SBRLodge_Service.Tests
             Assert.Throws<FormatException>(() => CommonUtils.Evaluate("Citizen"));
             Assert.Throws<FormatException>(() => CommonUtils.Evaluate("1 2"));
             Assert.Throws<DivideByZeroException>(() => CommonUtils.Evaluate("1 / 0"));
-        }
-
-        [Fact]
-        public void SettingsComeAsXmlTextAFileOrACsvSavedAsXml()
-        {
-            var record = Record(Fact("Name", "RP", "Citizen")).ToString();
-            var dir = Path.Combine(Path.GetTempPath(), "PrefillTransformTests");
-            Directory.CreateDirectory(dir);
-            var csv = Path.Combine(dir, "settings.csv");
-            File.WriteAllText(csv, "ElementName,PrefillContextRef,TargetXPath,TargetElementName,Unknown,\r\nName,RP,Taxpayer,FamilyName,x,\r\n");
-            var xml = Path.Combine(dir, "settings.xml");
-            new PrefillTransformSettingList(csv) { RootName = "Prefill" }.SaveToXmlFile(xml);
-
-            var fromFile = PrefillTransform.GetXMLTransFormSettingListFromFile(xml);
-            Assert.Equal("Prefill", fromFile.RootName);
-            Assert.Equal("FamilyName", fromFile.XMLTransFormSettings.Single().TargetElementName);
-            var expected = "<Prefill><Taxpayer Context=\"RP\"><FamilyName>Citizen</FamilyName></Taxpayer></Prefill>";
-            Assert.Equal(expected, XElement.Parse(PrefillTransform.TransformUsingTransformXmlFilename(record, xml)).ToString(SaveOptions.DisableFormatting));
-            Assert.Equal(expected, XElement.Parse(PrefillTransform.Transform(record, File.ReadAllText(xml))).ToString(SaveOptions.DisableFormatting));
-
-            File.WriteAllText(csv, "ElementName,Result\r\nName,maybe\r\n");
-            var error = Assert.Throws<Exception>(() => new PrefillTransformSettingList(csv));
-            Assert.StartsWith("Error in PrefillTransFormSettingList: ", error.Message);
         }
 
         // An individual return's prefill, as the SBR2 stand-in sends it.

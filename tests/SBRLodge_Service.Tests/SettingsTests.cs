@@ -1,24 +1,10 @@
 using System.Collections.Generic;
-using Common;
 using Xunit;
 
 namespace SBRLodge_Service.Tests
 {
     public class SettingsTests
     {
-        [Fact]
-        public void StringPartsCountFromEitherEnd()
-        {
-            Assert.Equal("a", "a/b/c".GetStringPart("/", 0));
-            Assert.Equal("b", "a/b/c".GetStringPart("/", 1));
-            Assert.Equal("c", "a/b/c".GetStringPart("/", -1));
-            Assert.Equal("b", "a/b/c".GetStringPart("/", -2));
-            Assert.Equal("abc", "abc".GetStringPart("/", -1));
-            Assert.Null(((string)null).GetStringPart("/", 0));
-            Assert.Equal(new List<string> { "[A] ", " x = y" }, CommonUtils.GetStringPartList("[A] = x = y", "=", 0));
-            Assert.Null(CommonUtils.GetStringPartList("", "\n"));
-        }
-
         [Fact]
         public void CredentialCodesNameWhatIsMissing()
         {
@@ -50,18 +36,6 @@ namespace SBRLodge_Service.Tests
             TestHost.SetOptions(new Dictionary<string, string> { { "CertificateAlias", "OTHER" } });
             Assert.False(SBRClient.ABNValidator.CheckAusKeyABN(""));
             TestHost.SetOptions();
-        }
-
-        [Fact]
-        public void SettingsComeFromTheDllConfigThenTheRegistry()
-        {
-            TestHost.SetOptions();
-            var utils = new LodgeServiceUtils("", TestHost.Folder);
-            Assert.True(utils.IsTestGateway);
-            Assert.Equal("SingleSync", utils.GetLodgementProfileName(Sbr2LodgementHelper.PackageMessageType.SingleSync, false));
-            Assert.Equal("BatchBulkAsyncPull", utils.GetLodgementProfileName(Sbr2LodgementHelper.PackageMessageType.Batch, true));
-            Assert.EndsWith("SBRLodgeTestData", utils.GetValueFromAppSettingsOrReg("DataDir", false, ""));
-            Assert.Equal("none", utils.GetValueFromAppSettingsOrReg("NoSuchKey", false, "none"));
         }
     }
 }

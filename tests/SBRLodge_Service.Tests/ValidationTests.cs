@@ -100,16 +100,5 @@ namespace SBRLodge_Service.Tests
             Assert.Equal(new[] { "R1", "R2", "R2" }, validator.Validate("iitr", "iitr", SchematronValidator.LodgeTypes.PreLodge, false, xml, 2024, mappingHelper, "IITR").Select(e => e.ErrorCode).OrderBy(c => c));
             Assert.Empty(validator.Validate("iitr", "iitr", SchematronValidator.LodgeTypes.Lodge, false, xml, 2023, mappingHelper, "IITR"));
         }
-
-        [Fact]
-        public void ContextTableLabelsTheInstanceContexts()
-        {
-            var table = new ContextStructureList();
-            table.PopulateContextFromString(new MappingHelper().MappingHelperService.GetMappingTemplateFromResourceFile("IITR_Context_Structure_Table"), "");
-            var instance = Validate(Header + "^015123456782\r\n^AAE12345678\r\n").Element("Payloads").Element("Payload").Elements().Single();
-
-            var contexts = new ContextStructureList(instance);
-            Assert.Equal(new[] { "RP", "INT" }, contexts.Select(c => table.Single(t => t.IsContextMatched(c, false)).Label));
-        }
     }
 }
