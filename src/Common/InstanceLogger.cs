@@ -1,9 +1,9 @@
 namespace Common
 {
     /// <summary>
-    /// Keeps copies of the instance documents a lodgement sends and receives in one folder
-    /// (SBRLodgement sets DataDir\_SBR\Logs\Instance\yyyyMMddHHmmss). InstanceLog is null until
-    /// SetInstanceLoggerPath is called.
+    /// The folder of a lodgement's instance log (SBRLodgement sets
+    /// DataDir\_SBR\Logs\Instance\yyyyMMddHHmmss). InstanceLog is null until SetInstanceLoggerPath
+    /// is called.
     /// </summary>
     public class InstanceLogger
     {
@@ -20,6 +20,5 @@ namespace Common
         {
             InstanceLog = new InstanceLogger(logPath);
         }
-
     }
 }

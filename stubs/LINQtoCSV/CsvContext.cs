@@ -13,10 +13,10 @@ namespace LINQtoCSV
     /// <summary>
     /// Reads CSV text into objects of T. Rows are read lazily, while the result is enumerated, so
     /// errors in the data surface during enumeration. Fields may be quoted; a quoted field may hold
-    /// separators, line breaks and doubled quotes. The first line names the columns; they are matched
-    /// to the public properties of T by the CsvColumn name (the property name when there is none). An empty value leaves
-    /// the member at its default; other values are converted to the member's type with the
-    /// invariant culture.
+    /// separators, line breaks and doubled quotes. The first line names the columns; they are
+    /// matched to the public properties of T by the CsvColumn name (the property name when there is
+    /// none). An empty value leaves the property at its default; other values are converted to the
+    /// property's type with the invariant culture.
     /// </summary>
     public class CsvContext
     {
