@@ -171,7 +171,7 @@ namespace SBRLodge_Service
                 // The InstanceHelper is created once and reused, so the tracking strings from the
                 // first request stay fixed for later calls on this helper.
                 if (InstanceHelper == null)
-                    InstanceHelper = new SBRLibrary.InstanceHelper(partnerTypeString, trackingCategoryString, trackingCategoryString);
+                    InstanceHelper = new SBRLibrary.InstanceHelper(partnerTypeString, trackingCategoryString, trackingCategoryDescription);
 
 				bool isSoftwareClosing = false;
                 bool indShowErrMsg = false;
@@ -484,7 +484,8 @@ namespace SBRLodge_Service
 
 
             // Unlike SendListRequest, this method never returns null. If mapping or instance
-            // creation fails, it returns an empty RequestFile with IsError false and no Response.
+            // creation fails, it returns an empty RequestFile with IsError false and no Response,
+            // which checkPrefillResponse takes as an error.
             var result = new RequestFile();
 
             List<RequestFileHelper> requestFiles = new List<RequestFileHelper>();
@@ -600,7 +601,9 @@ namespace SBRLodge_Service
 
             if (reqFile != null)
             {
-                if (!reqFile.IsError)
+                // A request that was never sent (no Response) is an error with its Error as the
+                // message.
+                if (!reqFile.IsError && reqFile.Response != null)
                 {
                     // A reply with no documents yields a status with no error and no ELS data.
                     if (reqFile.Response.Documents != null && reqFile.Response.Documents.Count > 0)
@@ -753,15 +756,15 @@ namespace SBRLodge_Service
                 this.FinancialYear = int.Parse(pubYear);
 
 
-            // Year prefers the ABB publishing year. Otherwise it takes everything after the first
-            // four characters of the ddMMyyyy end date, which is the yyyy part. It stays null when
-            // neither is present.
+            // Year prefers the ABB publishing year. Otherwise it takes the last four characters of
+            // the ddMMyyyy end date, the yyyy part, whether or not a '~' leads it. It stays null
+            // when neither is present.
             int? year = null;
 
             if (!string.IsNullOrEmpty(pubYear))
                 year = int.Parse(pubYear);
             else if (!string.IsNullOrEmpty(endDateFromElsString))
-                year = int.Parse(endDateFromElsString.Substring(4));
+                year = int.Parse(endDateFromElsString.Substring(endDateFromElsString.Length - 4));
 
             this.IsSelected = false;
             
@@ -795,8 +798,8 @@ namespace SBRLodge_Service
                     result = "^";
 
                 // Each ELS entry is joined behind a leading "^", so entries "AWRBA" and "EAA1"
-                // give "^AWRBA^EAA1".
-                return result + ElsData.Aggregate((total, part) => total + "^" + part);
+                // give "^AWRBA^EAA1"; no entries give "".
+                return result + string.Join("^", ElsData);
 
             }
             else

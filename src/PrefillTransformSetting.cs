@@ -297,18 +297,23 @@ namespace SBRLodge_Service
                         || context.StartsWith(transformSetting.PrefillContextRef + SEQNUM_PREFIX)
                         || context.StartsWith(transformSetting.PrefillContextRef + SEQNUM_PREFIX_TWO)
                         || context.StartsWith(transformSetting.PrefillContextRef + SEQNUM_PREFIX + SEQNUM_SUFFIX_INSTANT))));
-                foreach (var transformSetting in transFormSettings)
+                foreach (var setting in transFormSettings)
                 {
+                    // Each setting works on its own copy of the context and of itself, so a context
+                    // replacement or a condition's target redirect holds for this setting and
+                    // element only.
+                    var settingContext = context;
+                    var transformSetting = (PrefillTransformSetting)setting.Clone();
                     //perform replacement to context first before any one of it
                     if (transformSetting.ReplaceContextList != null && transformSetting.ReplaceContextList.Count > 0)
                     {
-                        ReplaceContext(transformSetting, ref context, element);
+                        ReplaceContext(transformSetting, ref settingContext, element);
                     }
 
                     bool shouldProceed;
                     if (transformSetting.ConditionItemList != null && transformSetting.ConditionItemList.Count > 0)
                     {
-                        shouldProceed = ProceedConditions(source, transformSetting, context, element);
+                        shouldProceed = ProceedConditions(source, transformSetting, settingContext, element);
                     }
                     else
                     {
@@ -347,7 +352,7 @@ namespace SBRLodge_Service
                         // form or ParseExact throws.
                         ProceedMarkers(transformSetting, ref elementValue);
 
-                        CreateElementFromTranformSetting(result, transformSetting, context, elementValue, transformSetting.TargetContextRef);
+                        CreateElementFromTranformSetting(result, transformSetting, settingContext, elementValue, transformSetting.TargetContextRef);
                     }
                 }
             }

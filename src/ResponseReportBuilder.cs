@@ -352,11 +352,10 @@ namespace SBRLodge_Service
                                     XElement eNewParam = eParam.Element("Text");
                                     if (eNewParam != null)
                                     {
-                                        // Each replacement starts again from the original template
-                                        // text. When there are several parameters, only the last
-                                        // one that matches has its identifier substituted in the
-                                        // result.
-                                        detailedMessageText = eMatch?.Value.Replace(eOldParam.Value, eNewParam.Value);
+                                        // The first replacement starts from the template text and
+                                        // each later one from the text so far, so every matching
+                                        // parameter is substituted.
+                                        detailedMessageText = (string.IsNullOrEmpty(detailedMessageText) ? eMatch.Value : detailedMessageText).Replace(eOldParam.Value, eNewParam.Value);
                                     }
                                 }
                             }

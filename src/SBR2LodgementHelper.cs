@@ -244,15 +244,15 @@ namespace SBRLodge_Service
                 // Passing true refreshes the timestamped request folder and all paths but skips
                 // building the client, because the client is built below once the artefacts exist.
                 Initialize(true);
-                if (FormType == "GRPT" || FormType == "CHTWTHHLD")
-                {
-                    sbrClient.AttachmentTypeStr = "BBRP";
-                }
                 actionByType = Sbr2LodgementActionByType.ActionsByFormType(FormType, SubFormType, RequestType, Year);
                 // The property files and attachments must be written before the client is created
                 // and initialised, since the client is handed the request folder that holds them.
                 CreateLodgmentArtefacts(lodgeServiceUtils);
                 CreateReferenceClient(ProfileName);
+                if (FormType == "GRPT" || FormType == "CHTWTHHLD")
+                {
+                    sbrClient.AttachmentTypeStr = "BBRP";
+                }
                 try
                 {
                     sbrClient.Initialize();
@@ -380,9 +380,9 @@ namespace SBRLodge_Service
                 if (items.Any())
                 {
                     // Items with neither a detailed nor a short description are dropped.
-                    // ShortDescription prefers the detailed text and Description prefers the short
-                    // text, so the two are swapped relative to their element names. Severity.Code
-                    // is required on every item that is kept.
+                    // ShortDescription prefers the short text and Description the detailed text,
+                    // as in the event log of a two-file answer. Severity.Code is required on every
+                    // item that is kept.
                     var events = items.Select(r => new { DetailedDesc = r, ShortDesc = r.Element(tns + "Detailed.Description") })
                        .Select(r => new { Item = r, ShortDescEl = r.DetailedDesc.Element(tns + "Short.Description") })
                        .Where(i => i.Item.ShortDesc != null || i.ShortDescEl != null)
@@ -391,8 +391,8 @@ namespace SBRLodge_Service
                            {
                                ErrorCode = e.Item.DetailedDesc.Element(tns + "Error.Code") != null ? e.Item.DetailedDesc.Element(tns + "Error.Code").Value : "",
                                EventItemSeverityCode = e.Item.DetailedDesc.Element(tns + "Severity.Code").Value,
-                               ShortDescription = GetDescription(e.Item.ShortDesc != null ? e.Item.ShortDesc.Value : e.ShortDescEl != null ? e.ShortDescEl.Value : "", e.Item.DetailedDesc.Element(tns + "Parameters")),
-                               Description = GetDescription(e.ShortDescEl != null ? e.ShortDescEl.Value : e.Item.ShortDesc != null ? e.Item.ShortDesc.Value : "", e.Item.DetailedDesc.Element(tns + "Parameters"))
+                               ShortDescription = GetDescription(e.ShortDescEl != null ? e.ShortDescEl.Value : e.Item.ShortDesc != null ? e.Item.ShortDesc.Value : "", e.Item.DetailedDesc.Element(tns + "Parameters")),
+                               Description = GetDescription(e.Item.ShortDesc != null ? e.Item.ShortDesc.Value : e.ShortDescEl != null ? e.ShortDescEl.Value : "", e.Item.DetailedDesc.Element(tns + "Parameters"))
                            }
                        );
 
@@ -441,8 +441,9 @@ namespace SBRLodge_Service
                 }
 
 
-                // Error messages are found in VALID_X file
-                filePaths = Directory.GetFiles(ResFile[1].Replace(".zip", ""), "VALID*");
+                // Error messages are found in VALID_X file; an archive that failed to extract
+                // gives neither file, and the event is kept without them.
+                filePaths = isArchiveOk ? Directory.GetFiles(ResFile[1].Replace(".zip", ""), "VALID*") : new string[0];
 
                 if (filePaths.Length > 0)
                 {
@@ -459,7 +460,7 @@ namespace SBRLodge_Service
                 else
                 {
                     // Passed validation, xml will be unzipped in TRANS_deliveryNumber file
-                    string[] transFilePaths = Directory.GetFiles(ResFile[1].Replace(".zip", ""), "TRANS*");
+                    string[] transFilePaths = isArchiveOk ? Directory.GetFiles(ResFile[1].Replace(".zip", ""), "TRANS*") : new string[0];
 
                     if (transFilePaths.Length > 0)
                     {

@@ -655,6 +655,9 @@ namespace SBRLodge_Service
                 }
                 if (elsEdit != null)
                 {
+                    // The edit is shared by every location path that finds it, so an earlier
+                    // path's record number is not kept.
+                    elsEdit.workSheetRecNum = 0;
                     var element = Common.CommonUtils.GetStringPart(locationPath, "[", 1);
                     int workSheetRecNum = 0;
                     if (!string.IsNullOrEmpty(element))
@@ -822,7 +825,7 @@ namespace SBRLodge_Service
 
                 var itemList = instanceMapping.ItemList.Where(formItem =>
                     formItem.UniqueID.ToUpper().EndsWith("}" + elementName.ToUpper())
-                    && (csFromContextStructureTable == null || csListFromMapping.Where(cslfm => cslfm.IsContextMatched(csFromContextStructureTable, csFromContextStructureTable.IgnoreMatchingValue)) != null)
+                    && (csFromContextStructureTable == null || csListFromMapping.Any(cslfm => cslfm.IsContextMatched(csFromContextStructureTable, csFromContextStructureTable.IgnoreMatchingValue)))
                     ).ToList();
                 // If there is no match in Item, search the Tuple.
                 if (!itemList.Any())
@@ -909,7 +912,7 @@ namespace SBRLodge_Service
                         string eName = idElement.Name.LocalName;
                         csFromMapping = csListFromMapping.FirstOrDefault(i => string.Compare(i.Label, contextId, StringComparison.CurrentCultureIgnoreCase) == 0);
                         var messageStructures = messageStructureList.Where(ms => string.Compare(ms.ElementName, eName, StringComparison.CurrentCultureIgnoreCase) == 0 &&
-                                (csFromMapping == null || csListFromContextStructureTable.Where(cs => cs.IsContextMatched(csFromMapping, csFromMapping.IgnoreMatchingValue)) != null)
+                                (csFromMapping == null || csListFromContextStructureTable.Any(cs => cs.IsContextMatched(csFromMapping, csFromMapping.IgnoreMatchingValue)))
                                 ).ToList();
                         MessageStructure firstMessageStructure = null;
                         string els = GetElsTagFromMessageStructureAndELSEdit(messageStructures, 1, elsEditList, elsReturnType, mainELSReturnType, ref firstMessageStructure);
@@ -984,7 +987,7 @@ namespace SBRLodge_Service
                     MessageStructure messageStructure = GetMessageStructureFromXPath(messageStructureList, key);
                     if (messageStructure == null)
                     {
-                        messageStructure = messageStructureList.FirstOrDefault(ms => ms.XPath.ToLower().StartsWith(key.ToLower()));
+                        messageStructure = messageStructureList.FirstOrDefault(ms => ms.XPath != null && ms.XPath.ToLower().StartsWith(key.ToLower()));
                     }
                     if (messageStructure != null)
                     {
@@ -1013,7 +1016,7 @@ namespace SBRLodge_Service
                         }
 
                         var messageStructures = messageStructureList.Where(ms => string.Compare(ms.ElementName, tupleElementName, true) == 0 &&
-                            (csFromMapping == null || csListFromContextStructureTable.Where(cs => cs.IsContextMatched(csFromMapping, csFromMapping.IgnoreMatchingValue)) != null)
+                            (csFromMapping == null || csListFromContextStructureTable.Any(cs => cs.IsContextMatched(csFromMapping, csFromMapping.IgnoreMatchingValue)))
                             ).ToList();
                         MessageStructure firstMessageStructure = null;
                         // Tries the tuple element named in the path first, then each child element
@@ -1036,7 +1039,7 @@ namespace SBRLodge_Service
 
                             els = GetElsTagFromMessageStructureAndELSEdit(messageStructureList.Where(ms => (string.Compare(ms.ElementName, tupleElementName, true) == 0 ||
                                 string.Compare(Common.CommonUtils.GetStringPart(ms.XPath, ":", -1), tupleElementName) == 0) &&
-                                (csFromMapping == null || csListFromContextStructureTable.Where(cs => cs.IsContextMatched(csFromMapping, csFromMapping.IgnoreMatchingValue)) != null)
+                                (csFromMapping == null || csListFromContextStructureTable.Any(cs => cs.IsContextMatched(csFromMapping, csFromMapping.IgnoreMatchingValue)))
                                 ).ToList(), oldIndex, elsEditList, elsReturnType, mainELSReturnType, ref firstMessageStructure);
                             if (!string.IsNullOrEmpty(els))
                             {
@@ -1094,7 +1097,7 @@ namespace SBRLodge_Service
 
             // Recursion ends when no path remains, returning the last match (or null). A null
             // match with path remaining returns null.
-            var remainingXPath = xPath.Substring(elementXPath.Length);
+            var remainingXPath = xPath.Substring(elementXPath.Length).TrimStart('/');
             if (string.IsNullOrEmpty(remainingXPath))
             {
                 return ms;
@@ -1152,7 +1155,7 @@ namespace SBRLodge_Service
 
             var filteredTupleList = tupleItemList.Where(tupleItem =>
                 tupleItem.ItemID.ToUpper().EndsWith("}" + elementName.ToUpper())
-                && (csFromContextStructureTable == null || csListFromMapping.Where(cslfm => cslfm.IsContextMatched(csFromContextStructureTable, csFromContextStructureTable.IgnoreMatchingValue)) != null)
+                && (csFromContextStructureTable == null || csListFromMapping.Any(cslfm => cslfm.IsContextMatched(csFromContextStructureTable, csFromContextStructureTable.IgnoreMatchingValue)))
                 );
             matchingTupleList.AddRange(filteredTupleList);
 

@@ -532,9 +532,9 @@ namespace SBRLodge_Service
                 // message loop.
                 Close();
                 // handle fatal error
-                if (string.IsNullOrEmpty(ps.Message))
+                if (!string.IsNullOrEmpty(ps.Message))
                 {
-                    if (((SBRLodgmentForm)Owner).UnitTesting)
+                    if (!((SBRLodgmentForm)Owner).UnitTesting)
                     {
                         MessageBox.Show(ps.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                     }
@@ -595,7 +595,8 @@ namespace SBRLodge_Service
 
         private void EndSendPrefillRequest(object sender, RunWorkerCompletedEventArgs e)
         {
-            BASPrefillStatus ps = PrefillHelper.checkPrefillResponse((RequestFile)e.Result);
+            // A request that threw in the worker has no result to read; its exception is the error.
+            BASPrefillStatus ps = PrefillHelper.checkPrefillResponse(e.Error == null ? (RequestFile)e.Result : new RequestFile { IsError = true, Error = e.Error.Message });
             if (!ps.IsError)
             {
                 if ((ps.ELSDataList != null) && (ps.ELSDataList.Count > 0))

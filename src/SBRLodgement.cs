@@ -230,7 +230,7 @@ namespace SBRLodge_Service
 
                 if (reqFile.LodgmentType == "SBRCore")
                 {
-                    GetVLodgeSbrCore(requestFiles, formType, reqFile, elsMapping, eData, preLodge, dontUseXWand, agentABN);
+                    GetVLodgeSbrCore(requestFiles, formType, reqFile, elsMapping, eData, preLodge, forcePeriodStartAndEnd, dontUseXWand, agentABN);
                 }
                 else
                 {
@@ -284,12 +284,14 @@ namespace SBRLodge_Service
                     {
                         if(responseModel == null)
                         {
+                            CheckResponse(reqFile);
                             return reqFile;
                         }
                         reqFile.Response = responseModel;
 
                         if (!string.IsNullOrEmpty(reqFile.Error))
                         {
+                            CheckResponse(reqFile);
                             return reqFile;
                         }
 
@@ -498,10 +500,9 @@ namespace SBRLodge_Service
             }
 
             // The timestamp is used both as a file name suffix and as the number sent to the
-            // assistant. A 14-digit value such as 20240305143000 does not fit in an int, so the
-            // cast keeps only the low 32 bits; the number still changes with the time but is not
-            // the readable timestamp.
-            var fileName1 = (int)long.Parse(DateTime.Now.ToString("yyyyMMddHHmmss"));
+            // assistant. It runs from the month to the second, such as 0305143000, so that it
+            // fits in an int.
+            var fileName1 = int.Parse(DateTime.Now.ToString("MMddHHmmss"));
             if (reqFile.LodgmentType != "PriorYear")
             {
                 var swReport = ResponseReportBuilder.BuildResponseReport(reqFile, true);
@@ -592,7 +593,7 @@ namespace SBRLodge_Service
         /// the result was not Information or Warning; it returns false after a real lodgement. The
         /// caller does not use this value.
         /// </summary>
-        private bool GetVLodgeSbrCore(List<RequestFileHelper> requestList, string formType, RequestFile reqFile, Mapping elsMapping, string eData, bool preLodge, bool dontUseXWand, string agentABN)
+        private bool GetVLodgeSbrCore(List<RequestFileHelper> requestList, string formType, RequestFile reqFile, Mapping elsMapping, string eData, bool preLodge, bool forcePeriodStartAndEnd, bool dontUseXWand, string agentABN)
         {
             // When no agent ABN is given, the configured ABN is used for both the pre-lodge and
             // the lodge calls.
@@ -613,10 +614,9 @@ namespace SBRLodge_Service
                     // nothing more.
                     if (reqFile.Response.MaximumSeverityCode == "Information" || reqFile.Response.MaximumSeverityCode == "Warning")
                     {
-                        var raiseExceptionIfValidationError = false;
                         var requestType = "Lodge";
                         requestList = elsMapping.CreateMappingFile(eData, reqFile, ref requestType,
-                                                                  raiseExceptionIfValidationError,
+                                                                  forcePeriodStartAndEnd,
                                                                   dontUseXWand, TaxonomyDir, true, null, "");
                         if (elsMapping.sbrValidationErrors.Any())
                         {

@@ -858,9 +858,9 @@ namespace SBRLodge_Service
                 return;
             }
 
-            // Numeric id built from the current time. It is used as the report file suffix and as
-            // the value sent to the host.
-            var fileName = (int)long.Parse(DateTime.Now.ToString("yyyyMMddHHmmss"));
+            // Numeric id built from the current time, month to second so that it fits an int. It
+            // is used as the report file suffix and as the value sent to the host.
+            var fileName = int.Parse(DateTime.Now.ToString("MMddHHmmss"));
             // A file that isn't prior-year gets a written response report and sends (0, id). A
             // prior-year file sends its receipt instead.
             if (reqFile.LodgmentType != "PriorYear")
@@ -1000,10 +1000,13 @@ namespace SBRLodge_Service
                         }
                         else
                         {
-                            // Cancelled: the buttons come back and the files stay unsent.
+                            // Cancelled: the buttons come back (View Response when a file has a
+                            // response), the files stay unsent and the window is no longer busy.
                             btnSend.Enabled = true;
                             btnCancel.Enabled = true;
                             cbValidateViaPrelodge.Enabled = true;
+                            btnViewResponse.Enabled = _requestList.Any(f => f.Response != null);
+                            IsBusy = false;
                         }
                     }
                         
@@ -1013,6 +1016,7 @@ namespace SBRLodge_Service
                         // all.
                         _utility.SendMessageToAssistant(0, 0);
                         cbValidateViaPrelodge.Enabled = true;
+                        IsBusy = false;
                         MessageBox.Show(@"No files selected", @"Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                     else if (requestToSubmit.Any())
@@ -1025,6 +1029,11 @@ namespace SBRLodge_Service
                         }
                         SendRequest();
                     }
+                }
+                else
+                {
+                    // Re-lodging declined: nothing is sent.
+                    IsBusy = false;
                 }
             }
             catch (Exception ex)
@@ -1646,7 +1655,7 @@ namespace SBRLodge_Service
             // ACCEPTED, PRIOR YEAR, each separated by AddDelimeter.
             if (!String.IsNullOrEmpty(errString))
             {
-                errString = errString + "\nERROR" + ResponseReportBuilder.AddDelimeter();
+                errString = "\nERROR\n" + ResponseReportBuilder.AddDelimeter() + errString;
                 reportSummary = reportSummary + (String.IsNullOrEmpty(reportSummary) ? "" : ResponseReportBuilder.AddDelimeter()) + errString;
             }            
             if (!String.IsNullOrEmpty(rejString))

@@ -62,6 +62,9 @@ namespace SBRClient
                 // The preview renders through printDoc_PrintPage, which reads from this reader, so
                 // the reader must exist before the dialog is shown.
                 myReader = new System.IO.StringReader(getTextToPrint());
+                // A page range chosen for an earlier print is not kept: the preview shows every
+                // page.
+                printDoc.PrinterSettings.PrintRange = PrintRange.AllPages;
 
                 PrintPreviewDialog printPreviewDialog = new PrintPreviewDialog();
                 printPreviewDialog.Document = printDoc;
@@ -85,6 +88,7 @@ namespace SBRClient
                 printPreviewDialog.PrintPreviewControl.Zoom = 1;
                 
                 printPreviewDialog.ShowDialog();
+                printPreviewDialog.Dispose();
             }
 
             catch (Exception ex)
@@ -118,6 +122,7 @@ namespace SBRClient
                 myReader = new System.IO.StringReader(getTextToPrint());
                 printDoc.Print();
             }
+            pdial.Dispose();
 
         }
 
@@ -130,9 +135,9 @@ namespace SBRClient
             Font myFont = richTextBox1.Font;
             SolidBrush myBrush = new SolidBrush(Color.FromArgb(0, 0, 0));
 
-            // This is how many lines fit between the top and bottom margins, e.g. 1000 / 12.5 =
-            // 80.
-            linesPerPage = ev.MarginBounds.Height / myFont.GetHeight(ev.Graphics);
+            // This is how many whole lines fit between the top and bottom margins, e.g. 1000 /
+            // 12.5 = 80, or 80 for 1000 / 12.4.
+            linesPerPage = (int)(ev.MarginBounds.Height / myFont.GetHeight(ev.Graphics));
 
             bool moreText = true;
             // Pages outside the chosen range are read but not drawn, and this loop moves straight
@@ -163,9 +168,9 @@ namespace SBRClient
                 if (printThisPage)
                 {
                     moreText = false;
-                    // There are more pages only if the last read returned text and either all
-                    // pages are wanted or ToPage is not yet reached.
-                    if (line != null &&
+                    // There are more pages only if text is left to read and either all pages are
+                    // wanted or ToPage is not yet reached.
+                    if (myReader.Peek() != -1 &&
                         (ev.PageSettings.PrinterSettings.PrintRange == PrintRange.AllPages
                         || currentPageIndex < ev.PageSettings.PrinterSettings.ToPage))
                         ev.HasMorePages = true;
@@ -176,7 +181,7 @@ namespace SBRClient
                 {
                     // The text ran out before the range started; HasMorePages stays false, which
                     // ends the job.
-                    if (line == null) moreText = false;
+                    if (myReader.Peek() == -1) moreText = false;
                 }
             }
             // Only the brush is disposed; the font belongs to richTextBox1.
@@ -230,6 +235,8 @@ namespace SBRClient
                 {
                     components.Dispose();
                 }
+                // The off-screen print box is not in Controls, so it is disposed here.
+                richTextBox1.Dispose();
             }
             base.Dispose(disposing);
         }

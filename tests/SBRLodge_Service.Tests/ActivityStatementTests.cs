@@ -50,6 +50,48 @@ namespace SBRLodge_Service.Tests
         }
 
         [Fact]
+        public void AListOrPrefillThatFailsEndsTheWindowWithoutAResponse()
+        {
+            // a request of no known form is not sent: the window ends, no message box waits
+            var files = LodgedFolder.RunWindow(new Dictionary<string, string>
+            {
+                { "PREFILL-REQUEST", "^AWRZZ\r\n^ARA01072024\r\n^ARB30092024\r\n^EBN" + ClientAbn + "\r\n^AAE12345678\r\n^ZZZ" }
+            }, form => form.UnitTesting = true);
+            Assert.Equal(new[] { "PREFILL-REQUEST" }, files.Keys);
+
+            // a prefill whose sending throws (its instance can't be written: DataDir is a file)
+            // ends it as well
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(Common.CommonUtils.RegistryKeyPath))
+                key.SetValue("DataDir", TestHost.KeyStore);
+            try
+            {
+                files = LodgedFolder.RunWindow(new Dictionary<string, string>(), form =>
+                {
+                    form.UnitTesting = true;
+                    form.Shown += (s, e) => new MessageForm("", TestHost.Folder) { Owner = form }.SendPrefillRequest(
+                        "^AWRBA^EAA4085616202409\r\n^OBC1\r\n^ARA01072024\r\n^ARB30092024\r\n^EBN" + ClientAbn + "\r\n^AAE12345678^ZZZ");
+                });
+            }
+            finally
+            {
+                TestHost.SetOptions();
+            }
+            Assert.Empty(files);
+        }
+
+        [Fact]
+        public void APrefillThatIsNotSentIsAnError()
+        {
+            var helper = Helper();
+
+            // no form of that type: nothing is mapped or sent
+            var status = helper.checkPrefillResponse(helper.SendPrefillRequest("^AWRZZ\r\n^EAA1\r\n^ARA01072024\r\n^ARB30092024\r\n^EBN" + ClientAbn + "\r\n^ZZZ"));
+
+            Assert.True(status.IsError);
+            Assert.Null(status.ELSDataList);
+        }
+
+        [Fact]
         public void SeveralStatementsAreStatus2()
         {
             var status = List("BA", "01072024", "30062025");

@@ -181,7 +181,8 @@ namespace SBRLodge_Service.Tests
 
             // the prior-year files share one answer, reported once
             Assert.Contains("SENT:5\r\nACCEPTED:2\r\nREJECTED:1\r\nERROR:1\r\nPRIOR YEAR SENT:2", report.Replace(Environment.NewLine, "\r\n"));
-            var sections = new[] { "STATUS: FAILURE", "\nERROR=", "\nREJECTED\n", "\nACCEPTED\n", "\nPRIOR YEAR\n" }.Select(s => report.IndexOf(s)).ToArray();
+            // each heading before its entries
+            var sections = new[] { "\nERROR\n", "STATUS: FAILURE", "\nREJECTED\n", "\nACCEPTED\n", "\nPRIOR YEAR\n" }.Select(s => report.IndexOf(s)).ToArray();
             Assert.DoesNotContain(-1, sections);
             Assert.Equal(sections.OrderBy(i => i), sections);
             Assert.Contains("CODE: EI_BADDATE", report);
@@ -204,6 +205,39 @@ namespace SBRLodge_Service.Tests
             Assert.Single(reports, r => r.Contains("STATUS: REJECTED") && r.Contains("CODE: EI_NGUYEN"));
             Assert.Single(reports, r => r.Contains("STATUS: ACCEPTED") && r.Contains("CODE: EI_CITIZEN"));
             Assert.Single(reports, r => r.Contains("STATUS: ACCEPTED") && r.Contains("CODE: BA_ACME"));
+        }
+
+        [Fact]
+        public void CancellingTheBatchLeavesTheWindowIdleAndTheFilesUnsent()
+        {
+            bool? busy = null;
+            string status = null;
+            LodgedFolder.RunWindow(new Dictionary<string, string>
+            {
+                { "PY_CITIZEN.ELS", "^AWREI\r\n^ABB2015\r\n^AAE12345678\r\n^015123456782\r\n^ZZZ\r\n" }
+            }, form => form.Shown += (s, e) =>
+            {
+                // the batch's confirmation is closed as Cancel (Mono keeps earlier tests' forms open)
+                var open = Application.OpenForms.Cast<Form>().ToList();
+                var timer = new System.Windows.Forms.Timer { Interval = 200 };
+                timer.Tick += (t, a) =>
+                {
+                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !open.Contains(f));
+                    if (box != null)
+                    {
+                        timer.Stop();
+                        box.Close();
+                    }
+                };
+                timer.Start();
+                typeof(SBRLodgmentForm).GetMethod("btnSend_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, EventArgs.Empty });
+                busy = form.IsBusy;
+                status = ((List<RequestFile>)form.Controls.OfType<DataGridView>().Single().DataSource).Single().Status;
+                form.Close();
+            });
+
+            Assert.False(busy);
+            Assert.Equal("Signed", status);
         }
 
         [Fact]

@@ -160,6 +160,40 @@ namespace SBRLodge_Service.Tests
         }
 
         [Fact]
+        public void AContextReplacementOrARedirectHoldsForItsSettingAndElementOnly()
+        {
+            var record = Record(Fact("Gross", "RP.PayerSeqNum_1", "1000") + Fact("Gross", "RP.PayerSeqNum_2", "2000")
+                + Fact("Type", "RP.PayerSeqNum_1", "X") + Fact("Type", "RP.PayerSeqNum_2", "Y"));
+            Func<string, string, ConditionItem> typeIs = (type, attribute) => new ConditionItem
+            {
+                AttributeCondition = "true", BooleanOperatorType = "Or", ElementName = "Type", Condition = "Equal", Value = type, TargetAttributeName = attribute
+            };
+            var result = Transform(record,
+                // the first setting writes the payers' total under the bare context RP
+                new PrefillTransformSetting
+                {
+                    ElementName = "Gross", PrefillContextRef = "RP.Payer", TargetXPath = "Total", TargetElementName = "Gross",
+                    ReplaceContextList = new List<ReplaceContextItem> { new ReplaceContextItem { Key = "PrefillContextRef", Value = "^RP", ReplacementType = "Regex" } }
+                },
+                // type X goes to an attribute, type Y to the element's value
+                new PrefillTransformSetting
+                {
+                    ElementName = "Gross", PrefillContextRef = "RP.Payer", TargetXPath = "Summary", TargetElementName = "Gross",
+                    ConditionItemList = new List<ConditionItem> { typeIs("X", "Special"), typeIs("Y", null) }
+                });
+
+            Assert.Equal("RP", (string)result.Element("Total").Attribute("Context"));
+            // an attribute target repeats the element in the section, a value target the section
+            var summaries = result.Elements("Summary").ToList();
+            Assert.Equal(2, summaries.Count);
+            Assert.Equal("RP.PayerSeqNum_1", (string)summaries[0].Element("Gross").Attribute("Context"));
+            Assert.Equal("1000", (string)summaries[0].Element("Gross").Attribute("Special"));
+            Assert.Equal("RP.PayerSeqNum_2", (string)summaries[1].Attribute("Context"));
+            Assert.Equal("2000", (string)summaries[1].Element("Gross"));
+            Assert.Null(summaries[1].Element("Gross").Attribute("Special"));
+        }
+
+        [Fact]
         public void FormulasSplitIntoValuesAndEvaluate()
         {
             var items = CommonUtils.GetExpressionList("SUBSTRING(pfr:A[@contextRef='RP'], 0, 3) + STRING(.) - //pfr:B/x-y");

@@ -46,7 +46,10 @@ namespace SBRLodge_Service.Tests
             Assert.Matches("^" + Tan + "[0-9]{6}$", response.ReportIdentifier);
             var model = Read(response.MessageList);
             Assert.Equal("Information", model.MaximumSeverityCode);
-            Assert.Contains(response.ReportIdentifier, Assert.Single(model.MessageList).MessageEventItemShortDescription);
+            // the short text is the event's short description, the values are in the detailed one
+            var item = Assert.Single(model.MessageList);
+            Assert.Equal("The report list holds one report.", item.MessageEventItemShortDescription);
+            Assert.Contains(response.ReportIdentifier, item.MessageEventItemDetailedDescription);
         }
 
         [Fact]
