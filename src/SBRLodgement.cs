@@ -284,14 +284,12 @@ namespace SBRLodge_Service
                     {
                         if(responseModel == null)
                         {
-                            CheckResponse(reqFile);
                             return reqFile;
                         }
                         reqFile.Response = responseModel;
 
                         if (!string.IsNullOrEmpty(reqFile.Error))
                         {
-                            CheckResponse(reqFile);
                             return reqFile;
                         }
 
@@ -411,10 +409,10 @@ namespace SBRLodge_Service
                 {
                     Directory.Delete(baseTempDirPath + "\\" + requestFolderName, true);
                 }
+                // Runs after every outcome caught above and every return in the try, so the
+                // assistant is always told the result, with 0 and 0 for failures.
+                CheckResponse(res);
             }
-            // Runs after every outcome caught above, so the assistant is always told the result,
-            // with 0 and 0 for failures.
-            CheckResponse(res);
             return res;
         }
 

@@ -106,8 +106,7 @@ namespace SBRLodge_Service.Tests
         // confirmation); the window closes when the response report opens.
         private void Lodge(SBRLodgmentForm form)
         {
-            form.Shown += (s, e) => typeof(SBRLodgmentForm).GetMethod("btnSend_Click", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(form, new object[] { null, EventArgs.Empty });
+            form.Shown += (s, e) => ClickLodge(form, null);
             var timer = new System.Windows.Forms.Timer { Interval = 200 };
             timer.Tick += (s, e) =>
             {
@@ -116,12 +115,25 @@ namespace SBRLodge_Service.Tests
                 {
                     timer.Stop();
                     Report = view.ATORespondMessage;
-                    Files = ((List<RequestFile>)form.Controls.OfType<DataGridView>().Single().DataSource).ToList();
+                    Files = Requests(form).ToList();
                     view.Close();
                     form.Close();
                 }
             };
             timer.Start();
+        }
+
+        // The window's Lodge click; a null sender is a call from code.
+        public static void ClickLodge(SBRLodgmentForm form, object sender)
+        {
+            typeof(SBRLodgmentForm).GetMethod("btnSend_Click", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(form, new[] { sender, EventArgs.Empty });
+        }
+
+        // The files the window's grid lists.
+        public static List<RequestFile> Requests(SBRLodgmentForm form)
+        {
+            return (List<RequestFile>)form.Controls.OfType<DataGridView>().Single().DataSource;
         }
 
         // Mono's WinForms context posts to a control of the first thread that made one (perhaps
@@ -230,9 +242,9 @@ namespace SBRLodge_Service.Tests
                     }
                 };
                 timer.Start();
-                typeof(SBRLodgmentForm).GetMethod("btnSend_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, EventArgs.Empty });
+                LodgedFolder.ClickLodge(form, form);
                 busy = form.IsBusy;
-                status = ((List<RequestFile>)form.Controls.OfType<DataGridView>().Single().DataSource).Single().Status;
+                status = LodgedFolder.Requests(form).Single().Status;
                 form.Close();
             });
 
