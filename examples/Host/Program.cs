@@ -87,14 +87,14 @@ namespace Host
             }
         }
 
-        // J1: the ELS in FILE as XBRL, with the errors found.
+        // The ELS in FILE as XBRL, with the errors found.
         private static int ElsToXbrl(string assemblyPath, string elsFile, bool validate)
         {
             Console.WriteLine(new SBRLodgeService(false, assemblyPath).ELSToXBRL(File.ReadAllText(elsFile), false, validate));
             return 0;
         }
 
-        // J4: the report structure of a form for a request type and year.
+        // The report structure of a form for a request type and year.
         private static int Structure(string assemblyPath, string formType, string requestType, int year)
         {
             var structure = new SBRLodgeService(false, assemblyPath).GetSbrStructure(formType, requestType, year, false);
@@ -102,7 +102,7 @@ namespace Host
             return structure == null ? 1 : 0;
         }
 
-        // J12: the on-demand report list of TAN's whole practice for YEAR at PERIODDATE (ddMMyyyy).
+        // The on-demand report list of TAN's whole practice for YEAR at PERIODDATE (ddMMyyyy).
         private static int Odrpt(string assemblyPath, string tan, int year, string periodDate, string reportType)
         {
             var response = new ODRPTHelper("", assemblyPath, false, null).List(tan, year, periodDate, reportType, true, "", "", "");
@@ -113,7 +113,7 @@ namespace Host
             return response.MaximumSeverityCode == "Information" ? 0 : 1;
         }
 
-        // J10: submits TAN's trust account for the period (ddMMyyyy).
+        // Submits TAN's trust account for the period (ddMMyyyy).
         private static int Mat(string assemblyPath, string tan, int year, string start, string end, string bsb, string accountNumber, string accountName)
         {
             var response = new MATHelper("", assemblyPath, false, null).Submit(tan, year, start, end, "", false, bsb, accountNumber, accountName);
@@ -125,7 +125,7 @@ namespace Host
             return response.MaximumSeverityCode == "Information" ? 0 : 1;
         }
 
-        // J11: adds TAN's report subscription of REPORTTYPE for the period (ddMMyyyy).
+        // Adds TAN's report subscription of REPORTTYPE for the period (ddMMyyyy).
         private static int Mrpts(string assemblyPath, string tan, int year, string start, string end, string reportType)
         {
             var response = new MRPTSHelper("", assemblyPath, false, null).Add(tan, year, start, end, "", reportType, false);
@@ -136,7 +136,7 @@ namespace Host
             return response.MaximumSeverityCode == "Information" ? 0 : 1;
         }
 
-        // J9: adds a direct debit of AMOUNT for client CODE (TFN) of TAN for YEAR, paid from a
+        // Adds a direct debit of AMOUNT for client CODE (TFN) of TAN for YEAR, paid from a
         // fixed test account on the day after the financial year ends.
         private static int DirectDebit(string assemblyPath, string clientCode, string tan, int year, string tfn, double amount)
         {
@@ -150,7 +150,7 @@ namespace Host
             return response.MaximumSeverityCode == "Information" ? 0 : 1;
         }
 
-        // J7: prefill FORMTYPE TAN AGENTABN YEAR START END [TFN] (dates ddMMyyyy), or
+        // Prefill FORMTYPE TAN AGENTABN YEAR START END [TFN] (dates ddMMyyyy), or
         // prefill DirectXMLImport FILE YEAR (FILE: one saved record, an xbrli:xbrl); prints both strings.
         private static int Prefill(string assemblyPath, string[] a)
         {
@@ -167,7 +167,7 @@ namespace Host
             return response.ATOResponses == null ? 1 : 0;
         }
 
-        // J8: grpt TAN YEAR START END TYPE [IDENTIFIER] (dates ddMMyyyy; an identifier replaces the
+        // Grpt TAN YEAR START END TYPE [IDENTIFIER] (dates ddMMyyyy; an identifier replaces the
         // type), or grpt DirectXMLImport TAN FILE (FILE: a saved XmlResponse, its documents
         // converted again); prints XmlResponse and ELSResponse.
         private static int Grpt(string assemblyPath, string[] a)
@@ -206,7 +206,7 @@ namespace Host
             return 0;
         }
 
-        // J2: the ELS in FILE onto the change queue.
+        // The ELS in FILE onto the change queue.
         private static int AddChange(string assemblyPath, string elsFile)
         {
             bool queued = new SBRLodgeService(false, assemblyPath).AddELSChanges(File.ReadAllText(elsFile));
@@ -214,7 +214,7 @@ namespace Host
             return queued ? 0 : 1;
         }
 
-        // J3: takes the queued changes one by one (each compared with the one before) until none
+        // Takes the queued changes one by one (each compared with the one before) until none
         // comes within waitMs, then prints the history.
         private static int TrackChanges(string assemblyPath, int waitMs)
         {

@@ -5,7 +5,7 @@ using Xunit;
 namespace SBRLodge_Service.Tests
 {
     /// <summary>
-    /// PrefillHelper.Prefill (J7): the individual return's Prefill request for a client and period
+    /// PrefillHelper.Prefill: the individual return's Prefill request for a client and period
     /// through the SBR2 gateway; the records it sends, and the same transformed for the host.
     /// </summary>
     public class PrefillTests
