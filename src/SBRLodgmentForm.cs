@@ -281,16 +281,16 @@ namespace SBRLodge_Service
             // ELSTOSBR-REQUEST holds the shared header values read at send time, and .zip files
             // are the archives ElsBeginSendRequest writes here, so neither is listed. The query is
             // deferred, so each Any, Count and FirstOrDefault below scans the folder again.
-            var files1 = Directory.EnumerateFiles(path, "*.*", SearchOption.TopDirectoryOnly).Where(s => !s.Contains("ELSTOSBR-REQUEST") && !s.EndsWith(".zip"));
+            var files = Directory.EnumerateFiles(path, "*.*", SearchOption.TopDirectoryOnly).Where(s => !s.Contains("ELSTOSBR-REQUEST") && !s.EndsWith(".zip"));
             var mapping = new SBRMapping.MappingHelper();
-            if (!files1.Any())
+            if (!files.Any())
             {
                 lblListHeader.Text = @"No forms are prepared for lodgment.";
                 btnSend.Enabled = false;
                 return;
             }
 
-            foreach (var fileName in files1)
+            foreach (var fileName in files)
             {
                 var file = new FileInfo(fileName);
                 var documentType = string.Empty;
@@ -307,11 +307,11 @@ namespace SBRLodge_Service
 
             // For example, 1 file gives "1 file is prepared for lodgment" and 3 give "3 files are
             // prepared for lodgment".
-            lblListHeader.Text = files1.Count() + " file" + (files1.Count() > 1 ? "s are" : " is") + " prepared for lodgment";
+            lblListHeader.Text = files.Count() + " file" + (files.Count() > 1 ? "s are" : " is") + " prepared for lodgment";
 
             // A lone prefill request opens the list flow instead of the grid and returns without
             // BindList, so the grid stays empty.
-            if (files1.Count() == 1 && files1.FirstOrDefault().Contains("PREFILL-REQUEST"))
+            if (files.Count() == 1 && files.FirstOrDefault().Contains("PREFILL-REQUEST"))
             {
                 var mF = new MessageForm(AssistantHandle, AssemblyPath) { ReqFile = _requestList.FirstOrDefault() };
 
@@ -392,13 +392,12 @@ namespace SBRLodge_Service
             IsBusy = true;
 
             ReqFile = (RequestFile)e.Argument;
-            var eData = "";
-            eData = ReqFile.ToString();
+            var eData = ReqFile.ToString();
             if (elsMapping == null)
             {
                 elsMapping = new Mapping("");
             }
-            var fileName = false;
+            var forcePeriodStartAndEnd = false;
             var dontUseXWand = false;
 
             var documentType = cbValidateViaPrelodge.Checked ? "Prelodge" : "Lodge";
@@ -406,7 +405,7 @@ namespace SBRLodge_Service
             // CreateMappingFile runs before the try, so its exceptions skip the catches below and
             // reach EndSendRequest as e.Error. It takes documentType by ref, and a non-empty value
             // it leaves there overrides RequestType further down.
-            var requestList = elsMapping.CreateMappingFile(eData, ReqFile, ref documentType, fileName, dontUseXWand, TaxonomyDir, true);
+            var requestList = elsMapping.CreateMappingFile(eData, ReqFile, ref documentType, forcePeriodStartAndEnd, dontUseXWand, TaxonomyDir, true);
             var formRequest = requestList.FirstOrDefault();
             var formType = formRequest != null ? formRequest.formType : string.Empty;
             try
@@ -494,10 +493,10 @@ namespace SBRLodge_Service
 
                             if (string.IsNullOrEmpty(ReqFile.Error))
                             {                                
-                                var dlodge = "Lodge";
-                                // dlodge is a fresh variable because CreateMappingFile may change
+                                var requestType = "Lodge";
+                                // requestType is a fresh variable because CreateMappingFile may change
                                 // it by ref; documentType keeps the first call's value.
-                                requestList = elsMapping.CreateMappingFile(eData, ReqFile, ref dlodge, fileName, dontUseXWand, TaxonomyDir);
+                                requestList = elsMapping.CreateMappingFile(eData, ReqFile, ref requestType, forcePeriodStartAndEnd, dontUseXWand, TaxonomyDir);
 
                                 if (elsMapping.sbrValidationErrors.Any())
                                 {
@@ -709,9 +708,9 @@ namespace SBRLodge_Service
                     if (reqFile.Response.MaximumSeverityCode == "Information" ||
                         reqFile.Response.MaximumSeverityCode == "Warning")
                     {
-                        var fileName = false;
-                        var dlodge = "Lodge";
-                        requestList = elsMapping.CreateMappingFile(eData, reqFile, ref dlodge, fileName,
+                        var forcePeriodStartAndEnd = false;
+                        var requestType = "Lodge";
+                        requestList = elsMapping.CreateMappingFile(eData, reqFile, ref requestType, forcePeriodStartAndEnd,
                             dontUseXWand, TaxonomyDir);
                         if (elsMapping.sbrValidationErrors.Any())
                         {
@@ -779,8 +778,7 @@ namespace SBRLodge_Service
 
                 // Looked up by ID so the status lands on the row in _requestList even after
                 // BindList has swapped the list.
-                var request = resReqFile != null ? _requestList.FirstOrDefault(r => r.ID == resReqFile.ID) : new RequestFile() { IsError = true };
-                var reqFile = request;
+                var reqFile = resReqFile != null ? _requestList.FirstOrDefault(r => r.ID == resReqFile.ID) : new RequestFile() { IsError = true };
 
                 var requestList = _requestList.ToList();
                 // Taken after the worker set Response or Exception on the shared RequestFile, so
@@ -860,7 +858,7 @@ namespace SBRLodge_Service
 
             // Numeric id built from the current time, month to second so that it fits an int. It
             // is used as the report file suffix and as the value sent to the host.
-            var fileName = int.Parse(DateTime.Now.ToString("MMddHHmmss"));
+            var reportId = int.Parse(DateTime.Now.ToString("MMddHHmmss"));
             // A file that isn't prior-year gets a written response report and sends (0, id). A
             // prior-year file sends its receipt instead.
             if (reqFile.LodgmentType != "PriorYear")
@@ -879,48 +877,48 @@ namespace SBRLodge_Service
 
                     // Single sends answered within the same second would share the id and
                     // overwrite each other's report, so the next free id is taken.
-                    while (File.Exists(dataDir + "\\" + "VALID_" + fileName))
+                    while (File.Exists(dataDir + "\\" + "VALID_" + reportId))
                     {
-                        fileName++;
+                        reportId++;
                     }
-                    var f = dataDir + "\\" + "VALID_" + fileName;
-                    Common.Logger.Log.Debug("file " + f);
+                    var reportPath = dataDir + "\\" + "VALID_" + reportId;
+                    Common.Logger.Log.Debug("file " + reportPath);
 
-                    using (var writer = new System.IO.StreamWriter(f))
+                    using (var writer = new System.IO.StreamWriter(reportPath))
                     {
                         writer.Write(message);
                     }
                 }
 
-                Common.Logger.Log.Debug("fileName1 " + fileName);
-                _utility.SendMessageToAssistant(0, fileName);
+                Common.Logger.Log.Debug("fileName1 " + reportId);
+                _utility.SendMessageToAssistant(0, reportId);
             }
             else
             {
                 if (!String.IsNullOrEmpty(reqFile.Response.ReceiptIdentifier))
                 {
-                    string agentID;
-                    string agentN;
+                    string wParamText;
+                    string lParamText;
                     // A 13-character receipt "1234567890123" is sent as 123456 and 7890123. Both
                     // parts must be digits, or Convert.ToInt32 throws FormatException. Any other
                     // length sends 0 and the time id.
                     if (reqFile.Response.ReceiptIdentifier.Length == 13)
                     {
-                        agentN = reqFile.Response.ReceiptIdentifier.Substring(6, 7);
-                        agentID = reqFile.Response.ReceiptIdentifier.Substring(0, 6);
+                        lParamText = reqFile.Response.ReceiptIdentifier.Substring(6, 7);
+                        wParamText = reqFile.Response.ReceiptIdentifier.Substring(0, 6);
                     }
                     else
                     {
-                        agentN = fileName.ToString();
-                        agentID = "0";
+                        lParamText = reportId.ToString();
+                        wParamText = "0";
                     }
 
-                    _utility.SendMessageToAssistant(Convert.ToInt32(agentID), Convert.ToInt32(agentN));
+                    _utility.SendMessageToAssistant(Convert.ToInt32(wParamText), Convert.ToInt32(lParamText));
                 }
                 else
                 {
-                    _utility.SendMessageToAssistant(0, fileName);
-                    Common.Logger.Log.Debug("fileName2 " + fileName);
+                    _utility.SendMessageToAssistant(0, reportId);
+                    Common.Logger.Log.Debug("fileName2 " + reportId);
                 }
             }        
         }
@@ -1376,7 +1374,7 @@ namespace SBRLodge_Service
         /// Sets the helper for one batch message of type ELS_PRIOR_YEAR with an empty year. AUSkey
         /// settings are loaded only when AuskeyLocation is empty.
         /// </summary>
-        private void InitSbr2LodgementHelperForPriorYear(string agentRefNo, List<SBRLibrary.RequestFileHelper> requestFile, string elsApprovalNo, string profile)
+        private void InitSbr2LodgementHelperForPriorYear(string agentRefNo, List<SBRLibrary.RequestFileHelper> requestFiles, string elsApprovalNo, string profile)
         {
             if (sbr2LodgementHelper == null)
             {
@@ -1389,7 +1387,7 @@ namespace SBRLodge_Service
                 sbr2LodgementHelper.AusKeyPassPhrase = _utility.GetPassword();
             }
             sbr2LodgementHelper.TaxAgentNumber = agentRefNo;
-            sbr2LodgementHelper.RequestFiles = requestFile;
+            sbr2LodgementHelper.RequestFiles = requestFiles;
             sbr2LodgementHelper.FormType = "ELS_PRIOR_YEAR";
             sbr2LodgementHelper.RequestType = "Lodge";
             sbr2LodgementHelper.Year = "";
@@ -1410,17 +1408,17 @@ namespace SBRLodge_Service
             Common.Logger.Log.Info("ElsEndSendRequest ");
             try
             {
-                SBRClient.ELSResponse resReqFiles;
+                SBRClient.ELSResponse elsResponse;
 
                 if (e.Error == null)
                 {
-                    resReqFiles = (SBRClient.ELSResponse)e.Result;
+                    elsResponse = (SBRClient.ELSResponse)e.Result;
                 }
                 else
                 {
                     // Files are marked from ElsFiles, the list the worker was given.
                     SetEachRequestElsError(ElsFiles, e.Error, e.Error.Message);
-                    resReqFiles = new SBRClient.ELSResponse
+                    elsResponse = new SBRClient.ELSResponse
                     {
                                     ElsReqFile = ElsFiles,
                                     IsError = true,
@@ -1428,29 +1426,29 @@ namespace SBRLodge_Service
                     };
                 }
 
-                if (resReqFiles != null && resReqFiles.Response != null)
+                if (elsResponse != null && elsResponse.Response != null)
                 {
                     var requestList = _requestList.ToList();                    
-                    foreach (var item in resReqFiles.ElsReqFile)
+                    foreach (var item in elsResponse.ElsReqFile)
                     {
-                        item.Response = resReqFiles.Response;
+                        item.Response = elsResponse.Response;
                         item.Status = "";
-                        item.Status = resReqFiles.Response.MaximumSeverityCode;
+                        item.Status = elsResponse.Response.MaximumSeverityCode;
                         if (item.Status == "Error" || item.Status == "Exception")
                             item.Status = "Rejected";
                         else if (item.Status == "Information")
                             item.Status = "Check response";
                     }
 
-                    if (!string.IsNullOrEmpty(resReqFiles.Response.MaximumSeverityCode))
+                    if (!string.IsNullOrEmpty(elsResponse.Response.MaximumSeverityCode))
                     {                        
                         // The host gets one message per batch, for the first file only.
-                        var response = resReqFiles.ElsReqFile.FirstOrDefault();
-                        if (response != null)
+                        var firstFile = elsResponse.ElsReqFile.FirstOrDefault();
+                        if (firstFile != null)
                         {
-                            response.Response = resReqFiles.Response;
+                            firstFile.Response = elsResponse.Response;
                             Common.Logger.Log.Info("ElsEndSendRequest PostMessageToAssistant");
-                            PostMessageToAssistant(response);
+                            PostMessageToAssistant(firstFile);
                         }
 
                         gridRequests.Refresh();
@@ -1480,9 +1478,9 @@ namespace SBRLodge_Service
                 {
                     // Covers both a failed batch send and a compression failure: all batch files
                     // show Error and the host gets (0, 0).
-                    if (resReqFiles != null)
+                    if (elsResponse != null)
                     {
-                        foreach (var requestFile in resReqFiles.ElsReqFile)
+                        foreach (var requestFile in elsResponse.ElsReqFile)
                         {
                             requestFile.Status = "Error";
                         }
@@ -1527,7 +1525,7 @@ namespace SBRLodge_Service
             // IsSelected and adds no summary.
             var reportSummary = string.Empty;
             var errString = string.Empty;
-            var errListString = string.Empty;
+            var priorYearString = string.Empty;
             var rejString = string.Empty;
             var success = string.Empty;
             var warning = string.Empty;
@@ -1554,7 +1552,7 @@ namespace SBRLodge_Service
             int countError = 0;
 
             int priorYearSent = 0;
-            bool priorYearSentflag = false;
+            bool priorYearReported = false;
             for (var i = 0; i < _requestList.Count; i++)
             {
                 if (sender != null){
@@ -1573,7 +1571,7 @@ namespace SBRLodge_Service
                     // All prior-year files share one batch response, so only the first is reported
                     // and later ones are taken off SENT. Five files of which three are prior-year
                     // give SENT 3 and PRIOR YEAR SENT 3.
-                    if (priorYearSentflag && isPriorYear) {
+                    if (priorYearReported && isPriorYear) {
                         countSent -= 1;
                         continue;
                     }
@@ -1586,8 +1584,8 @@ namespace SBRLodge_Service
                             // section and isn't counted as ERROR.
                             if (isPriorYear == true)
                             {
-                                if (errListString.Trim().Length != 0)  errListString += ResponseReportBuilder.AddDelimeter();
-                                errListString += ShowResponse(_requestList[i]);
+                                if (priorYearString.Trim().Length != 0)  priorYearString += ResponseReportBuilder.AddDelimeter();
+                                priorYearString += ShowResponse(_requestList[i]);
                             }
                             else
                             {
@@ -1624,8 +1622,8 @@ namespace SBRLodge_Service
                     }
                     viewNo++;
 
-                    if (!priorYearSentflag) {
-                        priorYearSentflag = ResponseReportBuilder.isPriorYear(_requestList[i].FormType, _requestList[i].Year);
+                    if (!priorYearReported) {
+                        priorYearReported = ResponseReportBuilder.isPriorYear(_requestList[i].FormType, _requestList[i].Year);
                     }
                 }
                 else
@@ -1637,19 +1635,19 @@ namespace SBRLodge_Service
 
             if (sender == null)
             {            
-                var priorYearSummary = new StringBuilder();
-                priorYearSummary.AppendLine("PLS Lodgment completed!");
-                priorYearSummary.AppendLine("");
-                priorYearSummary.Append(ResponseReportBuilder.AddDelimeter());
-                priorYearSummary.AppendLine("SENT:" + countSent);
-                priorYearSummary.AppendLine("ACCEPTED:" + countAccept);
-                priorYearSummary.AppendLine("REJECTED:" + countReject);
-                priorYearSummary.AppendLine("ERROR:" + countError);
+                var summary = new StringBuilder();
+                summary.AppendLine("PLS Lodgment completed!");
+                summary.AppendLine("");
+                summary.Append(ResponseReportBuilder.AddDelimeter());
+                summary.AppendLine("SENT:" + countSent);
+                summary.AppendLine("ACCEPTED:" + countAccept);
+                summary.AppendLine("REJECTED:" + countReject);
+                summary.AppendLine("ERROR:" + countError);
                 if (priorYearSent > 0) {
-                    priorYearSummary.AppendLine("PRIOR YEAR SENT:" + priorYearSent); 
+                    summary.AppendLine("PRIOR YEAR SENT:" + priorYearSent); 
                 }                
-                priorYearSummary.AppendLine("");
-                reportSummary = priorYearSummary.ToString();
+                summary.AppendLine("");
+                reportSummary = summary.ToString();
             }
             // Sections follow in a fixed order: summary, ERROR, REJECTED, ACCEPTED WITH WARNING,
             // ACCEPTED, PRIOR YEAR, each separated by AddDelimeter.
@@ -1673,10 +1671,10 @@ namespace SBRLodge_Service
                 success = "\nACCEPTED\n" + ResponseReportBuilder.AddDelimeter() + success;   
                 reportSummary = reportSummary + (String.IsNullOrEmpty(reportSummary) ? "" : ResponseReportBuilder.AddDelimeter()) + success;
             }
-            if (!String.IsNullOrEmpty(errListString))
+            if (!String.IsNullOrEmpty(priorYearString))
             {
-                errListString = "\nPRIOR YEAR\n" + ResponseReportBuilder.AddDelimeter() + errListString;                
-                reportSummary = reportSummary + (String.IsNullOrEmpty(reportSummary) ? "" : ResponseReportBuilder.AddDelimeter()) + errListString;
+                priorYearString = "\nPRIOR YEAR\n" + ResponseReportBuilder.AddDelimeter() + priorYearString;                
+                reportSummary = reportSummary + (String.IsNullOrEmpty(reportSummary) ? "" : ResponseReportBuilder.AddDelimeter()) + priorYearString;
             }
 
             // viewNo counts rows that went into the report; zero on a click means no selected row
