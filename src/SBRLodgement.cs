@@ -1,4 +1,3 @@
-using Au.Gov.Sbr.Xbrl.Error;
 using Common;
 using FormHandler;
 using IBM_AS4Client;
@@ -81,28 +80,25 @@ namespace SBRLodge_Service
                                      string agentABN, bool dontUseXWand,
                                      bool validatePayload = false)
         {
-            var res = default(RequestFile);
-            var eData = "";
-
-            eData = reqFile.ToString();
+            var eData = reqFile.ToString();
 
             if (elsMapping == null)
             {
                 elsMapping = new Mapping("");
             }
 
-            var mapping = new MappingHelper();
+            var mappingHelper = new MappingHelper();
             List<string> elsInfoList;
 
             if (useRequestFile)
             {
-                elsInfoList = mapping.ReadElsFile(Path.GetTempPath() + "\\AssistantTempDir\\ELSTOSBR-REQUEST");
+                elsInfoList = mappingHelper.ReadElsFile(Path.GetTempPath() + "\\AssistantTempDir\\ELSTOSBR-REQUEST");
             }
             else
             {
                 elsInfoList = reqFile.ElsData;
             }
-            var taxAgentNumber = mapping.MappingHelperService.GetValueFromElsList(elsInfoList, "AAE");
+            var taxAgentNumber = mappingHelper.MappingHelperService.GetValueFromElsList(elsInfoList, "AAE");
 
             //Convert req file object to Generic List
             var requestList = new List<RequestFile>();
@@ -134,9 +130,9 @@ namespace SBRLodge_Service
                         item.FileName = "request" + (i + 1) + ".txt";
                         using (TextWriter tw = new StreamWriter(baseTempDirPath + "\\" + requestFolderName + "\\" + item.FileName))
                         {
-                            foreach (string str in item.ElsData)
+                            foreach (string elsLine in item.ElsData)
                             {
-                                tw.WriteLine(str);
+                                tw.WriteLine(elsLine);
                             }
                         }
                     }
@@ -145,7 +141,7 @@ namespace SBRLodge_Service
                         File.Copy(item.File, baseTempDirPath + "\\" + requestFolderName + "\\" + item.FileName);
                     }
                 }
-                CreatePriorTXIDFile(mapping, elsInfoList, requestList, baseTempDirPath, requestFolderName);
+                CreatePriorTXIDFile(mappingHelper, elsInfoList, requestList, baseTempDirPath, requestFolderName);
                 string zipFilePath = baseTempDirPath + "\\" + requestFolderName + ".zip";
                 string error;
                 // The zip holds every per-return request file plus the TXID header, so the folder
@@ -203,7 +199,7 @@ namespace SBRLodge_Service
                 // Only entries whose severity is "error" (compared case-insensitively) block
                 // lodging; warnings and information pass through. When the caller asks for an
                 // exception, every validation message is thrown, not just the errors.
-                if (elsMapping.sbrValidationErrors.FirstOrDefault(e => string.Compare(((SBRValidationError)e).SeverityCode, "error", StringComparison.CurrentCultureIgnoreCase) == 0) != null &&
+                if (elsMapping.sbrValidationErrors.FirstOrDefault(e => string.Compare(e.SeverityCode, "error", StringComparison.CurrentCultureIgnoreCase) == 0) != null &&
                     raiseExceptionIfValidationError)
                 {
                     throw new SbrMappingException(GetExceptionErrorFromSbrValidationErrors(elsMapping.sbrValidationErrors));
@@ -212,20 +208,20 @@ namespace SBRLodge_Service
                 // Without an exception the return is marked IsError, but the code still goes on to
                 // send it; the message shows the first error's detailed description, or its code
                 // and short description if the detailed one is empty.
-                if (elsMapping.sbrValidationErrors.FirstOrDefault(e => string.Compare(((SBRValidationError)e).SeverityCode, "error", StringComparison.CurrentCultureIgnoreCase) == 0) != null)
+                if (elsMapping.sbrValidationErrors.FirstOrDefault(e => string.Compare(e.SeverityCode, "error", StringComparison.CurrentCultureIgnoreCase) == 0) != null)
                 {
                     reqFile.IsError = true;
-                    var sb = "Validation error.\n";
-                    if (!string.IsNullOrEmpty(((SBRValidationError)elsMapping.sbrValidationErrors.FirstOrDefault(e => string.Compare(((SBRValidationError)e).SeverityCode, "error", StringComparison.CurrentCultureIgnoreCase) == 0)).ParameterisedDetailedDescription))
+                    var validationMessage = "Validation error.\n";
+                    if (!string.IsNullOrEmpty(elsMapping.sbrValidationErrors.FirstOrDefault(e => string.Compare(e.SeverityCode, "error", StringComparison.CurrentCultureIgnoreCase) == 0).ParameterisedDetailedDescription))
                     {
-                        sb += ((SBRValidationError)elsMapping.sbrValidationErrors.FirstOrDefault(e => string.Compare(((SBRValidationError)e).SeverityCode, "error", StringComparison.CurrentCultureIgnoreCase) == 0)).ParameterisedDetailedDescription;
+                        validationMessage += elsMapping.sbrValidationErrors.FirstOrDefault(e => string.Compare(e.SeverityCode, "error", StringComparison.CurrentCultureIgnoreCase) == 0).ParameterisedDetailedDescription;
                     }
                     else
                     {
-                        sb += ((SBRValidationError)elsMapping.sbrValidationErrors.FirstOrDefault(e => string.Compare(((SBRValidationError)e).SeverityCode, "error", StringComparison.CurrentCultureIgnoreCase) == 0)).ErrorCode + ": " + ((SBRValidationError)elsMapping.sbrValidationErrors.FirstOrDefault(e => string.Compare(((SBRValidationError)e).SeverityCode, "error", StringComparison.CurrentCultureIgnoreCase) == 0)).ParameterisedShortDescription;
+                        validationMessage += elsMapping.sbrValidationErrors.FirstOrDefault(e => string.Compare(e.SeverityCode, "error", StringComparison.CurrentCultureIgnoreCase) == 0).ErrorCode + ": " + elsMapping.sbrValidationErrors.FirstOrDefault(e => string.Compare(e.SeverityCode, "error", StringComparison.CurrentCultureIgnoreCase) == 0).ParameterisedShortDescription;
                     }
-                    reqFile.Error = sb;
-                    Log.Error(sb);
+                    reqFile.Error = validationMessage;
+                    Log.Error(validationMessage);
                 }
 
                 if (reqFile.LodgmentType == "SBRCore")
@@ -271,7 +267,7 @@ namespace SBRLodge_Service
                     sbr2LodgementHelper.IsTest = _utility.IsTestGateway;
                     // The approval number is only sent for prior-year batches, where it also goes
                     // into the TXID header.
-                    sbr2LodgementHelper.ElsApprovalNumber = isPriorYear ? mapping.MappingHelperService.GetValueFromElsList(elsInfoList, "AAS") : "";
+                    sbr2LodgementHelper.ElsApprovalNumber = isPriorYear ? mappingHelper.MappingHelperService.GetValueFromElsList(elsInfoList, "AAS") : "";
                     sbr2LodgementHelper.ProfileName = profileName;
                     sbr2LodgementHelper.MessageType = messageType;
                     sbr2LodgementHelper.AssemblyPath = AssemblyPath;
@@ -293,8 +289,8 @@ namespace SBRLodge_Service
                             return reqFile;
                         }
 
-                        var requestType1 = "Lodge";
-                        requestFiles = elsMapping.CreateMappingFile(eData, reqFile, ref requestType1,
+                        var lodgeRequestType = "Lodge";
+                        requestFiles = elsMapping.CreateMappingFile(eData, reqFile, ref lodgeRequestType,
                                                                   forcePeriodStartAndEnd,
                                                                   dontUseXWand, TaxonomyDir, true, null, "");
 
@@ -315,105 +311,104 @@ namespace SBRLodge_Service
                 }
             }
             // Needs to process the error by error type
-            catch (AS4ClientTooBigDataException ex1)
+            catch (AS4ClientTooBigDataException ex)
             {
                 reqFile.IsError = true;
                 reqFile.Error =
                     "We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.";
-                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex1);
-                reqFile.Exception = ex1;
+                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex);
+                reqFile.Exception = ex;
             }
-            catch (AS4ClientExistsException ex1)
+            catch (AS4ClientExistsException ex)
             {
                 reqFile.IsError = true;
                 reqFile.Error =
                     "We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.";
-                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex1);
-                reqFile.Exception = ex1;
+                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex);
+                reqFile.Exception = ex;
             }
-            catch (AS4ClientEbMSException ex1)
+            catch (AS4ClientEbMSException ex)
             {
                 reqFile.IsError = true;
                 reqFile.Error =
                     "We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.";
-                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex1);
-                reqFile.Exception = ex1;
+                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex);
+                reqFile.Exception = ex;
             }
-            catch (AS4ClientClosedException ex1)
+            catch (AS4ClientClosedException ex)
             {
                 reqFile.IsError = true;
                 reqFile.Error =
                     "We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.";
-                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex1);
-                reqFile.Exception = ex1;
+                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex);
+                reqFile.Exception = ex;
             }
-            catch (AS4ClientException ex1)
+            catch (AS4ClientException ex)
             {
                 reqFile.IsError = true;
                 reqFile.Error =
                     "We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.";
-                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex1);
-                reqFile.Exception = ex1;
+                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex);
+                reqFile.Exception = ex;
             }
-            catch (AS4ClientTooManyProfilesException ex1)
+            catch (AS4ClientTooManyProfilesException ex)
             {
                 reqFile.IsError = true;
                 reqFile.Error =
                     "We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.";
-                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex1);
-                reqFile.Exception = ex1;
+                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex);
+                reqFile.Exception = ex;
             }
-            catch (AS4ClientIllegalRequestException ex1)
+            catch (AS4ClientIllegalRequestException ex)
             {
                 reqFile.IsError = true;
                 reqFile.Error =
                     "We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.";
-                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex1);
-                reqFile.Exception = ex1;
+                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex);
+                reqFile.Exception = ex;
             }
-            catch (AS4ClientRuntimeException ex1)
+            catch (AS4ClientRuntimeException ex)
             {
                 reqFile.IsError = true;
                 reqFile.Error =
                     "We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.";
-                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex1);
-                reqFile.Exception = ex1;
+                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex);
+                reqFile.Exception = ex;
             }
-            catch (ABNMismatchException ex1)
+            catch (ABNMismatchException ex)
             {
                 reqFile.IsError = true;
                 reqFile.Error =
                     "ABN does not match the AUSkey.";
-                Log.Error(reqFile.Error, ex1);
-                reqFile.Exception = ex1;
+                Log.Error(reqFile.Error, ex);
+                reqFile.Exception = ex;
             }
-            catch (ConnectionException ex1)
+            catch (ConnectionException ex)
             {
                 reqFile.IsError = true;
                 reqFile.Error =
                     "We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.";
-                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex1);
-                reqFile.Exception = ex1;
+                Log.Error("We couldn’t connect to the Australian Tax Office.Please check your Internet connection and try again.If the problem persists, contact support on 1800 555 010.", ex);
+                reqFile.Exception = ex;
             }
-            catch (System.Exception ex1)
+            catch (System.Exception ex)
             {
                 reqFile.IsError = true;
                 reqFile.Error = "Lodgment failure. Please contact Software Assistant Support.";
-                Log.Error("Lodgment failure. Please contact Software Assistant Support.", ex1);
-                reqFile.Exception = ex1;
+                Log.Error("Lodgment failure. Please contact Software Assistant Support.", ex);
+                reqFile.Exception = ex;
             }
             finally
             {
-                res = reqFile;
                 if (isPriorYear)
                 {
                     Directory.Delete(baseTempDirPath + "\\" + requestFolderName, true);
                 }
                 // Runs after every outcome caught above and every return in the try, so the
                 // assistant is always told the result, with 0 and 0 for failures.
-                CheckResponse(res);
+                CheckResponse(reqFile);
             }
-            return res;
+            return reqFile;
         }
 
         /// <summary>
@@ -500,7 +495,7 @@ namespace SBRLodge_Service
             // The timestamp is used both as a file name suffix and as the number sent to the
             // assistant. It runs from the month to the second, such as 0305143000, so that it
             // fits in an int.
-            var fileName1 = int.Parse(DateTime.Now.ToString("MMddHHmmss"));
+            var reportId = int.Parse(DateTime.Now.ToString("MMddHHmmss"));
             if (reqFile.LodgmentType != "PriorYear")
             {
                 var swReport = ResponseReportBuilder.BuildResponseReport(reqFile, true);
@@ -512,43 +507,43 @@ namespace SBRLodge_Service
                     dataDir += "_ELS";
                     Log.Debug("path " + dataDir);
                     // The assistant finds the report file from the number it is sent, so the
-                    // "VALID_" file name must use the same fileName1 value that is sent below.
-                    var txidFullPath = dataDir + "\\" + "VALID_" + fileName1;
-                    Log.Debug("file " + txidFullPath);
-                    using (var outputFile = new StreamWriter(txidFullPath))
+                    // "VALID_" file name must use the same reportId value that is sent below.
+                    var reportPath = dataDir + "\\" + "VALID_" + reportId;
+                    Log.Debug("file " + reportPath);
+                    using (var outputFile = new StreamWriter(reportPath))
                     {
                         outputFile.Write(swReport);
                     }
                 }
-                Log.Debug("fileName1 " + fileName1);
-                _utility.SendMessageToAssistant(0, (int)fileName1);
+                Log.Debug("fileName1 " + reportId);
+                _utility.SendMessageToAssistant(0, reportId);
             }
             else
             {
                 if (!string.IsNullOrEmpty(reqFile.Response.ReceiptIdentifier))
                 {
-                    string logid;
-                    string digits;
+                    string lParamText;
+                    string wParamText;
                     // A 13-character receipt is split into its first 6 characters and its last 7
                     // characters, and both are sent as integers. Example: "1234560000789" sends
                     // 123456 and 789. Any other length sends 0 and the timestamp number;
                     // Convert.ToInt32 throws if those parts are not digits.
                     if (reqFile.Response.ReceiptIdentifier.Length == 13)
                     {
-                        logid = reqFile.Response.ReceiptIdentifier.Substring(6, 7);
-                        digits = reqFile.Response.ReceiptIdentifier.Substring(0, 6);
+                        lParamText = reqFile.Response.ReceiptIdentifier.Substring(6, 7);
+                        wParamText = reqFile.Response.ReceiptIdentifier.Substring(0, 6);
                     }
                     else
                     {
-                        logid = fileName1.ToString();
-                        digits = "0";
+                        lParamText = reportId.ToString();
+                        wParamText = "0";
                     }
-                    _utility.SendMessageToAssistant(Convert.ToInt32(digits), Convert.ToInt32(logid));
+                    _utility.SendMessageToAssistant(Convert.ToInt32(wParamText), Convert.ToInt32(lParamText));
                 }
                 else
                 {
-                    _utility.SendMessageToAssistant(0, (int)fileName1);
-                    Log.Debug("fileName2 " + fileName1);
+                    _utility.SendMessageToAssistant(0, reportId);
+                    Log.Debug("fileName2 " + reportId);
                 }
             }
         }
@@ -563,13 +558,13 @@ namespace SBRLodge_Service
             var sb = new StringBuilder();
             foreach (var sbrValidationError in sbrValidationErrors)
             {
-                if (((SBRValidationError)sbrValidationError).ParameterisedDetailedDescription != null)
+                if (sbrValidationError.ParameterisedDetailedDescription != null)
                 {
-                    sb.AppendLine(((SBRValidationError)sbrValidationError).ParameterisedDetailedDescription);
+                    sb.AppendLine(sbrValidationError.ParameterisedDetailedDescription);
                 }
                 else
                 {
-                    sb.AppendLine(((SBRValidationError)sbrValidationError).ParameterisedShortDescription);
+                    sb.AppendLine(sbrValidationError.ParameterisedShortDescription);
                 }
             }
             return sb.ToString();
@@ -579,10 +574,10 @@ namespace SBRLodge_Service
         {
             var utility = new LodgeServiceUtils(AssistantHandle, AssemblyPath);
             var dataDir = utility.GetValueFromAppSettingsOrReg("DataDir", false, "");
-            var logGuid = DateTime.Now.ToString("yyyyMMddHHmmss");
+            var logFolderName = DateTime.Now.ToString("yyyyMMddHHmmss");
             // Builds a path of the form DataDir\_SBR\Logs/Instance\yyyyMMddHHmmss; Windows accepts
             // the mixed separators. Two calls in the same second give the same folder.
-            var instanceLogPath = dataDir + Path.DirectorySeparatorChar + "_SBR" + Path.DirectorySeparatorChar + "Logs" + "/" + "Instance" + Path.DirectorySeparatorChar + logGuid;
+            var instanceLogPath = dataDir + Path.DirectorySeparatorChar + "_SBR" + Path.DirectorySeparatorChar + "Logs" + "/" + "Instance" + Path.DirectorySeparatorChar + logFolderName;
             return instanceLogPath;
         }
 
@@ -642,9 +637,8 @@ namespace SBRLodge_Service
                 InstanceLogger.SetInstanceLoggerPath(GetDefaultInstanceLoggerPath());
             }
 
-            var responseModel1 = new RequesterHelper(AskForAuskeyPasswordIfNotCorrect, OwnerWindow).SendRequest(_utility.GetAusKeyFile(), agentABN, _utility.GetPassword(), requestList, formType,
+            reqFile.Response = new RequesterHelper(AskForAuskeyPasswordIfNotCorrect, OwnerWindow).SendRequest(_utility.GetAusKeyFile(), agentABN, _utility.GetPassword(), requestList, formType,
                             "Lodge", _utility.IsTestGateway);
-            reqFile.Response = responseModel1;
 
             return false;
         }
