@@ -170,8 +170,7 @@ namespace SBRLodge_Service
                 // AusKeyPassPhrase throws here.
                 for (var i = 0; i < pass.Length; i++)
                 {
-                    var c = pass[i];
-                    auskeyPassword.AppendChar(c);
+                    auskeyPassword.AppendChar(pass[i]);
                 }
                 //Get the Bluemoon SBRClient IdentityObject
                 this.sbrIdentity = new SbrIdentity(sbrApp, CertificateAlias, auskeyPassword, AuskeyLocation);
@@ -206,7 +205,7 @@ namespace SBRLodge_Service
             ResponseModel ResMsg = new ResponseModel();
 
 
-            List<string> ResFile = new List<string>();
+            List<string> resultFiles = new List<string>();
 
             List<ResponseModel.MessageItem> msgItemList = new List<ResponseModel.MessageItem>();
 
@@ -235,7 +234,7 @@ namespace SBRLodge_Service
 
                 // The wait helper is given the client data folder with a further _SBR\Response
                 // suffix and the message id, and returns the paths of the response files it found.
-                ResFile = SbrProcessResponse.ProcessWait(request.Send(this.GetInvocationType()), this._sbrClientDataDir + @"\_SBR\Response", request.MessageId);
+                resultFiles = SbrProcessResponse.ProcessWait(request.Send(this.GetInvocationType()), this._sbrClientDataDir + @"\_SBR\Response", request.MessageId);
 
             }
             //IBM Client
@@ -265,7 +264,7 @@ namespace SBRLodge_Service
                     sbrClient.Initialize();
                 }
                 Logger.Log.Info("In SBR2LodgementHelper.ClaimRequest, sending request to ATO.");
-                ResFile = sbrClient.SendRequest(ref userMessageId);
+                resultFiles = sbrClient.SendRequest(ref userMessageId);
                 Logger.Log.Info("In SBR2LodgementHelper.ClaimRequest, sbrClient.SendRequest is called.");
 
                 // Batch lodgement is sent a second time through the batch/bulk profile, and only
@@ -275,7 +274,7 @@ namespace SBRLodge_Service
                 {
                     string batchBulkProfileName = lodgeServiceUtils.GetLodgementProfileName(MessageType, true);
                     CreateReferenceClient(batchBulkProfileName);
-                    ResFile = sbrClient.SendRequest(ref userMessageId);
+                    resultFiles = sbrClient.SendRequest(ref userMessageId);
                     Logger.Log.Info("In SBR2LodgementHelper.ClaimRequest, sbrClient.SendRequest (using BatchBulkAsyncPull) is called.");
                 }
             }
@@ -283,13 +282,13 @@ namespace SBRLodge_Service
             // Two result files take the paired path (event log plus either an event or a zip);
             // with the non-IBM client three files also take it, and any other count is parsed file
             // by file as generic event or response XML.
-            if (ResFile.Count == 2 || (ResFile.Count == 3 && !this.useIbmClient))
+            if (resultFiles.Count == 2 || (resultFiles.Count == 3 && !this.useIbmClient))
             {
-                ProceedTwoFilesResult(ResFile, ResMsg, msgItemList);
+                ProceedTwoFilesResult(resultFiles, ResMsg, msgItemList);
             }
             else
             {
-                ProceedAnyResult(ResFile, ResMsg, msgItemList);
+                ProceedAnyResult(resultFiles, ResMsg, msgItemList);
             }
 
             ResMsg.MessageList = msgItemList;
@@ -332,7 +331,7 @@ namespace SBRLodge_Service
             sbrClient.EnableAudit = "true";
         }
 
-        private static void ProceedAnyResult(List<string> ResFile, ResponseModel resMsg, List<ResponseModel.MessageItem> msgItemList)
+        private static void ProceedAnyResult(List<string> resultFiles, ResponseModel resMsg, List<ResponseModel.MessageItem> msgItemList)
         {
             XNamespace tns = "http://sbr.gov.au/comn/event.02.data";
             // responses is created lazily, so any non-Event root found while parsing is kept on
@@ -342,7 +341,7 @@ namespace SBRLodge_Service
                 resMsg.responses = new List<XElement>();
             }
 
-            foreach (var result in ResFile)
+            foreach (var result in resultFiles)
             {
                 try
                 {
@@ -354,8 +353,8 @@ namespace SBRLodge_Service
                     //the returned XML contained several responses finishing with </Data>
                     //so wrap everything up and process the child nodes so we can read the response properly
 
-                    string testData = File.ReadAllText(result);
-                    XDocument myXML = XDocument.Parse("<Data>" + testData + "</Data>");
+                    string resultText = File.ReadAllText(result);
+                    XDocument myXML = XDocument.Parse("<Data>" + resultText + "</Data>");
                     foreach (var item in myXML.Root.Elements())
                     {
                         ProcessResult(item, resMsg, msgItemList);
@@ -383,16 +382,16 @@ namespace SBRLodge_Service
                     // ShortDescription prefers the short text and Description the detailed text,
                     // as in the event log of a two-file answer. Severity.Code is required on every
                     // item that is kept.
-                    var events = items.Select(r => new { DetailedDesc = r, ShortDesc = r.Element(tns + "Detailed.Description") })
-                       .Select(r => new { Item = r, ShortDescEl = r.DetailedDesc.Element(tns + "Short.Description") })
-                       .Where(i => i.Item.ShortDesc != null || i.ShortDescEl != null)
+                    var events = items.Select(r => new { EventItem = r, DetailedDescEl = r.Element(tns + "Detailed.Description") })
+                       .Select(r => new { Item = r, ShortDescEl = r.EventItem.Element(tns + "Short.Description") })
+                       .Where(i => i.Item.DetailedDescEl != null || i.ShortDescEl != null)
                        .Select(e =>
                            new
                            {
-                               ErrorCode = e.Item.DetailedDesc.Element(tns + "Error.Code") != null ? e.Item.DetailedDesc.Element(tns + "Error.Code").Value : "",
-                               EventItemSeverityCode = e.Item.DetailedDesc.Element(tns + "Severity.Code").Value,
-                               ShortDescription = GetDescription(e.ShortDescEl != null ? e.ShortDescEl.Value : e.Item.ShortDesc != null ? e.Item.ShortDesc.Value : "", e.Item.DetailedDesc.Element(tns + "Parameters")),
-                               Description = GetDescription(e.Item.ShortDesc != null ? e.Item.ShortDesc.Value : e.ShortDescEl != null ? e.ShortDescEl.Value : "", e.Item.DetailedDesc.Element(tns + "Parameters"))
+                               ErrorCode = e.Item.EventItem.Element(tns + "Error.Code") != null ? e.Item.EventItem.Element(tns + "Error.Code").Value : "",
+                               EventItemSeverityCode = e.Item.EventItem.Element(tns + "Severity.Code").Value,
+                               ShortDescription = GetDescription(e.ShortDescEl != null ? e.ShortDescEl.Value : e.Item.DetailedDescEl != null ? e.Item.DetailedDescEl.Value : "", e.Item.EventItem.Element(tns + "Parameters")),
+                               Description = GetDescription(e.Item.DetailedDescEl != null ? e.Item.DetailedDescEl.Value : e.ShortDescEl != null ? e.ShortDescEl.Value : "", e.Item.EventItem.Element(tns + "Parameters"))
                            }
                        );
 
@@ -414,17 +413,17 @@ namespace SBRLodge_Service
 
         }
 
-        private void ProceedTwoFilesResult(List<string> ResFile, ResponseModel resMsg, List<ResponseModel.MessageItem> msgItemList)
+        private void ProceedTwoFilesResult(List<string> resultFiles, ResponseModel resMsg, List<ResponseModel.MessageItem> msgItemList)
         {
             // A zip name anywhere in the list marks a bulk/ELS reply. Here the first file is the
             // event and the second is the archive; otherwise the second file is treated as the
             // event log.
-            if (ResFile.Any(str => str.Contains(".zip"))) //this is now a zip file
+            if (resultFiles.Any(str => str.Contains(".zip"))) //this is now a zip file
             {
                 //deal with xml within zip file
                 //deal with validated xml
 
-                XElement xeResultEvent = XElement.Load(ResFile[0]);
+                XElement xeResultEvent = XElement.Load(resultFiles[0]);
                 XNamespace tns = "http://sbr.gov.au/comn/event.02.data";
 
                 resMsg.MaximumSeverityCode = xeResultEvent.Element(tns + "MaximumSeverity.Code").Value;
@@ -433,7 +432,7 @@ namespace SBRLodge_Service
                 string[] filePaths;
                 string errorMessage;
                 //Decompress the returned archive
-                var isArchiveOk = CompressUtil.ExtractToDirectory(ResFile[1], ResFile[1].Replace(".zip", ""), null, out errorMessage);
+                var isArchiveOk = CompressUtil.ExtractToDirectory(resultFiles[1], resultFiles[1].Replace(".zip", ""), null, out errorMessage);
 
                 if (isArchiveOk == false)
                 {
@@ -443,32 +442,32 @@ namespace SBRLodge_Service
 
                 // Error messages are found in VALID_X file; an archive that failed to extract
                 // gives neither file, and the event is kept without them.
-                filePaths = isArchiveOk ? Directory.GetFiles(ResFile[1].Replace(".zip", ""), "VALID*") : new string[0];
+                filePaths = isArchiveOk ? Directory.GetFiles(resultFiles[1].Replace(".zip", ""), "VALID*") : new string[0];
 
                 if (filePaths.Length > 0)
                 {
-                    var s = File.ReadAllText(filePaths[0]);
+                    var validFileText = File.ReadAllText(filePaths[0]);
                     var validFileName = Path.GetFileName(filePaths[0]);
                     var oldFileName = "VALID_" + validFileName.Substring(validFileName.LastIndexOf('.') + 1);
                     // File.Move throws when the target already exists, so a repeated receipt
                     // number fails here.
                     File.Move(filePaths[0], _eLsBaseDirectory + Path.DirectorySeparatorChar + oldFileName);
-                    msg.MessageEventItemDetailedDescription = s;
+                    msg.MessageEventItemDetailedDescription = validFileText;
 
                     resMsg.ReceiptIdentifier = validFileName.Substring(validFileName.LastIndexOf('.') + 1);
                 }
                 else
                 {
                     // Passed validation, xml will be unzipped in TRANS_deliveryNumber file
-                    string[] transFilePaths = isArchiveOk ? Directory.GetFiles(ResFile[1].Replace(".zip", ""), "TRANS*") : new string[0];
+                    string[] transFilePaths = isArchiveOk ? Directory.GetFiles(resultFiles[1].Replace(".zip", ""), "TRANS*") : new string[0];
 
                     if (transFilePaths.Length > 0)
                     {
-                        var s = File.ReadAllText(transFilePaths[0]);
+                        var transFileText = File.ReadAllText(transFilePaths[0]);
                         var transFileName = Path.GetFileName(transFilePaths[0]);
                         var oldTransFileName = "TRANS_" + transFileName.Substring(transFileName.LastIndexOf('.') + 1);
                         File.Move(transFilePaths[0], _eLsBaseDirectory + Path.DirectorySeparatorChar + oldTransFileName);
-                        msg.MessageEventItemDetailedDescription = s;
+                        msg.MessageEventItemDetailedDescription = transFileText;
 
                         resMsg.ReceiptIdentifier = transFileName.Substring(transFileName.LastIndexOf('.') + 1);
                     }
@@ -481,50 +480,50 @@ namespace SBRLodge_Service
                 //deal with event log
 
                 //The second returned file
-                XElement xdoc2 = XElement.Load(ResFile[1]);
+                XElement eventLog = XElement.Load(resultFiles[1]);
                 XNamespace tns = "http://sbr.gov.au/comn/event.02.data";
                 string longDesc = string.Empty;
-                string errorMessage = string.Empty;
+                string locationPath = string.Empty;
                 string lastElementName = string.Empty;
 
-                resMsg.MaximumSeverityCode = xdoc2.Element(tns + "MaximumSeverity.Code").Value;
+                resMsg.MaximumSeverityCode = eventLog.Element(tns + "MaximumSeverity.Code").Value;
 
-                if (xdoc2.Elements(tns + "EventItems").Count() > 0)
+                if (eventLog.Elements(tns + "EventItems").Count() > 0)
                 {
-                    foreach (XElement item1 in xdoc2.Elements(tns + "EventItems"))
+                    foreach (XElement eventItems in eventLog.Elements(tns + "EventItems"))
                     {
-                        foreach (XElement item2 in item1.Elements(tns + "EventItem"))
+                        foreach (XElement eventItem in eventItems.Elements(tns + "EventItem"))
                         {
                             ResponseModel.MessageItem msg = new ResponseModel.MessageItem();
                             longDesc = string.Empty;
 
                             // In the event log, Short.Description, Error.Code and Severity.Code
                             // are required on every item, and a missing element throws.
-                            var shortDesc = item2.Element(tns + "Short.Description").Value;
-                            var errCode = item2.Element(tns + "Error.Code").Value;
-                            var severityCode = item2.Element(tns + "Severity.Code").Value;
+                            var shortDesc = eventItem.Element(tns + "Short.Description").Value;
+                            var errCode = eventItem.Element(tns + "Error.Code").Value;
+                            var severityCode = eventItem.Element(tns + "Severity.Code").Value;
 
-                            if (item2.Element(tns + "Detailed.Description") != null)
-                                longDesc = GetDescription(item2.Element(tns + "Detailed.Description").Value, item2.Element(tns + "Parameters"));
+                            if (eventItem.Element(tns + "Detailed.Description") != null)
+                                longDesc = GetDescription(eventItem.Element(tns + "Detailed.Description").Value, eventItem.Element(tns + "Parameters"));
 
                             //if the event details have a location element, grab the location path
-                            foreach (XElement location in item2.Elements(tns + "Locations"))
+                            foreach (XElement location in eventItem.Elements(tns + "Locations"))
                             {
-                                foreach (XElement item3 in location.Elements(tns + "Location"))
+                                foreach (XElement locationElement in location.Elements(tns + "Location"))
                                 {
-                                    XElement path = item3.Element(tns + "Location.Path.Text");
+                                    XElement path = locationElement.Element(tns + "Location.Path.Text");
                                     if (path != null)
                                     {
-                                        // errorMessage and lastElementName carry over between
+                                        // locationPath and lastElementName carry over between
                                         // items and locations, so a location with no path still
                                         // reuses the previous location's name.
-                                        errorMessage = path.Value;
-                                        if (!String.IsNullOrEmpty(errorMessage))
-                                            lastElementName = errorMessage.Substring(errorMessage.LastIndexOf(":") + 1).Replace(".", " ").TrimEnd(';') ?? "";
+                                        locationPath = path.Value;
+                                        if (!String.IsNullOrEmpty(locationPath))
+                                            lastElementName = locationPath.Substring(locationPath.LastIndexOf(":") + 1).Replace(".", " ").TrimEnd(';') ?? "";
                                     }
                                     // The prefix is added once per Location, so several locations
                                     // stack up as "name - name - description".
-                                    longDesc = (string.IsNullOrEmpty(errorMessage) ? string.Empty : lastElementName + " - ") + longDesc;
+                                    longDesc = (string.IsNullOrEmpty(locationPath) ? string.Empty : lastElementName + " - ") + longDesc;
                                 }
                             }
 
@@ -547,42 +546,42 @@ namespace SBRLodge_Service
         /// an identifier or a text are skipped, and placeholders with no matching parameter are
         /// left as they are.
         /// </summary>
-        private static string GetDescription(string shortDescrption, XElement parameters)
+        private static string GetDescription(string description, XElement parameters)
         {
             XNamespace tns = "http://sbr.gov.au/comn/event.02.data";
             if (parameters != null && parameters.Elements(tns + "Parameter").Any())
             {
-                foreach (var w in parameters.Elements(tns + "Parameter"))
+                foreach (var parameter in parameters.Elements(tns + "Parameter"))
                 {
-                    var parameterIdentifier = w.Element(tns + "Parameter.Identifier");
+                    var parameterIdentifier = parameter.Element(tns + "Parameter.Identifier");
                     if (parameterIdentifier != null)
                     {
                         var paraIdentity = parameterIdentifier.Value;
-                        var parameterText = w.Element(tns + "Parameter.Text");
+                        var parameterText = parameter.Element(tns + "Parameter.Text");
                         if (parameterText != null)
                         {
                             var parameterTxt = parameterText.Value;
-                            shortDescrption = shortDescrption.Replace("{" + paraIdentity + "}", parameterTxt);
+                            description = description.Replace("{" + paraIdentity + "}", parameterTxt);
                         }
                     }
                 }
             }
 
-            return shortDescrption;
+            return description;
         }
 
         private void CreateLodgmentArtefacts(LodgeServiceUtils utility)
         {
             // PRODUCT_ID must be an integer; a missing or empty setting makes int.Parse throw.
             CreatePropertyFile(int.Parse(utility.GetValueFromAppSettings("PRODUCT_ID", "")), this._sbrClientBaseDirectory, this._requestFolder, AssemblyPath);
-            string firstFile = string.Empty;
-            string requestFolder;
+            string firstDocumentId = string.Empty;
+            string documentId;
             for (int i = 0; i < RequestFiles.Count; i++)
             {
                 // Each part gets a document id made of the request folder plus its 1-based index,
                 // for example 20240131093015 plus 1. The first part's id is then passed as the
                 // related document id to every later part.
-                requestFolder = this._requestFolder + (i + 1);
+                documentId = this._requestFolder + (i + 1);
                 var attachPart = i + 1;
                 var docType = string.Empty;
                 // The document type is the ELS prior-year type for that form, Base for the part
@@ -633,7 +632,7 @@ namespace SBRLodge_Service
                     {
                         Directory.CreateDirectory(bbrpattachmentFolder + "\\RecordDelimiter");
                         File.Copy(requestFileFullPath, _sbrClientBaseDirectory + "\\Request\\" + this._requestFolder + "\\Attachments" + "\\BBRPData" + "\\" + attachPart + ".dat");
-                        CreateDocumentPropertyFile(attachPart, requestFolder, docType, RequestFiles[i].formType, firstFile, (bbrpattachmentFolder + "\\RecordDelimiter"));
+                        CreateDocumentPropertyFile(attachPart, documentId, docType, RequestFiles[i].formType, firstDocumentId, (bbrpattachmentFolder + "\\RecordDelimiter"));
                         //Create .props file in RecordDelimiter folder
                     }
                 }
@@ -647,7 +646,7 @@ namespace SBRLodge_Service
                     xmlDoc.ChildNodes.OfType<XmlNode>().Where(x => x.NodeType == XmlNodeType.XmlDeclaration).ToList().ForEach(x => xmlDoc.RemoveChild(x));
                     xmlDoc.Save(_sbrClientBaseDirectory + "\\Request\\" + this._requestFolder + "\\Attachments\\" + attachPart + ".dat");
                 }
-                if (i == 0) { firstFile = requestFolder; }
+                if (i == 0) { firstDocumentId = documentId; }
             }
         }
         
@@ -690,10 +689,10 @@ namespace SBRLodge_Service
         {
             // ITR is sent under the document name IITR.
             if (documentName == "ITR") { documentName = "IITR"; }
-            string fileName;
+            string propsDirectory;
             string propsFileName;
             // The ELS approval number line is only added when an approval number is given.
-            string elsPriorYearProps = "ContentID=" + contentId + "\r\n" +
+            string attachmentProps = "ContentID=" + contentId + "\r\n" +
                                         "ContentType=" + contentType + "\r\n" +
                                         "PartID=" + partId + "\r\n" +
                                         "OriginalFileName=" + originalFileName + "\r\n" +
@@ -704,31 +703,31 @@ namespace SBRLodge_Service
             if (documentName == "ELS_PRIOR_YEAR" || documentName == "GRPT" || documentName.StartsWith("CHTWTHHLD"))
             {
                 propsFileName = "Attachment";
-                fileName = baseDirectory + "\\Request\\" + requestDirectory + "\\Attachments\\";
+                propsDirectory = baseDirectory + "\\Request\\" + requestDirectory + "\\Attachments\\";
 
             }
             else {
-                fileName = "AttachmentProps";
+                propsDirectory = "AttachmentProps";
                 propsFileName = partId;
-                fileName = baseDirectory + "\\Request\\" + requestDirectory + "\\Attachments\\" + fileName + "\\";
+                propsDirectory = baseDirectory + "\\Request\\" + requestDirectory + "\\Attachments\\" + propsDirectory + "\\";
 
             }
-            if (!Directory.Exists(fileName))
+            if (!Directory.Exists(propsDirectory))
             {
-                Directory.CreateDirectory(fileName);
+                Directory.CreateDirectory(propsDirectory);
             }
 
-            string propsFileFullName = fileName + propsFileName + ".props";
+            string propsFileFullName = propsDirectory + propsFileName + ".props";
             if (File.Exists(propsFileFullName)) { File.Delete(propsFileFullName); }
 
-            Utils.WriteString2File(elsPriorYearProps, propsFileFullName);
+            Utils.WriteString2File(attachmentProps, propsFileFullName);
         }
 
         //This method will write *.props file
         public static void CreateDocumentPropertyFile(int partId, string documentId, string documentType, string documentName, string relatedDocumentID, string directory)
         {
             if (documentName == "ITR") { documentName = "IITR"; }
-            string elsPriorYearProps = "DocumentID=" + documentId + "\r\n" +
+            string documentProps = "DocumentID=" + documentId + "\r\n" +
                                         "DocumentType=" + documentType + "\r\n" +
                                         "DocumentName=" + documentName + "\r\n" +
                                         "RelatedDocumentID=" + relatedDocumentID;
@@ -740,7 +739,7 @@ namespace SBRLodge_Service
             string propsFileFullName = directory + "\\" + partId + ".props";
             if (File.Exists(propsFileFullName)) { File.Delete(propsFileFullName); }
 
-            Utils.WriteString2File(elsPriorYearProps, propsFileFullName);
+            Utils.WriteString2File(documentProps, propsFileFullName);
 
         }
     }
