@@ -72,7 +72,7 @@ namespace SBRLodge_Service
                 return grptResponse;
             }
 
-            const string messageType = "Get";
+            const string requestType = "Get";
 
             RequestFile requestFile = new RequestFile();
             MappingHelper mappingHelper = new MappingHelper();
@@ -92,10 +92,10 @@ namespace SBRLodge_Service
 
 
             List<string> elsDatas = mappingHelper.ReadElsData(requestString);
-            requestFile.PopulateData(mappingHelper, elsDatas, messageType, 0, "", "");
+            requestFile.PopulateData(mappingHelper, elsDatas, requestType, 0, "", "");
 
-            grptResponse.RequestFile = SbrLodgement.SendRequest(requestFile, messageType, false, false, true, Sbr2LodgementHelper.PackageMessageType.Collect, raiseExceptionIfValidationError, agentABN, false, false);
-            StringBuilder sbELSResponse = new StringBuilder();
+            grptResponse.RequestFile = SbrLodgement.SendRequest(requestFile, requestType, false, false, true, Sbr2LodgementHelper.PackageMessageType.Collect, raiseExceptionIfValidationError, agentABN, false, false);
+            StringBuilder sbXmlResponse = new StringBuilder();
             ResponseModel responseModel = grptResponse.RequestFile.Response;
                         
             if ((responseModel != null))
@@ -135,14 +135,14 @@ namespace SBRLodge_Service
                 {
                     // The documents are wrapped in one root so XElement.Parse can read several at
                     // once.
-                    sbELSResponse.AppendLine("<Response>");
+                    sbXmlResponse.AppendLine("<Response>");
                     foreach (XElement xResponse in responseModel.responses)
                     {
-                        sbELSResponse.AppendLine(xResponse.ToString());
+                        sbXmlResponse.AppendLine(xResponse.ToString());
                     }
-                    sbELSResponse.AppendLine("</Response>");
+                    sbXmlResponse.AppendLine("</Response>");
                     
-                    grptResponse.XmlResponse = sbELSResponse.ToString();
+                    grptResponse.XmlResponse = sbXmlResponse.ToString();
                     grptResponse.ELSResponse = XmlResponseToELS(TAN, grptResponse.XmlResponse);
                 }           
             }
@@ -161,11 +161,11 @@ namespace SBRLodge_Service
             elsResponse.Append("^AAE").Append(TAN);
 
             string documentName = GetDocumentName(response);
-            MappingHelper _mappingHelper = new MappingHelper();
+            MappingHelper templateHelper = new MappingHelper();
 
             // The generic header template must exist even when every form has its own, since this
             // lookup happens before any element is read.
-            string responseHeaderMapping = _mappingHelper.MappingHelperService.GetMappingTemplateFromResourceFile(documentName + "_Response_Header");
+            string responseHeaderMapping = templateHelper.MappingHelperService.GetMappingTemplateFromResourceFile(documentName + "_Response_Header");
             if (string.IsNullOrEmpty(responseHeaderMapping))
             {
                 throw new Exception("Mapping file for " + documentName + " response header not found.");
@@ -202,7 +202,7 @@ namespace SBRLodge_Service
                         // because ToUpper() is called on the result here.
                         string formType = GetFormTypeFromXbrl(documentElement);
                                        
-                        string headerMapping = _mappingHelper.MappingHelperService.GetMappingTemplateFromResourceFile(documentName + "_" + formType.ToUpper() + "_Response_Header");
+                        string headerMapping = templateHelper.MappingHelperService.GetMappingTemplateFromResourceFile(documentName + "_" + formType.ToUpper() + "_Response_Header");
                        
                         if (string.IsNullOrEmpty(headerMapping))
                         {
@@ -218,7 +218,7 @@ namespace SBRLodge_Service
 
                 if (nextElementIsDetail)
                 {
-                    string detailELS = GetELSFromChildDoc(documentElement, ref mappingElements, _mappingHelper, documentName, mappingHelper, ref prevFormType, isEft);
+                    string detailELS = GetELSFromChildDoc(documentElement, ref mappingElements, templateHelper, documentName, mappingHelper, ref prevFormType, isEft);
                     if (!string.IsNullOrEmpty(detailELS))
                     {
                         elsResponse.AppendLine(detailELS);
@@ -257,7 +257,7 @@ namespace SBRLodge_Service
         /// only when the form type changes, so a run of same-form children parses it once. Returns
         /// null when the element has no form type, and the caller then writes nothing.
         /// </summary>
-        private static string GetELSFromChildDoc(XElement element, ref XElement mappingElements, MappingHelper MapRef, string documentName, MappingHelper mappingHelper, ref string prevFormType, bool elementsRepeated)
+        private static string GetELSFromChildDoc(XElement element, ref XElement mappingElements, MappingHelper templateHelper, string documentName, MappingHelper mappingHelper, ref string prevFormType, bool elementsRepeated)
         {
             string elsResponse = null;
             string formType = GetFormTypeFromXbrl(element);
@@ -267,7 +267,7 @@ namespace SBRLodge_Service
                 if (mappingElements == null || String.IsNullOrEmpty(prevFormType) || prevFormType != formType)
                 {
                     // load mapping edit box data from the resource file
-                    string mappingTemplate = MapRef.MappingHelperService.GetMappingTemplateFromResourceFile(documentName + "_" + formType.ToUpper() + "_Response_Detail");
+                    string mappingTemplate = templateHelper.MappingHelperService.GetMappingTemplateFromResourceFile(documentName + "_" + formType.ToUpper() + "_Response_Detail");
                     
                     // A missing detail template for a form type that was found aborts the whole
                     // conversion.
@@ -478,16 +478,16 @@ namespace SBRLodge_Service
                     // handle list response
                     switch (ps.StatusCode)
                     {
-                        case 1: //One document                            
+                        case BASPrefillStatus.PS_SINGLE_BAS_PREFILL_AVAIL: //One document                            
                             DocumentItem doc = ps.MessageList.First();
                             SendPrefillRequest(PrefillHelper.GetPrefillRequest(ps.RequestFile, doc));
                             break;
-                        case 2: // Multiple response
+                        case BASPrefillStatus.PS_MULTIPLE_BAS_PREFILL_AVAIL: // Multiple response
                             DialogResult = System.Windows.Forms.DialogResult.OK;
-                            SBRMapping.MappingHelper mailmappingHelper = new SBRMapping.MappingHelper();
-                            string formType = mailmappingHelper.MappingHelperService.GetValueFromElsList(ps.ELSDataList, "AWR");
-                            string periodEndDate = mailmappingHelper.MappingHelperService.GetValueFromElsList(ps.ELSDataList, "ARB");
-                            string periodStartDate = mailmappingHelper.MappingHelperService.GetValueFromElsList(ps.ELSDataList, "ARA");
+                            SBRMapping.MappingHelper mappingHelper = new SBRMapping.MappingHelper();
+                            string formType = mappingHelper.MappingHelperService.GetValueFromElsList(ps.ELSDataList, "AWR");
+                            string periodEndDate = mappingHelper.MappingHelperService.GetValueFromElsList(ps.ELSDataList, "ARB");
+                            string periodStartDate = mappingHelper.MappingHelperService.GetValueFromElsList(ps.ELSDataList, "ARA");
                             // Only the BA and IA codes get a readable caption; any other AWR value
                             // is shown as it is.
                             if (formType == "BA")                                                        
@@ -629,7 +629,7 @@ namespace SBRLodge_Service
                         {
                             // PostMessage returns without waiting for the assistant to process the
                             // message.
-                            LodgeServiceUtils.PostMessage(assistantHandle, 1044, 0, 0);
+                            LodgeServiceUtils.PostMessage(assistantHandle, LodgeServiceUtils.WM_ASSISTANT, 0, 0);
                         }
                     }
                 }
@@ -781,7 +781,7 @@ namespace SBRLodge_Service
                                     string agentABN, string agentContactName, string agentPhoneAreaCode, string agentPhoneNumber,
                                     string signatureDate, string signatureIndicator, bool raiseExceptionIfValidationError)
         {
-            const string messageType = "Submit";
+            const string requestType = "Submit";
 
             RequestFile requestFile = new RequestFile();
             MappingHelper mappingHelper = new MappingHelper();
@@ -817,13 +817,13 @@ namespace SBRLodge_Service
 
             List<string> elsDatas = mappingHelper.ReadElsData(requestString);
             DDAddResponse DDAddResponse = new DDAddResponse();
-            requestFile.PopulateData(mappingHelper, elsDatas, messageType, 0, "", "");
+            requestFile.PopulateData(mappingHelper, elsDatas, requestType, 0, "", "");
 
             // The request file is named after the client code, e.g. "C001" gives "C001.ddAdd".
             requestFile.FileName = clientCode + ".ddAdd";
             // Years 2018 and later are sent with isCore2 true, and 2017 and earlier with false.
             bool isCore2 = year >= 2018;
-            DDAddResponse.RequestFile = SbrLodgement.SendRequest(requestFile, messageType, false, false, true, Sbr2LodgementHelper.PackageMessageType.SingleSync, raiseExceptionIfValidationError, agentABN, isCore2, true);
+            DDAddResponse.RequestFile = SbrLodgement.SendRequest(requestFile, requestType, false, false, true, Sbr2LodgementHelper.PackageMessageType.SingleSync, raiseExceptionIfValidationError, agentABN, isCore2, true);
             DDAddResponse.PaymentReferenceNumber = "";
 
             var responseModel = DDAddResponse.RequestFile.Response;
