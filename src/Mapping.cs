@@ -37,13 +37,13 @@ namespace SBRLodge_Service
                 agentABN = lsu.GetABN();
             }
             FormObject formObj;
-            var mapping = new MappingHelper();
+            var mappingHelper = new MappingHelper();
 
             XDocument xDoc = null;
 
             // Index 0 with an empty schedule code and -1 as the sequence asks for the main form.
             // The schedule calls below pass their own index and code.
-            var iData = mapping.MappingHelperService.PopulateRequest(0, string.Empty, eData, agentABN, ref requestType, string.Empty, -1, out formObj);
+            var iData = mappingHelper.MappingHelperService.PopulateRequest(0, string.Empty, eData, agentABN, ref requestType, string.Empty, -1, out formObj);
 
             this.sbrValidationErrors?.Clear();
 
@@ -102,14 +102,14 @@ namespace SBRLodge_Service
                     // ELS code for each and is reused for every schedule below.
                     if (iData.FormType == "CHTWTHHLD")
                     {
-                        var lodgeEls = mapping.ReadElsData(eData);
-                        subFormType = mapping.MappingHelperService.GetValueFromElsList(lodgeEls, "JAZ");
+                        var lodgeEls = mappingHelper.ReadElsData(eData);
+                        subFormType = mappingHelper.MappingHelperService.GetValueFromElsList(lodgeEls, "JAZ");
                     }
 
                     if (iData.FormType == "MRPTS")
                     {
-                        var lodgeEls = mapping.ReadElsData(eData);
-                        subFormType = mapping.MappingHelperService.GetValueFromElsList(lodgeEls, "002");
+                        var lodgeEls = mappingHelper.ReadElsData(eData);
+                        subFormType = mappingHelper.MappingHelperService.GetValueFromElsList(lodgeEls, "002");
                     }
 
 
@@ -120,7 +120,7 @@ namespace SBRLodge_Service
                 iData.SubFormType = subFormType;
 
                 formObj.SubFormType = subFormType;
-                var scheduleList = mapping.GetScheduleList(eData);
+                var scheduleList = mappingHelper.GetScheduleList(eData);
 
                 // This keeps one entry per schedule code, in first-seen order. Every occurrence of
                 // a code is still built in the inner loop.
@@ -131,12 +131,12 @@ namespace SBRLodge_Service
                     // ZZZ is skipped in the loop, and no instance is built for it.
                     if (uniqScheduleList[i].Item2 != "ZZZ")
                     {
-                        bool ex = false;
+                        bool isException = false;
                         // The XXX marker is stripped before the code is resolved. An empty result
                         // means the code isn't a schedule for this form type and is skipped.
-                        var shedType = MappingHelperService.GetScheduleType(uniqScheduleList[i].Item2.Replace("XXX", string.Empty), ref ex, iData.FormType);
+                        var scheduleType = MappingHelperService.GetScheduleType(uniqScheduleList[i].Item2.Replace("XXX", string.Empty), ref isException, iData.FormType);
 
-                        if (!string.IsNullOrEmpty(shedType))
+                        if (!string.IsNullOrEmpty(scheduleType))
                         {
                             var schedules = scheduleList.Where(x => x.Item2 == uniqScheduleList[i].Item2).ToList();
 
@@ -145,7 +145,7 @@ namespace SBRLodge_Service
                                 // Repeated schedules are numbered from 1. A schedule that occurs
                                 // once gets -1, the same value the main form uses. formObj is
                                 // replaced with the schedule's own object.
-                                var scheduleData = mapping.MappingHelperService.PopulateRequest(schedules[x].Item1, schedules[x].Item2, eData, agentABN, ref requestType, shedType, schedules.Count > 1 ? x + 1 : -1, out formObj);
+                                var scheduleData = mappingHelper.MappingHelperService.PopulateRequest(schedules[x].Item1, schedules[x].Item2, eData, agentABN, ref requestType, scheduleType, schedules.Count > 1 ? x + 1 : -1, out formObj);
 
                                 if (scheduleData != null)
                                 {

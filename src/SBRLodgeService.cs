@@ -237,7 +237,7 @@ namespace SBRLodge_Service
         private static XElement GetValidationRule(ValidationRuleInfo validationRuleInfo, IEnumerable<MessageStructure> messageStructures,
             ELSEditList elsEditList, string elsReturnType, string mainELSReturnType, IDictionary<string, string> parameterMaps)
         {
-            var xElement = new XElement("ValidationRule");
+            var xValidationRule = new XElement("ValidationRule");
 
             if (validationRuleInfo != null)
             {
@@ -250,7 +250,7 @@ namespace SBRLodge_Service
                 }
                 if (ruleFromAtoTable == null)
                 {
-                    return xElement;
+                    return xValidationRule;
                 }
 
                 for (int i = 0; i < ruleFromAtoTable.Count; i++)
@@ -273,7 +273,7 @@ namespace SBRLodge_Service
                 string formula = formulaBuilder.ToString();
                 string formulaValueSubst = formula;
                 var xFormula = new XElement("Formula", formula);
-                xElement.Add(xFormula);
+                xValidationRule.Add(xFormula);
 
                 #endregion
 
@@ -310,12 +310,12 @@ namespace SBRLodge_Service
                     }
                 }
 
-                xElement.Add(new XElement("FormulaWithValues", formulaValueSubst));
-                xElement.Add(xFieldDescriptions);
+                xValidationRule.Add(new XElement("FormulaWithValues", formulaValueSubst));
+                xValidationRule.Add(xFieldDescriptions);
 
                 #endregion
             }
-            return xElement;
+            return xValidationRule;
         }
 
         private static XElement GetFieldDescriptionsFromErrorParamAndMstTable(IEnumerable<MessageStructure> messageStructures, 
@@ -365,13 +365,12 @@ namespace SBRLodge_Service
                 var formTypeFromAlias = GetFormTypeFromAlias(alias);
                 MappingHelper mappingHelper = new MappingHelper();
                 var xStr = mappingHelper.MappingHelperService.GetMappingTemplateFromResourceFile(formTypeFromAlias.ToUpper() + "_Message_Structure_Table");
-                var xMessageStructureList = string.IsNullOrEmpty(xStr)
+                var messageStructureList = string.IsNullOrEmpty(xStr)
                     ? new MessageStructureList()
                     : Common.CommonUtils.GetObjectFromXml(typeof(MessageStructureList), xStr) as MessageStructureList;
-                var messageStructureList = xMessageStructureList;
                 messageStructureList.XPathExists = messageStructureList.FirstOrDefault(ms => !string.IsNullOrEmpty(ms.XPath)) != null;
                 messageStructure =
-                    xMessageStructureList.FirstOrDefault(
+                    messageStructureList.FirstOrDefault(
                         ms => string.Compare(ms.Alias, alias, StringComparison.CurrentCultureIgnoreCase) == 0);
             }
             if (messageStructure != null)
@@ -441,13 +440,13 @@ namespace SBRLodge_Service
         {
             var result = new List<string>();
             var regex = new Regex(@"(\[\w+\])", RegexOptions.IgnoreCase);
-            for (var matches = regex.Match(formula); matches.Success; matches = matches.NextMatch())
+            for (var match = regex.Match(formula); match.Success; match = match.NextMatch())
             {
-                if (matches.Groups.Count > 1)
+                if (match.Groups.Count > 1)
                 {
                     // Strips the surrounding brackets. Each alias is listed once, in order of
                     // first appearance.
-                    var alias = matches.Groups[1].Value.Substring(1, matches.Groups[1].Value.Length - 2);
+                    var alias = match.Groups[1].Value.Substring(1, match.Groups[1].Value.Length - 2);
                     if (result.IndexOf(alias) < 0)
                     {
                         result.Add(alias);
@@ -550,12 +549,12 @@ namespace SBRLodge_Service
 
         private static ValidationRuleInfo GetValidationRuleInfo(ValidationRuleInfoList validationRuleInfoList, string validationCode)
         {
-            var keyValuePair = validationRuleInfoList.Where(v => string.Compare(v.MessageCode, validationCode, true) == 0);
+            var matchingRules = validationRuleInfoList.Where(v => string.Compare(v.MessageCode, validationCode, true) == 0);
             ValidationRuleInfo validationRuleInfo = null;
             // A rule is used only when exactly one entry has the code; duplicate or missing codes
             // give null.
-            if (keyValuePair.Count() == 1)
-                validationRuleInfo = keyValuePair.FirstOrDefault();
+            if (matchingRules.Count() == 1)
+                validationRuleInfo = matchingRules.FirstOrDefault();
             return validationRuleInfo;
         }
 
@@ -658,12 +657,12 @@ namespace SBRLodge_Service
                     // The edit is shared by every location path that finds it, so an earlier
                     // path's record number is not kept.
                     elsEdit.workSheetRecNum = 0;
-                    var element = Common.CommonUtils.GetStringPart(locationPath, "[", 1);
+                    var indexText = Common.CommonUtils.GetStringPart(locationPath, "[", 1);
                     int workSheetRecNum = 0;
-                    if (!string.IsNullOrEmpty(element))
+                    if (!string.IsNullOrEmpty(indexText))
                     {
                         // Craft "SERV7[7]" is extracted to "7]" in the above statement.
-                        var numberStr = Common.CommonUtils.GetStringPart(element, "]", 0);
+                        var numberStr = Common.CommonUtils.GetStringPart(indexText, "]", 0);
                         if (int.TryParse(numberStr, out workSheetRecNum))
                         {
                             // Error location path starts with indexes from 1.
@@ -698,8 +697,7 @@ namespace SBRLodge_Service
             // needed.
             if (!string.IsNullOrEmpty(locationPath) && locationPath.ToLower().StartsWith("ELSTag".ToLower() + "="))
             {
-                els = Common.CommonUtils.GetStringPart(locationPath, "=", -1);
-                return els;
+                return Common.CommonUtils.GetStringPart(locationPath, "=", -1);
             }
 
             // Lookups run from most to least specific: context element, tuple path, rule table
@@ -801,19 +799,19 @@ namespace SBRLodge_Service
 
             if (!string.IsNullOrEmpty(elementName))
             {
-                int count = 0;
+                int index = 0;
                 // A trailing "[n]" on the element name selects the n-th match, stored 0-based. For
                 // ERROR_XBRLPROC_INVALID_TUPLE_CONTENT the number is used as given. A name without
                 // brackets keeps index 0.
-                var countStr = Common.CommonUtils.GetStringPart(elementName, "[", -1);
-                if (countStr.Length < elementName.Length)
+                var indexStr = Common.CommonUtils.GetStringPart(elementName, "[", -1);
+                if (indexStr.Length < elementName.Length)
                 {
-                    countStr = countStr.Substring(0, countStr.Length - 1);
+                    indexStr = indexStr.Substring(0, indexStr.Length - 1);
                     // Only non-negative number is checked for.
-                    int.TryParse(countStr, out count);
+                    int.TryParse(indexStr, out index);
                     // Sometimes, in error location path, the "Second" element in tuple starts with [1], in that case zeroth element should be accessed.
-                    if (!validationCode.Equals("ERROR_XBRLPROC_INVALID_TUPLE_CONTENT") && count > 0)
-                        count = count - 1;
+                    if (!validationCode.Equals("ERROR_XBRLPROC_INVALID_TUPLE_CONTENT") && index > 0)
+                        index = index - 1;
                     elementName = Common.CommonUtils.GetStringPart(elementName, "[", -2);
                 }
 
@@ -834,11 +832,11 @@ namespace SBRLodge_Service
                     // Tuples are searched recursively. Within the selected tuple, the first item
                     // whose ELS has an edit for this return type wins; otherwise the first item
                     // with any ELS is used.
-                    if (count < tupleItemList.Count)
+                    if (index < tupleItemList.Count)
                     {
-                        var tupleItem = tupleItemList[count];
+                        var tupleItem = tupleItemList[index];
                         FormObject.Item defaultItem = null;
-                        foreach (var tItem in tupleItem.ItemList.Where(item1 => !string.IsNullOrEmpty(item1.ELS)))
+                        foreach (var tItem in tupleItem.ItemList.Where(child => !string.IsNullOrEmpty(child.ELS)))
                         {
                             if (defaultItem == null)
                                 defaultItem = tItem;
@@ -853,7 +851,7 @@ namespace SBRLodge_Service
                 }
                 else
                 {
-                    item = count < itemList.Count() ? itemList[count] : null;
+                    item = index < itemList.Count() ? itemList[index] : null;
                 }
             }
 
@@ -951,20 +949,20 @@ namespace SBRLodge_Service
 
             // For a key ending in "]/name", the text between the last "[" and "]/" is the 1-based
             // tuple index, and xPath is the key without its last segment. For example "a/b[3]/c"
-            // gives oldIndex 3 and xPath "a/b[3]".
+            // gives tupleIndex 3 and xPath "a/b[3]".
             string lastTextElementName = Common.CommonUtils.GetStringPart(key, "]/", -1);
-            int oldIndex = 0;
+            int tupleIndex = 0;
             string xPath = null;
             if (lastTextElementName.Length < key.Length && payload != null)
             {
                 string tupleElementAndIndex = Common.CommonUtils.GetStringPart(key, "[", -1);
-                int.TryParse(tupleElementAndIndex.Substring(0, tupleElementAndIndex.Length - lastTextElementName.Length - 2), out oldIndex);
+                int.TryParse(tupleElementAndIndex.Substring(0, tupleElementAndIndex.Length - lastTextElementName.Length - 2), out tupleIndex);
                 xPath = key.Substring(0, key.Length - lastTextElementName.Length - 1);
             }
             else if (key.Split(new string[] { "/" }, StringSplitOptions.None).Length >= 4)
             {
                 lastTextElementName = Common.CommonUtils.GetStringPart(key, "/", -1);
-                oldIndex = 1;
+                tupleIndex = 1;
                 xPath = key.Substring(0, key.Length - lastTextElementName.Length - 1);
             }
             else
@@ -999,7 +997,7 @@ namespace SBRLodge_Service
                 }
 
                 xElementSearched = payload.XPathSelectElement(xPath, nsmgr);
-                if (xElementSearched != null && oldIndex > 0)
+                if (xElementSearched != null && tupleIndex > 0)
                 {
                     string contextId;
                     // First() throws on a tuple with no children; the exception reaches the catch
@@ -1021,7 +1019,7 @@ namespace SBRLodge_Service
                         MessageStructure firstMessageStructure = null;
                         // Tries the tuple element named in the path first, then each child element
                         // of the located tuple in document order.
-                        string els = GetElsTagFromMessageStructureAndELSEdit(messageStructures, oldIndex, elsEditList, elsReturnType, mainELSReturnType, ref firstMessageStructure);
+                        string els = GetElsTagFromMessageStructureAndELSEdit(messageStructures, tupleIndex, elsEditList, elsReturnType, mainELSReturnType, ref firstMessageStructure);
                         if (!string.IsNullOrEmpty(els))
                         {
                             return els;
@@ -1040,7 +1038,7 @@ namespace SBRLodge_Service
                             els = GetElsTagFromMessageStructureAndELSEdit(messageStructureList.Where(ms => (string.Compare(ms.ElementName, tupleElementName, true) == 0 ||
                                 string.Compare(Common.CommonUtils.GetStringPart(ms.XPath, ":", -1), tupleElementName) == 0) &&
                                 (csFromMapping == null || csListFromContextStructureTable.Any(cs => cs.IsContextMatched(csFromMapping, csFromMapping.IgnoreMatchingValue)))
-                                ).ToList(), oldIndex, elsEditList, elsReturnType, mainELSReturnType, ref firstMessageStructure);
+                                ).ToList(), tupleIndex, elsEditList, elsReturnType, mainELSReturnType, ref firstMessageStructure);
                             if (!string.IsNullOrEmpty(els))
                             {
                                 return els;
@@ -1075,12 +1073,12 @@ namespace SBRLodge_Service
             // The alias comparison is case-sensitive, and every entry needs Alias and ELS elements
             // or the lookup throws. This method also throws if no additional mappings resource was
             // loaded.
-            var xMessageStructure = aliasToELSAdditionalMappings.Elements().FirstOrDefault(ele => string.Compare(ele.Element("Alias").Value, messageStructure.Alias) == 0);
-            if (xMessageStructure == null)
+            var additionalMapping = aliasToELSAdditionalMappings.Elements().FirstOrDefault(ele => string.Compare(ele.Element("Alias").Value, messageStructure.Alias) == 0);
+            if (additionalMapping == null)
             {
                 return messageStructure.ELSTag;
             }
-            return xMessageStructure.Element("ELS").Value;
+            return additionalMapping.Element("ELS").Value;
         }
 
         private static MessageStructure GetMessageStructureFromXPath(MessageStructureList messageStructureList, string xPath, int parentSeqNo, string elementName)
@@ -1091,21 +1089,21 @@ namespace SBRLodge_Service
             // Walks the path one step at a time: each step must name a row whose parent is that
             // step's tuple and whose parent sequence number is above the previous match's sequence
             // number. ParentSeqNum and SeqNum must parse as integers, or int.Parse throws.
-            var ms = messageStructureList.FirstOrDefault(ms1 => int.Parse(ms1.ParentSeqNum) > parentSeqNo &&
-            string.Compare(ms1.ParentElementName, tupleName, true) == 0
-            && string.Compare(ms1.ElementName, elementName, true) == 0);
+            var match = messageStructureList.FirstOrDefault(ms => int.Parse(ms.ParentSeqNum) > parentSeqNo &&
+            string.Compare(ms.ParentElementName, tupleName, true) == 0
+            && string.Compare(ms.ElementName, elementName, true) == 0);
 
             // Recursion ends when no path remains, returning the last match (or null). A null
             // match with path remaining returns null.
             var remainingXPath = xPath.Substring(elementXPath.Length).TrimStart('/');
             if (string.IsNullOrEmpty(remainingXPath))
             {
-                return ms;
+                return match;
             }
 
-            if (ms != null)
+            if (match != null)
             {
-                parentSeqNo = int.Parse(ms.SeqNum);
+                parentSeqNo = int.Parse(match.SeqNum);
                 return GetMessageStructureFromXPath(messageStructureList, remainingXPath, parentSeqNo, elementName);
             }
             return null;
@@ -1209,12 +1207,12 @@ namespace SBRLodge_Service
             var lodgeType = preLodge ? SchematronValidator.LodgeTypes.PreLodge : SchematronValidator.LodgeTypes.Lodge;
 
             List<ExtendedSBRDocument> extendedSbrDocumentList = new List<ExtendedSBRDocument>();
-            bool dontCreateNewReportInstance = false;
+            bool forcePeriodStartAndEnd = false;
 
             // Starts as the lodge type's name, but mapping may change it through the ref argument.
             requestType = SchematronValidator.LodgeTypeStr[(int)lodgeType];
             var requestFileHelpers = Maps.CreateMappingFile(elsData, year, 0, ref requestType, _assemblyPath,
-                dontCreateNewReportInstance, dontUseXWand, _util.GetValueFromAppSettings("TaxonomyDir", ""),
+                forcePeriodStartAndEnd, dontUseXWand, _util.GetValueFromAppSettings("TaxonomyDir", ""),
                 saveToFile:false, sbrDocs: extendedSbrDocumentList, agentABN:agentABN);
             var data = new XElement(PayloadsElementName);
             foreach (var requestFileHelper in requestFileHelpers)
@@ -1255,7 +1253,7 @@ namespace SBRLodge_Service
             // codes to nitr.
             var xbrlFolderName = mainElsFormType.ToUpper() == "EI" ? "iitr" : mainElsFormType.ToUpper() == "YY" || mainElsFormType.ToUpper() == "XX" ? mainElsFormType.ToLower() : "nitr";
             var elsList = MapHelper.ReadElsData(sEData);
-            var xAusPostCodes = XElement.Parse(MapHelper.MappingHelperService.GetMappingTemplateFromResourceFile("CountryCode"));
+            var xCountryCodes = XElement.Parse(MapHelper.MappingHelperService.GetMappingTemplateFromResourceFile("CountryCode"));
             MapHelper.MappingHelperService.ReadScheduleData(elsList, 0, string.Empty);
             var lodgeTypeStr = SchematronValidator.LodgeTypeStr[(int)lodgeType];
             foreach (var xPayload in data.Elements())
@@ -1308,7 +1306,7 @@ namespace SBRLodge_Service
                 // root) as a file path and uses the first dot-separated part of its file name as
                 // the form type; when that part is "ato", the next part is used instead. Any
                 // missing element or attribute throws and falls through to the catch.
-                string[] result = Path.GetFileName(((XElement)xEle.Elements().FirstOrDefault().Elements().FirstOrDefault()).Attributes().ToArray()[1].Value)
+                string[] result = Path.GetFileName(xEle.Elements().FirstOrDefault().Elements().FirstOrDefault().Attributes().ToArray()[1].Value)
                     .Split(new string[] { "." }, StringSplitOptions.None).ToArray();
                 if (result.Count() > 0)
                 {
