@@ -109,9 +109,7 @@ namespace SBRLodge_Service
             List<RequestFileHelper> requestFiles = new List<RequestFileHelper>();
             string requestType = reqFile.RequestType;
             string instanceFile;
-            string instanceFile2 = "";
-
-            instanceFile2 = reqFile.ToString();
+            string elsText = reqFile.ToString();
 
 
 
@@ -132,7 +130,7 @@ namespace SBRLodge_Service
             SBRLibrary.DataObject dataObject = new SBRMapping.MappingHelper().MappingHelperService.PopulateRequest(
                     0,
                     string.Empty,
-                    instanceFile2,
+                    elsText,
                     abn,
                     ref requestType,
                     string.Empty,
@@ -270,14 +268,14 @@ namespace SBRLodge_Service
                             // (DSP). Status 2 means anything else with at least one item. Status 3
                             // means the reply listed nothing.
                             if (docList.Count == 1 && docList.First().ProcessStatus == "DSP") {
-                                fileStatus.StatusCode = 1; //only draft 
+                                fileStatus.StatusCode = BASPrefillStatus.PS_SINGLE_BAS_PREFILL_AVAIL; //only draft 
                             } else {
-                                fileStatus.StatusCode = 2; // logded & draft
+                                fileStatus.StatusCode = BASPrefillStatus.PS_MULTIPLE_BAS_PREFILL_AVAIL; // logded & draft
                             }
                         }
                         else
                         {
-                            fileStatus.StatusCode = 3; // No Document On Received
+                            fileStatus.StatusCode = BASPrefillStatus.PS_NO_BAS_PREFILL_AVAIL; // No Document On Received
                         }
                         // An Information reply is still reported as a Warning so the caller can
                         // show the list with a notice.
@@ -356,13 +354,13 @@ namespace SBRLodge_Service
                 // context elements they refer to are siblings under the same parent.
                 if (xList.Elements("{http://sbr.gov.au/rprt/ato/as/as.0001.list.response.02.00.report}Statement").Count() > 0)
                 {
-                    foreach (XElement xElement3 in xList.Elements("{http://sbr.gov.au/rprt/ato/as/as.0001.list.response.02.00.report}Statement"))
+                    foreach (XElement statementElement in xList.Elements("{http://sbr.gov.au/rprt/ato/as/as.0001.list.response.02.00.report}Statement"))
                     {
 
                         var item = new DocumentItem();
 
                         //Document ID
-                        XElement docIDElement = xElement3.Element("{http://sbr.gov.au/icls/py/pyin/pyin.02.00.data}BusinessDocument.GovernmentGeneratedIdentifier.Text");
+                        XElement docIDElement = statementElement.Element("{http://sbr.gov.au/icls/py/pyin/pyin.02.00.data}BusinessDocument.GovernmentGeneratedIdentifier.Text");
                         item.Identifier = docIDElement.Value;
 
                         string contextRef = docIDElement.Attribute("contextRef").Value;
@@ -398,14 +396,14 @@ namespace SBRLodge_Service
 
                         }
 
-                        item.ReportName = xElement3.Element("{http://sbr.gov.au/icls/py/pyin/pyin.02.00.data}Report.Name.Text").Value;
+                        item.ReportName = statementElement.Element("{http://sbr.gov.au/icls/py/pyin/pyin.02.00.data}Report.Name.Text").Value;
 
-                        item.ReportType = xElement3.Element("{http://sbr.gov.au/icls/py/pyin/pyin.02.00.data}Report.TypeVariation.Code").Value;
+                        item.ReportType = statementElement.Element("{http://sbr.gov.au/icls/py/pyin/pyin.02.00.data}Report.TypeVariation.Code").Value;
 
-                        item.PaymentDueDate = xElement3.Element("{http://sbr.gov.au/icls/py/pyin/pyin.02.00.data}PaymentRecord.Due.Date").Value;
-                        item.Revision = xElement3.Element("{http://sbr.gov.au/icls/py/pyin/pyin.02.00.data}Report.Statement.Revision.Indicator").Value;
-                        item.ProcessStatus = xElement3.Element("{http://sbr.gov.au/icls/py/pyin/pyin.02.00.data}Report.ProcessStatus.Code").Value;
-                        item.LodgmentDueDate = xElement3.Element("{http://sbr.gov.au/icls/py/pyin/pyin.02.00.data}Lodgment.Due.Date").Value;
+                        item.PaymentDueDate = statementElement.Element("{http://sbr.gov.au/icls/py/pyin/pyin.02.00.data}PaymentRecord.Due.Date").Value;
+                        item.Revision = statementElement.Element("{http://sbr.gov.au/icls/py/pyin/pyin.02.00.data}Report.Statement.Revision.Indicator").Value;
+                        item.ProcessStatus = statementElement.Element("{http://sbr.gov.au/icls/py/pyin/pyin.02.00.data}Report.ProcessStatus.Code").Value;
+                        item.LodgmentDueDate = statementElement.Element("{http://sbr.gov.au/icls/py/pyin/pyin.02.00.data}Lodgment.Due.Date").Value;
 
                         item.FormType = formType;
 

@@ -120,9 +120,9 @@ namespace SBRLodge_Service
         /// </summary>
         public static string GetLabelByDesc(string description)
         {
-            string outVal;
-            DescriptionLabelDictionary.TryGetValue(description, out outVal);
-            return outVal;
+            string label;
+            DescriptionLabelDictionary.TryGetValue(description, out label);
+            return label;
         }
     }
 }

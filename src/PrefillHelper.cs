@@ -50,8 +50,8 @@ namespace SBRLodge_Service
         {
             // Removes every non-ASCII character from the TAN before it is placed in the request
             // string; this cleaning happens only in this overload.
-            string ExtendedTAN = Regex.Replace(TAN, @"[^\u0000-\u007F]+", string.Empty);
-            return Prefill(ELSFormType, ExtendedTAN, agentABN, year, startDate, endDate, TFN, false, false);
+            string asciiTAN = Regex.Replace(TAN, @"[^\u0000-\u007F]+", string.Empty);
+            return Prefill(ELSFormType, asciiTAN, agentABN, year, startDate, endDate, TFN, false, false);
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace SBRLodge_Service
                 return prefillResponse;
             }
 
-            string client = "Prefill";
+            string requestType = "Prefill";
             RequestFile requestFile = new RequestFile();
             MappingHelper mappingHelper = new MappingHelper();
 
@@ -104,11 +104,11 @@ namespace SBRLodge_Service
                                     + "^ZZZ";
 
             List<string> lstInput = mappingHelper.ReadElsData(strInput); //read ELS data
-            requestFile.PopulateData(mappingHelper, lstInput, client, 0, "", "");
+            requestFile.PopulateData(mappingHelper, lstInput, requestType, 0, "", "");
 
             // SendRequest is called on SbrLodgement, which only Init or the four-argument
             // constructor creates; after the default constructor Init must be called first.
-            prefillResponse.RequestFile = SbrLodgement.SendRequest(requestFile, client, false, false, true, Sbr2LodgementHelper.PackageMessageType.SingleSync, raiseExceptionIfValidationError, agentABN, dontUseXWand);
+            prefillResponse.RequestFile = SbrLodgement.SendRequest(requestFile, requestType, false, false, true, Sbr2LodgementHelper.PackageMessageType.SingleSync, raiseExceptionIfValidationError, agentABN, dontUseXWand);
 
             // Stays null unless records are transformed below, so callers can tell "no data" from
             // an empty result.

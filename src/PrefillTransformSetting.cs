@@ -238,27 +238,27 @@ namespace SBRLodge_Service
 
         private static string getValueFromXPath(XElement source, string path, XmlNamespaceManager xmlNamespaceManager)
         {
-            var obj = source.XPathEvaluate(path, xmlNamespaceManager);
+            var xpathResult = source.XPathEvaluate(path, xmlNamespaceManager);
             string value = null;
             try
             {
-                if (obj is String)
+                if (xpathResult is String)
                 {
-                    value = (String)obj;
+                    value = (String)xpathResult;
                 }
-                else if (obj is Double)
+                else if (xpathResult is Double)
                 {
-                    value = ((Double)obj).ToString();
+                    value = ((Double)xpathResult).ToString();
                 }
-                else if (obj is Boolean)
+                else if (xpathResult is Boolean)
                 {
-                    value = ((Boolean)obj).ToString();
+                    value = ((Boolean)xpathResult).ToString();
                 }
                 else
                 {
                     // A node-set result is read as attributes first, falling back to elements when
                     // the cast fails; the last node's value wins, and an empty set gives null.
-                    var enumerable = (IEnumerable)obj;
+                    var enumerable = (IEnumerable)xpathResult;
                     try
                     {
                         value = enumerable.Cast<XAttribute>().LastOrDefault()?.Value;
@@ -295,7 +295,7 @@ namespace SBRLodge_Service
                     && (!string.IsNullOrEmpty(transformSetting.PrefillContextRef)
                         && (String.Compare(context, transformSetting.PrefillContextRef, StringComparison.OrdinalIgnoreCase) == 0
                         || context.StartsWith(transformSetting.PrefillContextRef + SEQNUM_PREFIX)
-                        || context.StartsWith(transformSetting.PrefillContextRef + SEQNUM_PREFIX_TWO)
+                        || context.StartsWith(transformSetting.PrefillContextRef + SQNUM_PREFIX)
                         || context.StartsWith(transformSetting.PrefillContextRef + SEQNUM_PREFIX + SEQNUM_SUFFIX_INSTANT))));
                 foreach (var setting in transFormSettings)
                 {
@@ -337,15 +337,13 @@ namespace SBRLodge_Service
                         if (!string.IsNullOrEmpty(transformSetting.Calculate))
                         {
                             elementValue =
-                                CalcElementValue(transformSetting.Calculate, result, element).ToString(
-                                    CultureInfo.InvariantCulture);
+                                CalcElementValue(transformSetting.Calculate, result, element);
                         }
 
                         if (!string.IsNullOrEmpty(transformSetting.SourceCalculate))
                         {
                             elementValue =
-                                CalcElementValue(transformSetting.SourceCalculate, source, element)
-                                .ToString(CultureInfo.InvariantCulture);
+                                CalcElementValue(transformSetting.SourceCalculate, source, element);
                         }
 
                         // Date markers run last, so a calculated value must also be in yyyy-MM-dd
@@ -369,10 +367,10 @@ namespace SBRLodge_Service
                     // The pattern is matched against the current context and only the matched text
                     // is kept; with several items each one works on the output of the previous,
                     // and a non-matching pattern leaves the context unchanged.
-                    var regex = Regex.Match(context, replaceContextItem.Value);
-                    if (regex.Success)
+                    var match = Regex.Match(context, replaceContextItem.Value);
+                    if (match.Success)
                     {
-                        context = regex.Value;
+                        context = match.Value;
                     }
                 }
             }
@@ -641,9 +639,9 @@ namespace SBRLodge_Service
             // with a target attribute the element itself repeats (one per context), without one
             // the enclosing section repeats. Either flag may be overridden below by the setting.
             var multipleInstanceContext = context.Contains(SEQNUM_PREFIX) && !string.IsNullOrEmpty(transformSetting.TargetAttributeName)
-                                           || context.Contains(SEQNUM_PREFIX_TWO) && !string.IsNullOrEmpty(transformSetting.TargetAttributeName);
+                                           || context.Contains(SQNUM_PREFIX) && !string.IsNullOrEmpty(transformSetting.TargetAttributeName);
             var multipleSectionContext = context.Contains(SEQNUM_PREFIX) && string.IsNullOrEmpty(transformSetting.TargetAttributeName) 
-                                         || context.Contains(SEQNUM_PREFIX_TWO) && string.IsNullOrEmpty(transformSetting.TargetAttributeName);
+                                         || context.Contains(SQNUM_PREFIX) && string.IsNullOrEmpty(transformSetting.TargetAttributeName);
 
             // if MultipleItem is true(Asscciate transform setting MultipleItem value is true)
             if (!string.IsNullOrEmpty(transformSetting.MultipleItem))
@@ -793,8 +791,7 @@ namespace SBRLodge_Service
                         if (!string.IsNullOrEmpty(tranformSetting.SourceCalculate))
                         {
                             elementValue =
-                                CalcElementValue(tranformSetting.SourceCalculate, source, basedElement).ToString(
-                                    CultureInfo.InvariantCulture);
+                                CalcElementValue(tranformSetting.SourceCalculate, source, basedElement);
                         }
 
                         // XPath-based settings are always keyed by PrefillContextRef, not by any
@@ -858,7 +855,7 @@ namespace SBRLodge_Service
         /// </summary>
         private const string CONTEXTREF_ATT_NAME = "contextRef";
         private const string SEQNUM_PREFIX = "SeqNum_";
-        private const string SEQNUM_PREFIX_TWO = "SqNum_";
+        private const string SQNUM_PREFIX = "SqNum_";
         private const string SEQNUM_SUFFIX_INSTANT = "_Instant";
         #endregion
     }
