@@ -97,7 +97,7 @@ namespace SBRLodge_Service
             if(crossFormData != null || (mainFormData != null && !hasStandaloneSchedule))
             {
                 CrossFormValidate(mainFormType, mainSubFormType, financialYear, mainSBRDoc, sbrValidationErrors, mainFormData, crossFormData, type2CrossFormUsed);
-                CrossFormValidate2(sbrValidationErrors, mainFormType, mainSubFormType, financialYear, crossFormData, mainFormData, mainSBRDoc);                
+                CrossFormValidateByLocator(sbrValidationErrors, mainFormType, mainSubFormType, financialYear, crossFormData, mainFormData, mainSBRDoc);                
             }
             Logger.Log.Debug("CSharpValidation.Validate finished.");
         }
@@ -106,7 +106,7 @@ namespace SBRLodge_Service
         /// Second cross-form pass: a locator type picks a validator for each child in the
         /// container, and each validator runs against the main report.
         /// </summary>
-        private static void CrossFormValidate2(List<ValidationError> sbrValidationErrors, string mainFormType, string mainSubFormType, int financialYear, object crossFormData, object mainFormData, ExtendedSBRDocument mainSBRDoc)
+        private static void CrossFormValidateByLocator(List<ValidationError> sbrValidationErrors, string mainFormType, string mainSubFormType, int financialYear, object crossFormData, object mainFormData, ExtendedSBRDocument mainSBRDoc)
         {
             Type crossFormLocatorType = CSharpValidation.GetCrossFormLocatorType(mainFormType, mainSubFormType, financialYear);
             if(crossFormLocatorType != null)
@@ -162,15 +162,15 @@ namespace SBRLodge_Service
         }
 
         /// <summary>
-        /// The parameter named count is the index passed to the container's indexer. Returns null
+        /// The index is passed to the container's indexer. Returns null
         /// when the container has no indexer.
         /// </summary>
-        private static object GetChild(object crossFormData, int count)
+        private static object GetChild(object crossFormData, int index)
         {
             MethodInfo childItemMethod = crossFormData.GetType().GetMethod("get_Item");
             if (childItemMethod != null)
             {
-                return childItemMethod.Invoke(crossFormData, new object[] { count });
+                return childItemMethod.Invoke(crossFormData, new object[] { index });
             }
             return null;
         }
@@ -197,7 +197,7 @@ namespace SBRLodge_Service
         {
             if(type2CrossFormUsed)
             {
-                Type childType = CSharpValidation.GetCrossFromChildType();
+                Type childType = CSharpValidation.GetCrossFormChildType();
                 if (childType != null)
                 {
                     object elem = Activator.CreateInstance(childType);
@@ -290,10 +290,9 @@ namespace SBRLodge_Service
             return crossFormData;
         }
 
-        private static Type GetCrossFromChildType()
+        private static Type GetCrossFormChildType()
         {
-            Type type = Type.GetType("VaTS.BusinessDocument, ATOCommonCSharp");
-            return type;
+            return Type.GetType("VaTS.BusinessDocument, ATOCommonCSharp");
         }
 
         private static Type GetType1CrossFormType(string mainFormType, string mainSubFormType, int financialYear)
@@ -329,7 +328,7 @@ namespace SBRLodge_Service
         /// </summary>
         public static object Validate(string formType, string subFormType, int year, List<ValidationError> sbrValidationErrors, ExtendedSBRDocument sbrDoc, object crossFormObject, bool? isXbrl = null, bool isStandalone = false, string requestType = "")
         {
-            object consumer = null;
+            object consumedReport = null;
             try
             {
                 List<ProcessMessageDocument> consumerErrors = new List<ProcessMessageDocument>();
@@ -354,8 +353,8 @@ namespace SBRLodge_Service
                                 sbrDoc.payload.Save(stream);
                                 // The stream is passed at the end of what was just written;
                                 // whether the consumer rewinds it depends on the consumer.
-                                consumer = consumeMethod.Invoke(ddConsumer, new object[] { stream, true });
-                                if (consumer != null)
+                                consumedReport = consumeMethod.Invoke(ddConsumer, new object[] { stream, true });
+                                if (consumedReport != null)
                                 {
                                     consumeMethod = ddConsumer.GetType().GetMethod("get_ErrorMessages");
                                     if (consumeMethod != null)
@@ -382,7 +381,7 @@ namespace SBRLodge_Service
                             // The third argument is an out list; after Invoke, the reflection call
                             // writes its value back into parameters[2].
                             object[] parameters = new object[] { sbrDoc.SbrDocument, false, null };
-                            consumer = consumeMethod.Invoke(consumerObject, parameters);
+                            consumedReport = consumeMethod.Invoke(consumerObject, parameters);
                             consumerErrors = (List<ProcessMessageDocument>)parameters[2];
                             if (CSharpValidation.GetErrorsFromProcessMessageDocumentList(sbrValidationErrors, sbrDoc.InstanceMapping.FormType, sbrDoc.InstanceMapping, consumerErrors, sbrDoc.payload))
                             {
@@ -393,9 +392,9 @@ namespace SBRLodge_Service
 
                     // Form validation runs only when consumption produced a report and returned no
                     // errors.
-                    if(consumer != null)
+                    if(consumedReport != null)
                     {
-                        CSharpValidation.CallFormValidator(validatorAssemblyName, formType, year, formClassNamespace, sbrValidationErrors, sbrDoc, isXbrl, isStandalone, consumer, requestType);
+                        CSharpValidation.CallFormValidator(validatorAssemblyName, formType, year, formClassNamespace, sbrValidationErrors, sbrDoc, isXbrl, isStandalone, consumedReport, requestType);
                     }
                 }
             }
@@ -405,7 +404,7 @@ namespace SBRLodge_Service
                 // this form, and null-safe access allows for a null error list.
                 sbrValidationErrors?.Add(InstanceHelper.GetValidationErrorFromException(sbrDoc.InstanceMapping.FormType, sbrDoc.InstanceMapping, e, string.Empty, "EXTRA-ERR-CODE4", true, false, sbrDoc.payload));
             }
-            return consumer;
+            return consumedReport;
         }
 
         private static string GetValidatorNamespaceName(string formType, string subFormType, string requestType, int year)
@@ -603,30 +602,30 @@ namespace SBRLodge_Service
             }
         }
 
-        private static void CallFormValidator(string validatorAssemblyName, string formType, int year, string namespaceName, List<ValidationError> sbrValidationErrors, ExtendedSBRDocument sbrDoc, bool? isXbrl, bool isStandalone, object consumer, string requestType)
+        private static void CallFormValidator(string validatorAssemblyName, string formType, int year, string namespaceName, List<ValidationError> sbrValidationErrors, ExtendedSBRDocument sbrDoc, bool? isXbrl, bool isStandalone, object consumedReport, string requestType)
         {
             // If no type matches, Type.GetType returns null and CreateInstance throws. Validate
             // catches that and reports it as an error.
-            Type type = Type.GetType(CSharpValidation.GetValidatorClassName(formType, year, namespaceName, requestType) + ", " + validatorAssemblyName);
+            Type validatorType = Type.GetType(CSharpValidation.GetValidatorClassName(formType, year, namespaceName, requestType) + ", " + validatorAssemblyName);
             // These three arguments must match the validator constructor's signature; they are not
             // explained here.
-            object validatorInstance = Activator.CreateInstance(type, new object[] { 20, 4096, "EMPTY" });
+            object validatorInstance = Activator.CreateInstance(validatorType, new object[] { 20, 4096, "EMPTY" });
 
             // Validators with a single-argument ValidateReport are tried first. The two-argument
             // form is the fallback, and the extra code records which form was used.
-            MethodInfo validateMethod = type.GetMethod("ValidateReport", new Type[] { consumer.GetType() });
+            MethodInfo validateMethod = validatorType.GetMethod("ValidateReport", new Type[] { consumedReport.GetType() });
             object[] parameters = null;
             string extraCode = string.Empty;
             if (validateMethod != null)
             {
-                parameters = new object[] { consumer };
+                parameters = new object[] { consumedReport };
                 extraCode = "EXTRA-ERR-CODE2";
             }
             else
             {
-                validateMethod = validatorInstance.GetType().GetMethod("ValidateReport", new Type[] { consumer.GetType(), typeof(bool) });
+                validateMethod = validatorInstance.GetType().GetMethod("ValidateReport", new Type[] { consumedReport.GetType(), typeof(bool) });
                 // An isXbrl value given by the caller takes precedence over the standalone flag.
-                parameters = new object[] { consumer, isXbrl.HasValue ? isXbrl : isStandalone };
+                parameters = new object[] { consumedReport, isXbrl.HasValue ? isXbrl : isStandalone };
                 extraCode = "EXTRA-ERR-CODE3";
             }
 
@@ -693,8 +692,8 @@ namespace SBRLodge_Service
         /// </summary>
         public static void CrossFormValidate(string mainFormType, string mainSubFormType, int year, ExtendedSBRDocument mainSbrDoc, List<ValidationError> sbrValidationErrors, object mainFormData, object crossFormObject, bool type2CrossFormUsed)
         {
-            Type type = Type.GetType(CSharpValidation.GetCrossFormValidatorClassName(mainFormType, year, CSharpValidation.GetCrossFormValidatorNamespaceName(mainFormType, mainSubFormType, year)) + ", " + CSharpValidation.GetValidatorAssemblyName(mainFormType, year));
-            if(type != null)
+            Type crossFormValidatorType = Type.GetType(CSharpValidation.GetCrossFormValidatorClassName(mainFormType, year, CSharpValidation.GetCrossFormValidatorNamespaceName(mainFormType, mainSubFormType, year)) + ", " + CSharpValidation.GetValidatorAssemblyName(mainFormType, year));
+            if(crossFormValidatorType != null)
             {
                 object validatorInstance;
                 MethodInfo validateMethod;
@@ -719,22 +718,22 @@ namespace SBRLodge_Service
 
                         // The CHTWTHHLD validator is created through a non-public constructor; the
                         // other forms use a public one.
-                        validatorInstance = Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.OptionalParamBinding | BindingFlags.CreateInstance, null, new object[] { chtwthhld }, null);
+                        validatorInstance = Activator.CreateInstance(crossFormValidatorType, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.OptionalParamBinding | BindingFlags.CreateInstance, null, new object[] { chtwthhld }, null);
                     }
                     else
                     {
-                        validatorInstance = Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.Public | BindingFlags.OptionalParamBinding | BindingFlags.CreateInstance, null, new object[] { mainFormData, crossFormObject }, null);
+                        validatorInstance = Activator.CreateInstance(crossFormValidatorType, BindingFlags.Instance | BindingFlags.Public | BindingFlags.OptionalParamBinding | BindingFlags.CreateInstance, null, new object[] { mainFormData, crossFormObject }, null);
                     }
-                    validateMethod = type.GetMethod(CSharpValidation.GetCrossValidateMethodName(mainSbrDoc.InstanceMapping.FormType), new Type[] { });
+                    validateMethod = crossFormValidatorType.GetMethod(CSharpValidation.GetCrossValidateMethodName(mainSbrDoc.InstanceMapping.FormType), new Type[] { });
                     parameters = new object[] { };
                 }
                 else
                 {
                     // Type.Missing lets the optional constructor parameter take its default value.
-                    validatorInstance = Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.Public | BindingFlags.OptionalParamBinding | BindingFlags.CreateInstance, null, new object[] { System.Type.Missing }, null);
+                    validatorInstance = Activator.CreateInstance(crossFormValidatorType, BindingFlags.Instance | BindingFlags.Public | BindingFlags.OptionalParamBinding | BindingFlags.CreateInstance, null, new object[] { System.Type.Missing }, null);
                     // This requires crossFormObject to be non-null; otherwise GetType throws
                     // outside the try below.
-                    validateMethod = type.GetMethod(CSharpValidation.GetCrossValidateMethodName(mainSbrDoc.InstanceMapping.FormType), new Type[] { crossFormObject.GetType() });
+                    validateMethod = crossFormValidatorType.GetMethod(CSharpValidation.GetCrossValidateMethodName(mainSbrDoc.InstanceMapping.FormType), new Type[] { crossFormObject.GetType() });
                     parameters = new object[] { crossFormObject };
                 }
 
