@@ -156,13 +156,13 @@ namespace SBRLodge_Service
                             // unknown form type leaves the tag and label empty.
                             if (!string.IsNullOrEmpty(error.SbrValues.FormTypeA) && prevContextStructureLists != null && prevContextStructureLists.ContainsKey(error.SbrValues.FormTypeA))
                             {
-                                contextStructureList = (ContextStructureList)prevContextStructureLists[error.SbrValues.FormTypeA];
+                                contextStructureList = prevContextStructureLists[error.SbrValues.FormTypeA];
                                 getElsDetailsFunc(contextStructureList, error.SbrValues.FormTypeA, error.SbrValues.ContextReferenceA, error.SbrValues.LocalName, standaloneSchedule, out ElsTagBeforeChange, out formLabelBeforeChange);
                             }
 
                             if (!string.IsNullOrEmpty(error.SbrValues.FormTypeB) && currentContextStructureLists.ContainsKey(error.SbrValues.FormTypeB))
                             {
-                                contextStructureList = (ContextStructureList)currentContextStructureLists[error.SbrValues.FormTypeB];
+                                contextStructureList = currentContextStructureLists[error.SbrValues.FormTypeB];
                                 getElsDetailsFunc(contextStructureList, error.SbrValues.FormTypeB, error.SbrValues.ContextReferenceB, error.SbrValues.LocalName, standaloneSchedule, out ElsTagAfterChange, out formLabelAfterChange);
                             }
                         }
@@ -215,7 +215,7 @@ namespace SBRLodge_Service
         private Dictionary<string, ContextStructureList> GetContextStructureList(XElement sbrPayloads)
         {
             // The key is the form type taken from each instance's schemaRef.
-            Dictionary<string, ContextStructureList> contextStructureList = new Dictionary<string, ContextStructureList>();
+            Dictionary<string, ContextStructureList> contextStructureLists = new Dictionary<string, ContextStructureList>();
 
             if (sbrPayloads != null)
             {
@@ -241,16 +241,16 @@ namespace SBRLodge_Service
                             formType = string.Empty;
 
                         // When a form type repeats, the last payload's list is kept.
-                        if (!contextStructureList.ContainsKey(formType))
-                            contextStructureList.Add(formType, currentContextStructureList);
+                        if (!contextStructureLists.ContainsKey(formType))
+                            contextStructureLists.Add(formType, currentContextStructureList);
 
                         else
-                            contextStructureList[formType] = currentContextStructureList;
+                            contextStructureLists[formType] = currentContextStructureList;
                     }
                 }
             }
 
-            return contextStructureList;
+            return contextStructureLists;
         }
 
         /// <summary>

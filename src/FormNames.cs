@@ -84,7 +84,7 @@ namespace SBRLodge_Service
         /// </summary>
         public static string GetMatchingELSReturnType(bool isMainFormIITR, string sbrFormType, bool standaloneSchedule, string requestType)
         {
-            Dictionary<string, string> hash = new Dictionary<string, string>() { { "CGLS", "BX" }, { "CGNFT", "BN" }, { "CGTS", "BW" }, { "CHTWTHHLD", "TD" }, { "CHTWTHHLDBEN", "G" }, { "CTR", "EC" }, { "DIS", "BT" }, { "FITR", "EF" }, { "FTER", "X" }, { "IDS", "I" }, { "IEE", "Y" }, { "LS", "BP" }, { "PSS", "PS" }, { "PTR", "EP" }, { "RDTIS", "BY" }, { "RS", "BR" }, { "RNTLPRPTY", "B" }, { "SMSFAR", "MS" }, { "TRT", "ET" }, { "TRTAMI", "" }, { "TRTAMIS", "" }, { "FBT", "EB" }, { "DIDS", "BJ" }, { "IITR", "EI" }, { "PIITR", "" }, { "WRE", "W" }, { "NRFI", "FI" }, { "AS", "BA" }, { "DDCTNS", "DE" }, { "CUREL", "RE"  }, { "CURNN"  , "RN" }, 
+            Dictionary<string, string> elsReturnTypes = new Dictionary<string, string>() { { "CGLS", "BX" }, { "CGNFT", "BN" }, { "CGTS", "BW" }, { "CHTWTHHLD", "TD" }, { "CHTWTHHLDBEN", "G" }, { "CTR", "EC" }, { "DIS", "BT" }, { "FITR", "EF" }, { "FTER", "X" }, { "IDS", "I" }, { "IEE", "Y" }, { "LS", "BP" }, { "PSS", "PS" }, { "PTR", "EP" }, { "RDTIS", "BY" }, { "RS", "BR" }, { "RNTLPRPTY", "B" }, { "SMSFAR", "MS" }, { "TRT", "ET" }, { "TRTAMI", "" }, { "TRTAMIS", "" }, { "FBT", "EB" }, { "DIDS", "BJ" }, { "IITR", "EI" }, { "PIITR", "" }, { "WRE", "W" }, { "NRFI", "FI" }, { "AS", "BA" }, { "DDCTNS", "DE" }, { "CUREL", "RE"  }, { "CURNN"  , "RN" }, 
             { "CUADDR", "AD"  }, { "CUDTL" ,"DT" }, { "DDADD", "DA"  }, { "DDCANCEL", "DD" } };
 
             if (sbrFormType.ToUpper() == "RS" && isMainFormIITR)
@@ -113,7 +113,7 @@ namespace SBRLodge_Service
 
             // An unlisted form type throws KeyNotFoundException. Several types map to an empty
             // string.
-            return hash[sbrFormType.ToUpper()];
+            return elsReturnTypes[sbrFormType.ToUpper()];
         }
     }
 }

@@ -24,35 +24,35 @@ namespace SBRLodge_Service
         /// </summary>
         public int Compare(MessageItem x, MessageItem y)
         {
-            string _x = x.MessageEventItemSeverityCode.Trim().ToUpper();
-            string _y = y.MessageEventItemSeverityCode.Trim().ToUpper();
+            string xCode = x.MessageEventItemSeverityCode.Trim().ToUpper();
+            string yCode = y.MessageEventItemSeverityCode.Trim().ToUpper();
 
             // Equal codes must return 0 before the ERROR and WARNING checks. Otherwise two ERROR
             // items would each be ranked before the other.
-            if (_baseComparer.Compare(_x, _y) == 0)
+            if (_baseComparer.Compare(xCode, yCode) == 0)
             {
                 return 0;
             }
 
-            if (_baseComparer.Compare(_x, ERROR) == 0)
+            if (_baseComparer.Compare(xCode, ERROR) == 0)
             {
                 return -1;
             }
-            if (_baseComparer.Compare(_y, ERROR) == 0)
+            if (_baseComparer.Compare(yCode, ERROR) == 0)
             {
                 return 1;
             }
 
-            if (_baseComparer.Compare(_x, WARNING) == 0)
+            if (_baseComparer.Compare(xCode, WARNING) == 0)
             {
                 return -1;
             }
-            if (_baseComparer.Compare(_y, WARNING) == 0)
+            if (_baseComparer.Compare(yCode, WARNING) == 0)
             {
                 return 1;
             }
 
-            return _baseComparer.Compare(_x, _y);
+            return _baseComparer.Compare(xCode, yCode);
         }
 
 

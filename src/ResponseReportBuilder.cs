@@ -211,13 +211,11 @@ namespace SBRLodge_Service
             {
                 status = "REJECTED";
             }
-            string sOut = "";
             // Prior-year reports leave out the whole status block. The blank line and the
             // watermark below are still added.
             if (!isPriorYear(reqFile.FormType,reqFile.Year))
             {
-               sOut = "STATUS: " + status;
-            report.AppendLine(sOut);
+            report.AppendLine("STATUS: " + status);
             report.AppendLine("CODE: " + lodge_id);
             AddClientName(report, reqFile);
             report.AppendLine("FORM: " + formName);
@@ -269,13 +267,13 @@ namespace SBRLodge_Service
             var year = reqFile.Year;
             var dotIndex = reqFile.FileName.IndexOf(".", StringComparison.Ordinal);
             // Unlike the main header, this uses an empty code when the file name has no dot.
-            var fileName = dotIndex > -1 ? reqFile.FileName.Substring(0, dotIndex) : "";
+            var lodgeCode = dotIndex > -1 ? reqFile.FileName.Substring(0, dotIndex) : "";
 
             report.AppendLine("Oops... Something went wrong!");
             AddEmtyLine(report, externalCall);
 
             report.AppendLine("STATUS: FAILURE");
-            report.AppendLine("CODE: " + fileName);
+            report.AppendLine("CODE: " + lodgeCode);
             AddClientName(report, reqFile);
             report.AppendLine("FORM: " + formName);
             report.AppendLine("YEAR: " + year);
@@ -302,20 +300,20 @@ namespace SBRLodge_Service
         private static void PutWaterMark(RequestFile reqFile, StringBuilder sb,string maximumSeverityCode)
         {
             // <filename>////<Year as YYYY>//<FormType>//_IDENTITY_
-            var name = reqFile.FileName + "////" + reqFile.Year + "//" + reqFile.FormType + "//" + "_IDENTITY_";
+            var waterMark = reqFile.FileName + "////" + reqFile.Year + "//" + reqFile.FormType + "//" + "_IDENTITY_";
             sb.AppendLine("RETURNS ACCEPTED");
             // The watermark line goes under whichever heading matches the outcome: below RETURNS
             // ACCEPTED when accepted, and below RETURNS REJECTED otherwise. Both headings are
             // always written.
             if (maximumSeverityCode == "Information" || maximumSeverityCode == "Warning" || maximumSeverityCode == "Accepted")
             {
-                sb.AppendLine(name);
+                sb.AppendLine(waterMark);
                 sb.AppendLine("RETURNS REJECTED");
             }
             else
             {
                 sb.AppendLine("RETURNS REJECTED");
-                sb.AppendLine(name);
+                sb.AppendLine(waterMark);
             }
 
         }
@@ -364,10 +362,10 @@ namespace SBRLodge_Service
                     else
                     {
                         // no parameters
-                        var element1 = element.Element("DetailedDescription");
-                        if (element1 != null)
+                        var detailedDescriptionElement = element.Element("DetailedDescription");
+                        if (detailedDescriptionElement != null)
                         {
-                            detailedMessageText = element1.Value;
+                            detailedMessageText = detailedDescriptionElement.Value;
                         }
                     }
                 }
