@@ -56,9 +56,7 @@ namespace SBRLodge_Service
             // reporting no error with severity "Information".
             if (bsb == "DirectXMLImport")
             {
-                var sample = "<Response>" + agentABN + "</Response>";
-
-                response.XmlResponse = sample;
+                response.XmlResponse = "<Response>" + agentABN + "</Response>";
                 response.RequestFile = new RequestFile();
                 response.RequestFile.IsError = false;
                 response.MaximumSeverityCode = "Information";
@@ -77,10 +75,10 @@ namespace SBRLodge_Service
 
             requestFile.PopulateData(mappingHelper, lstELSData, requestType, 0, "", "");
 
-            bool validateOnly = false; 
+            bool dontUseXWand = false; 
             response.RequestFile = this.SbrLodgement.SendRequest(requestFile, requestType, false, false, true
                 , Sbr2LodgementHelper.PackageMessageType.SingleSync
-                , raiseExceptionIfValidationError, agentABN, validateOnly);
+                , raiseExceptionIfValidationError, agentABN, dontUseXWand);
 
             StringBuilder sb = new StringBuilder();
             var sbrResponse = response.RequestFile.Response;
@@ -113,7 +111,7 @@ namespace SBRLodge_Service
                     // several responses carry a receipt identifier, the last one wins.
                     if (sbrResponse.MaximumSeverityCode == "Information" && sbrResponse.responses != null)
                     {
-                        System.Xml.Linq.XNamespace rspNamespace = (System.Xml.Linq.XNamespace)"http://sbr.gov.au/icls/py/pyin/pyin.02.22.data";
+                        System.Xml.Linq.XNamespace rspNamespace = "http://sbr.gov.au/icls/py/pyin/pyin.02.22.data";
                         foreach (var rsp in sbrResponse.responses)
                         {
                             System.Xml.Linq.XElement LodgmentReceiptIdentifier = rsp.Descendants(rspNamespace + "Lodgment.Receipt.Identifier").FirstOrDefault();

@@ -55,10 +55,10 @@ namespace SBRLodge_Service
 
             requestFile.PopulateData(mappingHelper, lstELSData, requestType, 0, "", "");
 
-            bool validateOnly = false; 
+            bool dontUseXWand = false; 
             response.RequestFile = this.SbrLodgement.SendRequest(requestFile, requestType, false, false, true
                 , Sbr2LodgementHelper.PackageMessageType.SingleSync
-                , raiseExceptionIfValidationError, agentABN, validateOnly);
+                , raiseExceptionIfValidationError, agentABN, dontUseXWand);
 
             var sbrResponse = response.RequestFile.Response;
             if (sbrResponse != null)

@@ -41,7 +41,7 @@ namespace SBRLodge_Service
 
         public ODRPTListResponse List(string TAN, int year, string periodDate, string reportTypeCode, bool WholeOfPractice, string ABN, string TFN, string agentABN, bool raiseExceptionIfValidationError)
         {
-            var formType = "List";
+            var requestType = "List";
             RequestFile requestFile = new RequestFile();
             MappingHelper mapping = new MappingHelper();
             // The request is built as ELS text: ^code followed by value, ending with ^ZZZ. The
@@ -62,20 +62,20 @@ namespace SBRLodge_Service
             var lodgeElsList = mapping.ReadElsData(odrptListString);
 
             ODRPTListResponse response = new ODRPTListResponse();
-            requestFile.PopulateData(mapping, lodgeElsList, formType, 0, "", "");
+            requestFile.PopulateData(mapping, lodgeElsList, requestType, 0, "", "");
 
-            bool throwValidationException = false;
+            bool dontUseXWand = false;
 
             response.RequestFile = SbrLodgement.SendRequest(
                 requestFile
-                , formType
+                , requestType
                 , false
                 , false
                 , true
                 , Sbr2LodgementHelper.PackageMessageType.SingleSync
                 , raiseExceptionIfValidationError
                 , agentABN
-                , throwValidationException);
+                , dontUseXWand);
 
             // This starts empty and stays empty unless an Information-only response carries a
             // government-generated identifier.
@@ -129,8 +129,7 @@ namespace SBRLodge_Service
                     }
                     else if (!string.IsNullOrEmpty(response.Message))
                     {
-                        var logger = Common.Logger.Log;
-                        logger.Error("ODRPT error: " + response.Message);
+                        Common.Logger.Log.Error("ODRPT error: " + response.Message);
                     }
                 }
             }
