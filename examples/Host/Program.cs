@@ -150,7 +150,7 @@ namespace Host
             return response.MaximumSeverityCode == "Information" ? 0 : 1;
         }
 
-        // Prefill FORMTYPE TAN AGENTABN YEAR START END [TFN] (dates ddMMyyyy), or
+        // prefill FORMTYPE TAN AGENTABN YEAR START END [TFN] (dates ddMMyyyy), or
         // prefill DirectXMLImport FILE YEAR (FILE: one saved record, an xbrli:xbrl); prints both strings.
         private static int Prefill(string assemblyPath, string[] a)
         {
@@ -167,7 +167,7 @@ namespace Host
             return response.ATOResponses == null ? 1 : 0;
         }
 
-        // Grpt TAN YEAR START END TYPE [IDENTIFIER] (dates ddMMyyyy; an identifier replaces the
+        // grpt TAN YEAR START END TYPE [IDENTIFIER] (dates ddMMyyyy; an identifier replaces the
         // type), or grpt DirectXMLImport TAN FILE (FILE: a saved XmlResponse, its documents
         // converted again); prints XmlResponse and ELSResponse.
         private static int Grpt(string assemblyPath, string[] a)
